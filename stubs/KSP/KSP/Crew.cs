@@ -1,0 +1,266 @@
+// Stand-in for KSP's crew: ProtoCrewMember, the IVA Kerbal, the EVA KerbalEVA, internal models and
+// seats, external seats, crew transfers, portraits and the editor's crew manifest. Written from
+// what the plug-in calls (not copied from KSP). Methods that the plug-in patches are kept out of
+// inlining.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using KSP.UI.Screens.Flight;
+
+public class ProtoCrewMember {
+    public enum KerbalSuit { Default, Vintage, Future, Slim }
+    public enum KerbalType { Crew, Applicant, Unowned, Tourist }
+    public string name = "";
+    public KerbalSuit suit;
+    public KerbalType type;
+    public bool hasHelmetOn = true;
+    public int seatIdx = -1;
+    public InternalSeat seat;
+    public Kerbal KerbalRef;
+    public ConfigNode InventoryNode;
+    /// <summary>The IVA kerbal prefab that _Spawn instantiates; the host sets it as KSP loads its crew art.</summary>
+    public static GameObject kerbalPrefab;
+    public ProtoCrewMember(string name) { this.name = name; }
+    public ProtoCrewMember(ProtoCrewMember source) {
+        name = source.name; suit = source.suit; type = source.type; hasHelmetOn = source.hasHelmetOn;
+        seatIdx = source.seatIdx; seat = source.seat; KerbalRef = source.KerbalRef; InventoryNode = source.InventoryNode;
+    }
+    public string GetKerbalEVAPartName() {
+        switch (suit) { case KerbalSuit.Vintage: return "kerbalEVAVintage"; case KerbalSuit.Future: return "kerbalEVAFuture"; case KerbalSuit.Slim: return "kerbalEVASlimSuit"; default: return "kerbalEVA"; }
+    }
+    public static Kerbal Spawn(ProtoCrewMember crew) { return crew._Spawn(); }
+    /// <summary>Instantiates the IVA kerbal for this crew member.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private Kerbal _Spawn() {
+        var go = UnityEngine.Object.Instantiate<GameObject>(kerbalPrefab);
+        go.name = name;
+        go.SetActive(true);
+        var kerbal = go.GetComponent<Kerbal>();
+        kerbal.protoCrewMember = this;
+        kerbal.crewMemberName = name;
+        KerbalRef = kerbal;
+        return kerbal;
+    }
+}
+
+public class InternalSpace : MonoBehaviour {
+    public static InternalSpace Instance;
+    /// <summary>Internal space is a separate copy of the world; here both share the origin of this object.</summary>
+    public static Vector3 InternalToWorld(Vector3 p) { return Instance == null ? p : Instance.transform.TransformPoint(p); }
+    public static Quaternion InternalToWorld(Quaternion r) { return Instance == null ? r : Instance.transform.rotation * r; }
+    public static Vector3 WorldToInternal(Vector3 p) { return Instance == null ? p : Instance.transform.InverseTransformPoint(p); }
+    private void Awake() { Instance = this; }
+}
+
+public class InternalProp : MonoBehaviour {
+    public string propName = "";
+    public InternalModel internalModel;
+}
+
+public class InternalSeat {
+    public string seatTransformName = "";
+    public Transform seatTransform;
+    public InternalProp internalProp;
+    public ProtoCrewMember crew;
+    public Kerbal kerbalRef;
+    public bool taken, allowCrewHelmet = true;
+    public Vector3 kerbalOffset = Vector3.zero, kerbalScale = Vector3.one;
+    public Camera portraitCamera;
+    public Quaternion portraitCameraInitialRotation = Quaternion.identity;
+    public Vector3 portraitOffset;
+    /// <summary>Spawns the seat's crew member and sits it on the seat.</summary>
+    public void SpawnCrew() {
+        if (crew == null || kerbalRef != null || seatTransform == null) return;
+        kerbalRef = ProtoCrewMember.Spawn(crew);
+        kerbalRef.transform.SetParent(seatTransform, false);
+        kerbalRef.transform.localPosition = kerbalOffset;
+        kerbalRef.transform.localRotation = Quaternion.identity;
+        kerbalRef.InPart = internalProp != null && internalProp.internalModel != null ? internalProp.internalModel.part : null;
+        kerbalRef.kerbalCam = portraitCamera;
+    }
+    public void DespawnCrew() {
+        if (kerbalRef != null) UnityEngine.Object.Destroy(kerbalRef.gameObject);
+        if (crew != null && crew.KerbalRef == kerbalRef) crew.KerbalRef = null;
+        kerbalRef = null;
+    }
+    public void UpdatePortraitOffset() { if (portraitCamera != null) portraitCamera.transform.localPosition = portraitOffset; }
+}
+
+public class InternalModel : MonoBehaviour {
+    public string internalName = "";
+    public ConfigNode internalConfig;
+    public Part part;
+    public List<InternalSeat> seats = new List<InternalSeat>();
+    public List<InternalProp> props = new List<InternalProp>();
+    public Transform FindModelTransform(string name) { return transform.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name); }
+    /// <summary>Finds the seats' transforms by name in this copy of the model.</summary>
+    private void Awake() {
+        foreach (var seat in seats) {
+            if (!string.IsNullOrEmpty(seat.seatTransformName)) seat.seatTransform = FindModelTransform(seat.seatTransformName);
+            if (seat.internalProp == null) { seat.internalProp = seat.seatTransform?.GetComponentInParent<InternalProp>() ?? gameObject.GetComponent<InternalProp>() ?? gameObject.AddComponent<InternalProp>(); }
+            seat.internalProp.internalModel = this;
+        }
+    }
+    public void SitKerbalAt(ProtoCrewMember crew, int index) {
+        if (index < 0 || index >= seats.Count) return;
+        var seat = seats[index];
+        seat.crew = crew; seat.taken = true; crew.seat = seat; crew.seatIdx = index;
+        seat.SpawnCrew();
+    }
+    /// <summary>Seats and spawns the part's crew.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SpawnCrew() {
+        if (part == null) return;
+        foreach (var crew in part.protoModuleCrew) SitKerbalAt(crew, crew.seatIdx);
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DespawnCrew() {
+        foreach (var seat in seats) seat.DespawnCrew();
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDestroy() { }
+}
+
+public class Kerbal : MonoBehaviour {
+    public enum States { NO_SIGNAL, ALIVE, DEAD, BAILED_OUT }
+    public ProtoCrewMember protoCrewMember;
+    public string crewMemberName = "";
+    public Part InPart;
+    public Transform headTransform, eyeTransform, helmetTransform;
+    public Camera kerbalCam;
+    public GameObject helmet;
+    private KerbalPortrait portrait;
+    private RenderTexture avatarTexture;
+    private bool visibleInPortrait;
+    private int state;
+    private Coroutine updateCoroutine;
+    public void ShowHelmet(bool show) { if (helmet != null) helmet.SetActive(show); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetVisibleInPortrait(bool visible) { visibleInPortrait = visible; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDestroy() { }
+}
+
+public class KFSMState {
+    public string name;
+    public KFSMState(string name) { this.name = name; }
+}
+public class KFSMEvent {
+    public string name;
+    public KFSMState GoToStateOnEvent;
+    public KFSMEvent(string name) { this.name = name; }
+}
+public class KerbalFSM {
+    public bool Started;
+    public KFSMState CurrentState;
+    public void StartFSM(KFSMState start) { CurrentState = start; Started = true; }
+    public void RunEvent(KFSMEvent evt) { if (evt?.GoToStateOnEvent != null) CurrentState = evt.GoToStateOnEvent; }
+}
+
+public class KerbalAnimationState {
+    public string animationName = "";
+    public float start, end = 1f;
+}
+public class KerbalAnimationManager {
+    public KerbalAnimationState idle, walkFwd, walkBack, run, strafeLeft, strafeRight, suspendedIdle, ladderIdle, ladderClimb, ladderDescend, seatIdle;
+}
+
+public class KerbalEVA : PartModule {
+    public KerbalFSM fsm;
+    public KFSMState st_idle_gr, st_idle_b_gr, st_walk_acd, st_walk_fps, st_run_acd, st_run_fps, st_bound_gr_acd, st_bound_gr_fps, st_heading_acquire, st_swim_idle, st_swim_fwd, st_bound_fl, st_idle_fl;
+    public KFSMEvent On_bound_fall, On_bound_land;
+    public KerbalAnimationManager Animations;
+    public bool JetpackDeployed, OnALadder, isRagdoll, CharacterFrameMode, CharacterFrameModeToggle;
+    public Vector3 fUp = Vector3.up;
+    public Transform helmetTransform, neckRingTransform, JetpackTransform, BackpackTransform, BackpackStTransform, StorageTransform, StorageSlimTransform, ChuteJetpackTransform, ChuteStTransform, ChuteContainerTransform;
+    public float walkSpeed = 0.8f, runSpeed = 2.2f, ladderClimbSpeed = 0.6f;
+    public RenderTexture AvatarTexture;
+    private KerbalPortrait portrait;
+    private Camera kerbalPortraitCamera;
+    private Vector3 tgtFwd, tgtUp, packTgtRPos, cmdRot;
+    private float deltaHdg;
+    private bool manualAxisControl;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void HandleMovementInput() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateHeading() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void AnchorUpdate() { }
+    private void RemoveRBAnchor() { }
+}
+
+public class KerbalSeat : PartModule {
+    public string seatPivotName = "SeatPivot";
+    public Kerbal occupant;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnStartFinished(PartModule.StartState state) { }
+}
+
+public class PartItemTransfer : MonoBehaviour {
+    protected Part srcPart;
+}
+
+public class CrewTransfer : PartItemTransfer {
+    private Part tgtPart;
+    private ProtoCrewMember crew;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void MoveCrewTo(Part target) {
+        tgtPart = target;
+        srcPart.vessel.DespawnCrew();
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void waitAndCompleteTransfer() {
+        tgtPart.vessel.SpawnCrew();
+    }
+}
+
+public class PartCrewManifest {
+    public uint PartID;
+    public List<ProtoCrewMember> crew = new List<ProtoCrewMember>();
+    public void GetPartCrew(ref ProtoCrewMember[] result) {
+        if (result == null || result.Length < crew.Count) result = new ProtoCrewMember[crew.Count];
+        for (int i = 0; i < crew.Count; ++i) result[i] = crew[i];
+    }
+}
+
+public class VesselCrewManifest {
+    public List<PartCrewManifest> parts = new List<PartCrewManifest>();
+    public PartCrewManifest GetPartCrewManifest(uint craftID) { return parts.FirstOrDefault(p => p.PartID == craftID); }
+}
+
+public static class ShipConstruction {
+    public static VesselCrewManifest ShipManifest;
+}
+
+namespace KSP.UI {
+    public class CrewAssignmentDialog : MonoBehaviour {
+        public static CrewAssignmentDialog Instance;
+        public VesselCrewManifest CurrentManifestUnsafe;
+    }
+}
+
+namespace KSP.UI.Screens.Flight {
+    public class KerbalPortrait : MonoBehaviour {
+        public Kerbal crewMember;
+        public KerbalEVA crewEVAMember;
+        public RawImage portrait;
+    }
+    public class RawImage {
+        public Texture texture;
+    }
+    public class KerbalPortraitGallery : MonoBehaviour {
+        public static KerbalPortraitGallery Instance;
+        public List<KerbalPortrait> Portraits = new List<KerbalPortrait>();
+        public void StartReset(Vessel vessel) { }
+        public void StartRefresh(Vessel vessel) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void onCrewTransferred(GameEvents.HostedFromToAction<ProtoCrewMember, Part> data) { StartRefresh(data.to?.vessel); }
+    }
+}
