@@ -124,24 +124,72 @@ public class InternalModel : MonoBehaviour {
     private void OnDestroy() { }
 }
 
+/// <summary>
+/// The IVA kerbal. KSP's Start schedules the portrait's completion through a lambda that the
+/// plug-in patches by its compiled name, &lt;Start&gt;b__46_0: Start must stay this type's member
+/// number 46 (counting fields, nested types and methods in declaration order from 0), and the
+/// lambda must use only this instance.
+/// </summary>
 public class Kerbal : MonoBehaviour {
     public enum States { NO_SIGNAL, ALIVE, DEAD, BAILED_OUT }
+    public const int PortraitReady = 3;
     public ProtoCrewMember protoCrewMember;
     public string crewMemberName = "";
     public Part InPart;
-    public Transform headTransform, eyeTransform, helmetTransform;
+    public Transform headTransform;
+    public Transform eyeTransform;
+    public Transform helmetTransform;
     public Camera kerbalCam;
     public GameObject helmet;
+    public float courage = 0.5f;
+    public float stupidity = 0.5f;
+    public bool isBadass;
+    public bool veteran;
+    public ProtoCrewMember.KerbalType crewType;
+    public float portraitWidth = 128f;
+    public float portraitHeight = 128f;
+    public int portraitDepth = 24;
+    public float portraitNearClip = 0.01f;
+    public float portraitFieldOfView = 60f;
+    public Vector3 portraitOffset;
+    public float blinkInterval = 4f;
+    public float lookAroundInterval = 6f;
+    public bool showHelmet = true;
+    public bool randomizeOnStartup;
+    public float expressionTime;
+    public float panicLevel;
+    public float whee;
+    public float gee;
+    public States rosterState = States.ALIVE;
+    public Renderer[] headRenderers = new Renderer[0];
+    public Renderer[] bodyRenderers = new Renderer[0];
+    public Animator animator;
+    public Animation animationComponent;
+    public string seatIdleClip = "idle";
+    public int avatarUpdates;
+    public bool portraitSetUp;
     private KerbalPortrait portrait;
     private RenderTexture avatarTexture;
     private bool visibleInPortrait;
     private int state;
     private Coroutine updateCoroutine;
-    public void ShowHelmet(bool show) { if (helmet != null) helmet.SetActive(show); }
+    public void ShowHelmet(bool show) { showHelmet = show; if (helmet != null) helmet.SetActive(show); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() { }
+    /// <summary>Sets up the portrait; its completion is the lambda below, run a frame later.</summary>
+    private IEnumerator SetupPortrait(Action completed) { yield return null; completed(); }
+    /// <summary>Keeps the portrait camera rendering only while the portrait is shown.</summary>
+    private IEnumerator UpdateAvatar() { while (true) { avatarUpdates++; if (kerbalCam != null) kerbalCam.enabled = visibleInPortrait; yield return null; } }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() { }
+    private void Start() {
+        state = (int)States.ALIVE;
+        StartCoroutine(SetupPortrait(() => {
+            avatarTexture = new RenderTexture((int)portraitWidth, (int)portraitHeight, portraitDepth);
+            portraitSetUp = true;
+            state = PortraitReady;
+            updateCoroutine = StartCoroutine(UpdateAvatar());
+        }));
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetVisibleInPortrait(bool visible) { visibleInPortrait = visible; }
     [MethodImpl(MethodImplOptions.NoInlining)]

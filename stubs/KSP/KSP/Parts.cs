@@ -26,17 +26,10 @@ public class AttachNode {
     public Part attachedPart;
 }
 
-public class PartModuleList : IEnumerable<PartModule> {
-    private readonly List<PartModule> modules = new List<PartModule>();
-    public int Count { get { return modules.Count; } }
-    public PartModule this[int index] { get { return modules[index]; } }
-    public PartModule this[string className] { get { return modules.FirstOrDefault(m => m.moduleName == className); } }
+public class PartModuleList : List<PartModule> {
+    public PartModule this[string className] { get { return Find(m => m.moduleName == className); } }
     public bool Contains(string className) { return this[className] != null; }
-    public void Add(PartModule module) { modules.Add(module); }
-    public bool Contains(PartModule module) { return modules.Contains(module); }
-    public T GetModule<T>() where T : class { return modules.OfType<T>().FirstOrDefault(); }
-    public IEnumerator<PartModule> GetEnumerator() { return modules.GetEnumerator(); }
-    IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    public T GetModule<T>() where T : class { return this.OfType<T>().FirstOrDefault(); }
 }
 
 public class Part : MonoBehaviour {

@@ -91,8 +91,9 @@ namespace UnityEngine {
         private static readonly Dictionary<Type, FieldInfo[]> copiedFields = new Dictionary<Type, FieldInfo[]>();
         /// <summary>
         /// Copies what an instantiated copy keeps: every field of the engine's own types, and the
-        /// serialized fields (public or [SerializeField]) of a script. References into the copied
-        /// hierarchy are pointed at their copies; arrays, lists and dictionaries are copied.
+        /// serialized fields (public or [SerializeField]) of a script; readonly fields keep what the
+        /// copy's constructor made. References into the copied hierarchy are pointed at their
+        /// copies; arrays, lists and dictionaries are copied.
         /// </summary>
         internal static void CopyFields(object source, object target, Func<Object, Object> remap) {
             var type = source.GetType();
@@ -101,7 +102,7 @@ namespace UnityEngine {
                 for (var t = type; t != null && t != typeof(Object) && t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour); t = t.BaseType) {
                     bool engine = t.Assembly == typeof(Object).Assembly;
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
-                        if (f.IsInitOnly && !engine || f.IsNotSerialized || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
+                        if (f.IsInitOnly || f.IsNotSerialized || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
                         if (engine || f.IsPublic || f.IsDefined(typeof(SerializeField), false)) list.Add(f);
                     }
                 }
@@ -120,12 +121,12 @@ namespace UnityEngine {
                     for (int i = 0; i < array.Length; ++i) copy.SetValue(CopyValue(array.GetValue(i), remap), i);
                     return copy;
                 }
-                case IList list when value.GetType().IsGenericType: {
+                case IList list when value.GetType().GetConstructor(Type.EmptyTypes) != null: {
                     var copy = (IList)Activator.CreateInstance(value.GetType());
                     foreach (var item in list) copy.Add(CopyValue(item, remap));
                     return copy;
                 }
-                case IDictionary map when value.GetType().IsGenericType: {
+                case IDictionary map when value.GetType().GetConstructor(Type.EmptyTypes) != null: {
                     var copy = (IDictionary)Activator.CreateInstance(value.GetType());
                     foreach (DictionaryEntry e in map) copy[CopyValue(e.Key, remap)] = CopyValue(e.Value, remap);
                     return copy;
@@ -187,10 +188,10 @@ namespace UnityEngine {
 
         internal override void DestroyNow() {
             if (destroyed) return;
-            foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyNow();
+            var t = transform;
+            foreach (Transform child in t.children.ToArray()) child.gameObject.DestroyNow();
             foreach (var c in components.ToArray()) c.Detach();
-            components.Clear();
-            transform.parent?.children.Remove(transform);
+            t.parent?.children.Remove(t);
             destroyed = true;
             all.Remove(this);
         }
@@ -285,7 +286,6 @@ namespace UnityEngine {
     public class Behaviour : Component {
         private bool enabledFlag = true;
         internal bool awoken, started, onEnabled;
-        internal int order;
         public bool enabled { get { return enabledFlag; } set { if (enabledFlag == value) return; enabledFlag = value; Refresh(); } }
         public bool isActiveAndEnabled { get { return enabledFlag && gameObject != null && gameObject.activeInHierarchy; } }
         internal bool Live { get { return !destroyed && !destroyPending && isActiveAndEnabled; } }

@@ -1,0 +1,284 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.SceneManagement;
+
+namespace ShineFix.Example {
+    /// <summary>
+    /// The host's part, as KSP plays it for the plug-in: it points KSPUtil.ApplicationRootPath at a
+    /// KSP folder, reads its GameData, makes the game's own shaders and the parts of the PART
+    /// configs, loads scenes (creating the [KSPAddon] classes of the plug-in assemblies as each
+    /// scene loads) and runs frames. Art is a blank placeholder: named renderers with small meshes.
+    /// </summary>
+    public sealed class Host : IDisposable {
+        public readonly string Root;
+        public readonly List<string> Log = new List<string>();
+        public bool Echo;
+        private readonly Assembly[] plugins;
+        private readonly HashSet<Type> createdOnce = new HashSet<Type>();
+        public readonly Dictionary<string, Shader> Shaders = new Dictionary<string, Shader>();
+        public Camera MainCamera { get; private set; }
+
+        /// <summary>The shaders the game itself has, with the properties they declare.</summary>
+        private static readonly (string name, string[] properties)[] GameShaders = {
+            ("KSP/Specular", new[] { "_MainTex", "_Color", "_SpecColor", "_Shininess", "_Opacity", "_RimFalloff", "_RimColor", "_TemperatureColor", "_BurnColor" }),
+            ("KSP/Bumped Specular", new[] { "_MainTex", "_BumpMap", "_Color", "_SpecColor", "_Shininess", "_Opacity", "_RimFalloff", "_RimColor", "_TemperatureColor", "_BurnColor" }),
+            ("KSP/Emissive/Specular", new[] { "_MainTex", "_Emissive", "_EmissiveColor", "_Color", "_SpecColor", "_Shininess", "_Opacity", "_RimFalloff", "_RimColor", "_TemperatureColor", "_BurnColor" }),
+            ("KSP/Emissive/Bumped Specular", new[] { "_MainTex", "_BumpMap", "_Emissive", "_EmissiveColor", "_Color", "_SpecColor", "_Shininess", "_Opacity", "_RimFalloff", "_RimColor", "_TemperatureColor", "_BurnColor" }),
+            ("KSP/Alpha/Translucent Specular", new[] { "_MainTex", "_Color", "_SpecColor", "_Shininess", "_Opacity", "_Fresnel", "_RimFalloff", "_RimColor" }),
+            ("KSP/Diffuse", new[] { "_MainTex", "_Color", "_Opacity", "_RimFalloff", "_RimColor", "_TemperatureColor", "_BurnColor" }),
+            ("KSP/Unlit", new[] { "_MainTex", "_Color" }),
+            ("Standard (Specular setup)", new[] { "_MainTex", "_Color", "_SpecColor", "_SpecGlossMap", "_Glossiness", "_GlossMapScale", "_BumpMap", "_EmissionColor", "_EmissionMap", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" }),
+        };
+
+        public Host(string root, params Assembly[] plugins) {
+            Root = root;
+            this.plugins = plugins;
+            EngineLoop.Reset();
+            ResetGame();
+            Application.logMessageReceived += OnLog;
+            KSPUtil.ApplicationRootPath = root;
+            GameDatabase.Instance.Reload();
+            foreach (var (name, properties) in GameShaders) {
+                var shader = Shader.Create(name, 2, properties.Select(p => (p, TypeOf(p))).ToArray());
+                Shaders[name] = shader;
+                Shader.Register(shader);
+            }
+        }
+
+        private static ShaderPropertyType TypeOf(string property) {
+            if (property.EndsWith("Tex") || property.EndsWith("Map") || property == "_Emissive") return ShaderPropertyType.Texture;
+            if (property.EndsWith("Color")) return ShaderPropertyType.Color;
+            return ShaderPropertyType.Float;
+        }
+
+        /// <summary>KSP's state from a previous game in this process is forgotten.</summary>
+        private static void ResetGame() {
+            HighLogic.LoadedScene = GameScenes.LOADING;
+            SceneManager.activeName = "Loading";
+            FlightGlobals.ActiveVessel = null;
+            FlightGlobals.VesselsLoaded.Clear();
+            FlightGlobals.ready = true;
+            PartLoader.LoadedPartsList.Clear();
+            PartLoader.internalParts.Clear();
+            GameDatabase.Instance.textures.Clear();
+            GameDatabase.Instance.models.Clear();
+            ShipConstruction.ShipManifest = null;
+            InputLockManager.lockStack.Clear();
+            CameraMouseLook.SetMouseLook(false);
+            GameSettings.EVA_ROTATE_ON_MOVE = true;
+            QualitySettings.shadowProjection = ShadowProjection.CloseFit;
+        }
+
+        private void OnLog(string message, string stack, LogType type) {
+            var line = (type == LogType.Log ? "" : type + ": ") + message;
+            Log.Add(line);
+            if (Echo) Console.WriteLine(line);
+        }
+
+        private bool partsLoaded;
+        /// <summary>Makes an AvailablePart and its inactive prefab for every PART config, as KSP's loader does before the main menu.</summary>
+        private void LoadParts() {
+            partsLoaded = true;
+            foreach (var config in GameDatabase.Instance.GetConfigNodes("PART")) {
+                var name = (config.GetValue("name") ?? "").Replace('_', '.');
+                var info = new AvailablePart { name = name, title = config.GetValue("title") ?? name, partUrl = config.GetValue("url") ?? name, partConfig = config, internalConfig = config.GetNode("INTERNAL") };
+                var prefab = new GameObject(name);
+                prefab.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(prefab);
+                var part = prefab.AddComponent<Part>();
+                part.partInfo = info;
+                int.TryParse(config.GetValue("CrewCapacity"), out part.CrewCapacity);
+                var model = new GameObject("model");
+                model.transform.SetParent(prefab.transform, false);
+                foreach (var node in config.GetNodes("MODEL")) {
+                    var source = GameDatabase.Instance.GetModelPrefab(node.GetValue("model"));
+                    if (source == null) continue;
+                    var copy = UnityEngine.Object.Instantiate(source, model.transform, false);
+                    copy.name = source.name;
+                    copy.SetActive(true);
+                    if (node.HasValue("position")) copy.transform.localPosition = ConfigNode.ParseVector3(node.GetValue("position"));
+                }
+                foreach (var node in config.GetNodes("MODULE")) {
+                    var type = FindType(node.GetValue("name"));
+                    if (type == null || !typeof(PartModule).IsAssignableFrom(type)) { Log.Add("Warning: unknown module " + node.GetValue("name") + " on " + name); continue; }
+                    var module = (PartModule)prefab.AddComponent(type);
+                    part.AddModule(module);
+                    if (module is ModulePartVariants variants) part.variants = variants;
+                    module.OnLoad(node);
+                }
+                info.partPrefab = part;
+                PartLoader.LoadedPartsList.Add(info);
+            }
+        }
+
+        private Type FindType(string name) {
+            if (string.IsNullOrEmpty(name)) return null;
+            foreach (var assembly in new[] { typeof(Part).Assembly }.Concat(plugins).Concat(AppDomain.CurrentDomain.GetAssemblies()))
+                foreach (var type in SafeTypes(assembly))
+                    if (type.Name == name) return type;
+            return null;
+        }
+        private static IEnumerable<Type> SafeTypes(Assembly assembly) {
+            try { return assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
+        }
+
+        /// <summary>
+        /// Loads a scene as KSP does: what is not kept is destroyed, the scene's own objects are made,
+        /// then the [KSPAddon] classes for the scene are created and the toolbar says it is ready.
+        /// </summary>
+        public void LoadScene(GameScenes scene) {
+            if (!partsLoaded) LoadParts();
+            if (KSP.UI.Screens.ApplicationLauncher.Instance != null) GameEvents.onGUIApplicationLauncherDestroyed.Fire();
+            EngineLoop.UnloadScene();
+            HighLogic.LoadedScene = scene;
+            SceneManager.activeName = scene.ToString();
+            FlightGlobals.ActiveVessel = null;
+            FlightGlobals.VesselsLoaded.Clear();
+            var camera = new GameObject(scene == GameScenes.FLIGHT ? "Camera 00" : "Main Camera");
+            camera.tag = "MainCamera";
+            MainCamera = camera.AddComponent<Camera>();
+            camera.transform.position = new Vector3(0, 0, -10);
+            if (scene == GameScenes.FLIGHT) {
+                camera.AddComponent<FlightCamera>();
+                new GameObject("CameraManager").AddComponent<CameraManager>();
+                new GameObject("InternalSpace").AddComponent<InternalSpace>();
+                var internalCamera = new GameObject("InternalCamera");
+                internalCamera.AddComponent<Camera>().enabled = false;
+                internalCamera.AddComponent<InternalCamera>();
+                KSP.UI.Screens.Flight.KerbalPortraitGallery.Instance = new GameObject("KerbalPortraitGallery").AddComponent<KSP.UI.Screens.Flight.KerbalPortraitGallery>();
+            } else if (scene == GameScenes.EDITOR) {
+                var editor = new GameObject("EditorLogic").AddComponent<EditorLogic>();
+                editor.editorCamera = MainCamera;
+            }
+            new GameObject("ApplicationLauncher").AddComponent<KSP.UI.Screens.ApplicationLauncher>();
+            var startup = Startup(scene);
+            foreach (var assembly in plugins)
+                foreach (var type in SafeTypes(assembly)) {
+                    var addon = type.GetCustomAttribute<KSPAddon>();
+                    if (addon == null || addon.startup != startup && addon.startup != KSPAddon.Startup.EveryScene) continue;
+                    if (addon.once && !createdOnce.Add(type)) continue;
+                    new GameObject(type.Name).AddComponent(type);
+                }
+            GameEvents.onGUIApplicationLauncherReady.Fire();
+        }
+
+        private static KSPAddon.Startup Startup(GameScenes scene) {
+            switch (scene) {
+                case GameScenes.MAINMENU: return KSPAddon.Startup.MainMenu;
+                case GameScenes.FLIGHT: return KSPAddon.Startup.Flight;
+                case GameScenes.EDITOR: return KSPAddon.Startup.EditorAny;
+                case GameScenes.SPACECENTER: return KSPAddon.Startup.SpaceCentre;
+                case GameScenes.TRACKSTATION: return KSPAddon.Startup.TrackingStation;
+                default: return KSPAddon.Startup.Instantly;
+            }
+        }
+
+        /// <summary>Makes a part from its loaded prefab, as KSP does when it builds a ship.</summary>
+        public Part MakePart(string name) {
+            var info = PartLoader.getPartInfoByName(name) ?? throw new ArgumentException("No PART named " + name);
+            var go = UnityEngine.Object.Instantiate(info.partPrefab.gameObject);
+            go.name = info.name;
+            var part = go.GetComponent<Part>();
+            part.partInfo = info;
+            part.craftID = (uint)go.GetInstanceID();
+            go.SetActive(true);
+            return part;
+        }
+
+        /// <summary>Puts a vessel of the named parts, stacked along y, into flight as the active vessel.</summary>
+        public Vessel LaunchVessel(string vesselName, params string[] partNames) {
+            var root = new GameObject(vesselName);
+            var vessel = root.AddComponent<Vessel>();
+            vessel.vesselName = vesselName;
+            Part previous = null;
+            for (int i = 0; i < partNames.Length; ++i) {
+                var part = MakePart(partNames[i]);
+                part.transform.SetParent(root.transform, false);
+                part.transform.localPosition = new Vector3(0, -2f * i, 0);
+                part.vessel = vessel;
+                foreach (var module in part.Modules) module.vessel = vessel;
+                if (previous != null) {
+                    part.parent = previous;
+                    previous.children.Add(part);
+                    previous.attachNodes.Add(new AttachNode { id = "bottom", attachedPart = part });
+                    part.attachNodes.Add(new AttachNode { id = "top", attachedPart = previous });
+                }
+                vessel.parts.Add(part);
+                previous = part;
+            }
+            vessel.rootPart = vessel.parts.FirstOrDefault();
+            foreach (var part in vessel.parts)
+                foreach (var module in part.Modules) module.OnStart(PartModule.StartState.Flying);
+            FlightGlobals.VesselsLoaded.Add(vessel);
+            FlightGlobals.ActiveVessel = vessel;
+            vessel.SpawnCrew();
+            GameEvents.onVesselLoaded.Fire(vessel);
+            GameEvents.onVesselChange.Fire(vessel);
+            return vessel;
+        }
+
+        /// <summary>Runs frames of 1/60 s.</summary>
+        public void Frames(int count) { for (int i = 0; i < count; ++i) EngineLoop.Frame(); }
+        /// <summary>Runs frames until the given time has passed.</summary>
+        public void Run(float seconds) { EngineLoop.Run(seconds); }
+
+        public void Dispose() {
+            EngineLoop.Reset();
+            Application.logMessageReceived -= OnLog;
+        }
+    }
+}
+
+namespace ShineFix.Example {
+    /// <summary>The host's blank placeholder art: named objects with small box meshes and plain materials.</summary>
+    public static class Art {
+        /// <summary>A closed box mesh of the given size, centred on the origin.</summary>
+        public static Mesh Box(string name, Vector3 size) {
+            var e = size * 0.5f;
+            var vertices = new List<Vector3>();
+            var triangles = new List<int>();
+            foreach (var axis in new[] { Vector3.right, Vector3.up, Vector3.forward })
+                foreach (var sign in new[] { 1f, -1f }) {
+                    var n = axis * sign;
+                    var u = new Vector3(n.y, n.z, n.x);
+                    var v = Vector3.Cross(n, u);
+                    int start = vertices.Count;
+                    foreach (var (a, b) in new[] { (-1f, -1f), (1f, -1f), (1f, 1f), (-1f, 1f) })
+                        vertices.Add(Vector3.Scale(n + u * a + v * b, e));
+                    triangles.AddRange(new[] { start, start + 1, start + 2, start, start + 2, start + 3 });
+                }
+            var mesh = new Mesh { name = name };
+            mesh.vertices = vertices.ToArray();
+            mesh.normals = vertices.Select(p => p.normalized).ToArray();
+            mesh.uv = vertices.Select(p => new Vector2(p.x, p.y)).ToArray();
+            mesh.tangents = vertices.Select(p => new Vector4(1, 0, 0, 1)).ToArray();
+            mesh.triangles = triangles.ToArray();
+            return mesh;
+        }
+
+        /// <summary>Adds a child with a box mesh and a material on the given shader.</summary>
+        public static MeshRenderer Renderer(Transform parent, string name, Shader shader, Vector3 position, Vector3 size) {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = position;
+            go.AddComponent<MeshFilter>().sharedMesh = Box(name, size);
+            var renderer = go.AddComponent<MeshRenderer>();
+            renderer.sharedMaterial = new Material(shader) { name = name };
+            return renderer;
+        }
+
+        /// <summary>A model prefab kept across scenes and registered with the game database under its url.</summary>
+        public static GameObject Model(string url) {
+            var model = new GameObject(url.Substring(url.LastIndexOf('/') + 1));
+            model.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(model);
+            GameDatabase.Instance.models[url] = model;
+            return model;
+        }
+    }
+}

@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+
+namespace ShineFix.Example {
+    /// <summary>
+    /// The start command. It lays out a KSP folder from the repository's GameData and the
+    /// stand-ins' stubs/GameData (leaving out any folder named with --without), starts the
+    /// plug-in at the main menu as KSP does, then flies a small vessel, printing what it sees.
+    /// </summary>
+    public static class Program {
+        public static int Main(string[] args) {
+            var without = args.SkipWhile(a => a != "--without").Skip(1).TakeWhile(a => !a.StartsWith("--")).ToList();
+            var repository = FindRepository();
+            var root = Path.Combine(Path.GetTempPath(), "shinefix-example-" + Guid.NewGuid().ToString("N"));
+            try {
+                Copy(Path.Combine(repository, "GameData"), Path.Combine(root, "GameData"), without);
+                Copy(Path.Combine(repository, "stubs/GameData"), Path.Combine(root, "GameData"), without);
+                WriteParts(root);
+                Console.WriteLine("KSP folder: " + root);
+                using (var host = new Host(root, typeof(Runtime).Assembly, typeof(ShineFixFreeIva.Bridge).Assembly) { Echo = true }) {
+                    MakeArt(host);
+                    Console.WriteLine("== Main menu");
+                    host.LoadScene(GameScenes.MAINMENU);
+                    host.Frames(10);
+                    var runtime = UnityEngine.Object.FindObjectOfType<Runtime>();
+                    Console.WriteLine("ShineFix enabled: " + Runtime.IsEnabled);
+                    if (runtime != null) Console.WriteLine("Components: " + string.Join(", ", runtime.GetComponents<MonoBehaviour>().Select(c => c.GetType().Name)));
+                    Console.WriteLine("Patched: " + string.Join(", ", HarmonyLib.Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n)));
+                    Console.WriteLine("== Flight");
+                    host.LoadScene(GameScenes.FLIGHT);
+                    var vessel = host.LaunchVessel("Example", "examplePod");
+                    host.Run(2f);
+                    Console.WriteLine("Vessel " + vessel.vesselName + ": " + string.Join(", ", vessel.parts.Select(p => p.partInfo.name)));
+                }
+                return 0;
+            } finally {
+                try { Directory.Delete(root, true); } catch (IOException) { }
+            }
+        }
+
+        /// <summary>The example's own part, written into the KSP folder as a mod would ship it.</summary>
+        private static void WriteParts(string root) {
+            var folder = Path.Combine(root, "GameData/ExampleParts");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "examplePod.cfg"),
+                "PART\n{\n\tname = examplePod\n\ttitle = Example Pod\n\tCrewCapacity = 1\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/pod\n\t}\n}\n");
+        }
+
+        /// <summary>The host's placeholder art for the example's part: a hull and a window.</summary>
+        private static void MakeArt(Host host) {
+            var pod = Art.Model("ExampleParts/pod");
+            Art.Renderer(pod.transform, "hull", host.Shaders["KSP/Specular"], Vector3.zero, new Vector3(1.25f, 1f, 1.25f));
+            Art.Renderer(pod.transform, "window", host.Shaders["KSP/Alpha/Translucent Specular"], new Vector3(0, 0.2f, -0.63f), new Vector3(0.4f, 0.3f, 0.02f));
+        }
+
+        private static void Copy(string from, string to, System.Collections.Generic.List<string> without) {
+            if (!Directory.Exists(from)) return;
+            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) {
+                var relative = Path.GetRelativePath(from, file);
+                if (without.Contains(relative.Split(Path.DirectorySeparatorChar)[0])) continue;
+                var target = Path.Combine(to, relative);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target, true);
+            }
+        }
+
+        private static string FindRepository() {
+            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+                if (File.Exists(Path.Combine(dir.FullName, "ShineFix.slnx"))) return dir.FullName;
+            return Directory.GetCurrentDirectory();
+        }
+    }
+}
