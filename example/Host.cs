@@ -222,6 +222,29 @@ namespace ShineFix.Example {
             return vessel;
         }
 
+        /// <summary>Builds the editor's ship of the named parts, as the player would by placing them.</summary>
+        public ShipConstruct EditorShip(params string[] partNames) {
+            var ship = EditorLogic.fetch.ship;
+            foreach (var name in partNames) {
+                var part = MakePart(name);
+                part.transform.position = new Vector3(0, -2f * ship.parts.Count, 0);
+                ship.parts.Add(part);
+                GameEvents.onEditorPartPlaced.Fire(part);
+            }
+            GameEvents.onEditorShipModified.Fire(ship);
+            return ship;
+        }
+
+        /// <summary>Puts a kerbal on EVA as the active vessel: a vessel of one EVA part.</summary>
+        public KerbalEVA LaunchEva(string partName, ProtoCrewMember crew) {
+            var vessel = LaunchVessel(crew.name, partName);
+            vessel.isEVA = true;
+            vessel.LandedOrSplashed = vessel.Landed = true;
+            vessel.evaController = vessel.rootPart.GetComponent<KerbalEVA>();
+            vessel.rootPart.protoModuleCrew.Add(crew);
+            return vessel.evaController;
+        }
+
         /// <summary>Runs frames of 1/60 s.</summary>
         public void Frames(int count) { for (int i = 0; i < count; ++i) EngineLoop.Frame(); }
         /// <summary>Runs frames until the given time has passed.</summary>

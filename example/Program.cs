@@ -33,6 +33,21 @@ namespace ShineFix.Example {
                     var vessel = host.LaunchVessel("Example", "examplePod");
                     host.Run(2f);
                     Console.WriteLine("Vessel " + vessel.vesselName + ": " + string.Join(", ", vessel.parts.Select(p => p.partInfo.name)));
+                    var pod = vessel.parts[0];
+                    foreach (var renderer in pod.FindModelComponents<Renderer>())
+                        foreach (var material in renderer.sharedMaterials)
+                            Console.WriteLine("  " + renderer.name + ": " + material.name + " on " + material.shader.name
+                                + (material.HasProperty("_Shininess") ? " _Shininess=" + material.GetFloat("_Shininess") : "")
+                                + (material.HasProperty("_WindowOpacity") ? " _WindowOpacity=" + material.GetFloat("_WindowOpacity") : ""));
+                    var overlay = pod.FindModelComponents<Renderer>().FirstOrDefault(r => r.name.StartsWith("ShineFixGlass"));
+                    if (overlay != null) {
+                        host.MainCamera.transform.position = new Vector3(0, 0, -60);
+                        host.Run(1f);
+                        Console.WriteLine("Camera 60 m away: window _WindowOpacity=" + overlay.sharedMaterial.GetFloat("_WindowOpacity"));
+                        host.MainCamera.transform.position = new Vector3(0, 0, -10);
+                        host.Run(1f);
+                        Console.WriteLine("Camera 10 m away: window _WindowOpacity=" + overlay.sharedMaterial.GetFloat("_WindowOpacity"));
+                    }
                 }
                 return 0;
             } finally {
@@ -46,12 +61,15 @@ namespace ShineFix.Example {
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "examplePod.cfg"),
                 "PART\n{\n\tname = examplePod\n\ttitle = Example Pod\n\tCrewCapacity = 1\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/pod\n\t}\n}\n");
+            File.WriteAllText(Path.Combine(folder, "profiles.cfg"),
+                "SHINEFIX_PROFILE\n{\n\tname = ExampleHull\n\tpart = examplePod\n\trenderer = hull\n\tkind = part\n\tlegacyShader = KSP/Specular\n\tshininess = 0.8\n\tspecColor = #d0d8ff\n}\n"
+                + "SHINEFIX_PROFILE\n{\n\tname = ExampleGlass\n\tpart = examplePod\n\trenderer = window\n\tkind = glass\n\twholeGlass = true\n}\n");
         }
 
         /// <summary>The host's placeholder art for the example's part: a hull and a window.</summary>
         private static void MakeArt(Host host) {
             var pod = Art.Model("ExampleParts/pod");
-            Art.Renderer(pod.transform, "hull", host.Shaders["KSP/Specular"], Vector3.zero, new Vector3(1.25f, 1f, 1.25f));
+            Art.Renderer(pod.transform, "hull", host.Shaders["KSP/Diffuse"], Vector3.zero, new Vector3(1.25f, 1f, 1.25f));
             Art.Renderer(pod.transform, "window", host.Shaders["KSP/Alpha/Translucent Specular"], new Vector3(0, 0.2f, -0.63f), new Vector3(0.4f, 0.3f, 0.02f));
         }
 

@@ -1417,6 +1417,7 @@ namespace ShineFix {
                             // Keep these hull/frame bodies intact if the exact watertight sealing
                             // submesh cannot be identified. Partial hull width/depth would reveal
                             // the inside of the frame ring and panel edges through the glass.
+                            binding.windowPart = null;
                             Release(binding, true);
                             bindings.Remove(r);
                             Warn("Unknown window mesh " + part + " " + r.name);

@@ -203,17 +203,19 @@ public class PartVariant {
 public class ModulePartVariants : PartModule {
     public List<PartVariant> variantList = new List<PartVariant>();
     public PartVariant SelectedVariant;
-    /// <summary>Applies a variant's materials to the part's renderers, as KSP does when the player picks one.</summary>
+    /// <summary>
+    /// Applies a variant as KSP does when the player picks one: each of the part's materials that
+    /// the variant defines by name takes the variant's shader and properties, and the variant's
+    /// objects are switched on or off.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ApplyVariant(Part part, Transform partTransform, PartVariant variant, Material[] materials, bool skipShader, int variantIndex) {
         if (part == null || variant == null || partTransform == null) return;
-        foreach (var r in partTransform.GetComponentsInChildren<Renderer>(true)) {
-            var shared = r.sharedMaterials;
-            for (int i = 0; i < shared.Length; ++i) {
-                var replacement = variant.Materials.FirstOrDefault(m => m != null && shared[i] != null && m.name == shared[i].name);
-                if (replacement != null) shared[i] = replacement;
-            }
-            r.sharedMaterials = shared;
+        foreach (var material in materials ?? new Material[0]) {
+            var template = material == null ? null : variant.Materials.FirstOrDefault(m => m != null && m.name == material.name);
+            if (template == null) continue;
+            if (!skipShader) material.shader = template.shader;
+            material.CopyPropertiesFromMaterial(template);
         }
         foreach (var t in partTransform.GetComponentsInChildren<Transform>(true))
             if (variant.InfoGameObjects.TryGetValue(t.name, out var on)) t.gameObject.SetActive(on);
@@ -222,7 +224,9 @@ public class ModulePartVariants : PartModule {
     }
     public void SetVariant(string name) {
         var variant = variantList.FirstOrDefault(v => v.Name == name);
-        if (variant != null) ApplyVariant(part, part.transform, variant, variant.Materials.ToArray(), false, variantList.IndexOf(variant));
+        if (variant == null) return;
+        var materials = part.FindModelComponents<Renderer>().SelectMany(r => r.sharedMaterials).Where(m => m != null).Distinct().ToArray();
+        ApplyVariant(part, part.transform, variant, materials, false, variantList.IndexOf(variant));
     }
 }
 

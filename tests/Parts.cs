@@ -1,0 +1,27 @@
+using ShineFix.Example;
+using UnityEngine;
+
+namespace ShineFix.Tests {
+    /// <summary>The tests' own part: a PART config in the KSP folder and the host's placeholder art for it.</summary>
+    static class Parts {
+        internal const string Profiles =
+            "SHINEFIX_PROFILE\n{\n name = TestHull\n part = testPod\n renderer = hull\n kind = part\n legacyShader = KSP/Specular\n shininess = 0.8\n specColor = #ff0000\n}\n" +
+            "SHINEFIX_PROFILE\n{\n name = TestGlass\n part = testPod\n renderer = window\n kind = glass\n wholeGlass = true\n}\n";
+
+        /// <summary>Writes the pod's PART config (and the test profiles unless told otherwise) into the folder.</summary>
+        internal static void WritePod(KspFolder folder, string extraModules = "", string internalName = null, bool profiles = true) {
+            folder.Write("GameData/TestParts/testPod.cfg", "PART\n{\n name = testPod\n CrewCapacity = 1\n MODEL\n {\n  model = TestParts/pod\n }\n"
+                + (internalName == null ? "" : " INTERNAL\n {\n  name = " + internalName + "\n }\n") + extraModules + "}\n");
+            if (profiles) folder.Write("GameData/TestParts/profiles.cfg", Profiles);
+        }
+
+        /// <summary>The pod's art: a hull on a diffuse shader, a window on a translucent one, and a trim no profile names.</summary>
+        internal static GameObject PodArt(Host host) {
+            var pod = Art.Model("TestParts/pod");
+            Art.Renderer(pod.transform, "hull", host.Shaders["KSP/Diffuse"], Vector3.zero, new Vector3(1.25f, 1f, 1.25f));
+            Art.Renderer(pod.transform, "window", host.Shaders["KSP/Alpha/Translucent Specular"], new Vector3(0, 0.2f, -0.63f), new Vector3(0.4f, 0.3f, 0.02f));
+            Art.Renderer(pod.transform, "trim", host.Shaders["KSP/Specular"], new Vector3(0, -0.5f, 0), new Vector3(1.3f, 0.05f, 1.3f));
+            return pod;
+        }
+    }
+}
