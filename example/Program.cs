@@ -28,6 +28,19 @@ namespace ShineFix.Example {
                     Console.WriteLine("ShineFix enabled: " + Runtime.IsEnabled);
                     if (runtime != null) Console.WriteLine("Components: " + string.Join(", ", runtime.GetComponents<MonoBehaviour>().Select(c => c.GetType().Name)));
                     Console.WriteLine("Patched: " + string.Join(", ", HarmonyLib.Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n)));
+                    Console.WriteLine("== Toolbar menu");
+                    var button = KSP.UI.Screens.ApplicationLauncher.Instance.buttons.FirstOrDefault();
+                    if (button != null) {
+                        button.Click();
+                        host.Frames(1);
+                        foreach (var control in GUIHost.shown)
+                            Console.WriteLine("  " + control.kind + " \"" + control.text + "\"" + (control.enabled ? "" : " (disabled)"));
+                        GUIHost.Slide("Window opacity", 60);
+                        host.Frames(1);
+                        button.Click();
+                        var saved = Path.Combine(root, "GameData/000_ShineFixDynamic/PluginData/UserSettings.cfg");
+                        if (File.Exists(saved)) Console.WriteLine("Saved UserSettings.cfg: " + string.Join("; ", File.ReadAllLines(saved)));
+                    }
                     Console.WriteLine("== Flight");
                     host.LoadScene(GameScenes.FLIGHT);
                     var vessel = host.LaunchVessel("Example", "examplePod");
