@@ -65,6 +65,7 @@ namespace ShineFix.Example {
             FlightGlobals.ready = true;
             PartLoader.LoadedPartsList.Clear();
             PartLoader.internalParts.Clear();
+            ProtoCrewMember.kerbalPrefab = null;
             GameDatabase.Instance.textures.Clear();
             GameDatabase.Instance.models.Clear();
             ShipConstruction.ShipManifest = null;
@@ -114,6 +115,26 @@ namespace ShineFix.Example {
                 info.partPrefab = part;
                 PartLoader.LoadedPartsList.Add(info);
             }
+            foreach (var config in GameDatabase.Instance.GetConfigNodes("INTERNAL")) {
+                var prefab = new GameObject(config.GetValue("name") ?? "internal");
+                prefab.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(prefab);
+                var model = prefab.AddComponent<InternalModel>();
+                model.internalName = prefab.name;
+                model.internalConfig = config;
+                foreach (var node in config.GetNodes("MODEL")) {
+                    var source = GameDatabase.Instance.GetModelPrefab(node.GetValue("model"));
+                    if (source == null) continue;
+                    var copy = UnityEngine.Object.Instantiate(source, prefab.transform, false);
+                    copy.name = "model";
+                    copy.SetActive(true);
+                }
+                foreach (var node in config.GetNodes("MODULE"))
+                    if (node.GetValue("name") == "InternalSeat")
+                        model.seats.Add(new InternalSeat { seatTransformName = node.GetValue("seatTransformName") ?? "", allowCrewHelmet = node.GetValue("allowCrewHelmet") != "false" });
+                PartLoader.internalParts.Add(model);
+            }
+            if (ProtoCrewMember.kerbalPrefab == null) ProtoCrewMember.kerbalPrefab = Art.Kerbal(Shaders["KSP/Specular"]);
         }
 
         private Type FindType(string name) {
@@ -190,8 +211,9 @@ namespace ShineFix.Example {
             return part;
         }
 
-        /// <summary>Puts a vessel of the named parts, stacked along y, into flight as the active vessel.</summary>
-        public Vessel LaunchVessel(string vesselName, params string[] partNames) {
+        /// <summary>Puts a vessel of the named parts, stacked along y, into flight as the active vessel; crew sit in the first crewed parts.</summary>
+        public Vessel LaunchVessel(string vesselName, params string[] partNames) { return LaunchVessel(vesselName, new ProtoCrewMember[0], partNames); }
+        public Vessel LaunchVessel(string vesselName, ProtoCrewMember[] crew, params string[] partNames) {
             var root = new GameObject(vesselName);
             var vessel = root.AddComponent<Vessel>();
             vessel.vesselName = vesselName;
@@ -212,6 +234,9 @@ namespace ShineFix.Example {
                 previous = part;
             }
             vessel.rootPart = vessel.parts.FirstOrDefault();
+            var seating = new Queue<ProtoCrewMember>(crew);
+            foreach (var part in vessel.parts)
+                while (seating.Count > 0 && part.protoModuleCrew.Count < part.CrewCapacity) part.AddCrewmember(seating.Dequeue());
             foreach (var part in vessel.parts)
                 foreach (var module in part.Modules) module.OnStart(PartModule.StartState.Flying);
             FlightGlobals.VesselsLoaded.Add(vessel);
@@ -293,6 +318,50 @@ namespace ShineFix.Example {
             var renderer = go.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = new Material(shader) { name = name };
             return renderer;
+        }
+
+        /// <summary>
+        /// The IVA kerbal: a small skinned body on two bones (pelvis and neck), with head, eye,
+        /// pupil and teeth parts under the neck, a helmet, a portrait camera and an animator.
+        /// </summary>
+        public static GameObject Kerbal(Shader shader) {
+            var kerbal = new GameObject("kerbalMale");
+            kerbal.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(kerbal);
+            var actor = kerbal.AddComponent<global::Kerbal>();
+            var pelvis = new GameObject("bn_pelvis").transform;
+            pelvis.SetParent(kerbal.transform, false);
+            pelvis.localPosition = new Vector3(0, 0.4f, 0);
+            var neck = new GameObject("bn_neck").transform;
+            neck.SetParent(pelvis, false);
+            neck.localPosition = new Vector3(0, 0.4f, 0);
+            var body = new GameObject("body01");
+            body.transform.SetParent(kerbal.transform, false);
+            var mesh = Box("body01", new Vector3(0.4f, 0.8f, 0.3f));
+            var vertices = mesh.vertices;
+            mesh.boneWeights = vertices.Select(v => new BoneWeight { boneIndex0 = v.y > 0 ? 1 : 0, weight0 = 1f }).ToArray();
+            mesh.bindposes = new[] { pelvis.worldToLocalMatrix * kerbal.transform.localToWorldMatrix, neck.worldToLocalMatrix * kerbal.transform.localToWorldMatrix };
+            var skin = body.AddComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = mesh;
+            skin.bones = new[] { pelvis, neck };
+            skin.rootBone = pelvis;
+            skin.sharedMaterial = new Material(shader) { name = "kerbalSuit" };
+            skin.sharedMaterial.mainTexture = new Texture2D(4, 4) { name = "orangeSuite_diffuse" };
+            Renderer(neck, "headMesh01", shader, new Vector3(0, 0.2f, 0), new Vector3(0.35f, 0.35f, 0.35f));
+            Renderer(neck, "eyeballLeft", shader, new Vector3(-0.08f, 0.25f, 0.17f), Vector3.one * 0.06f);
+            Renderer(neck, "pupilLeft", shader, new Vector3(-0.08f, 0.25f, 0.2f), Vector3.one * 0.02f);
+            Renderer(neck, "upTeeth01", shader, new Vector3(0, 0.12f, 0.16f), new Vector3(0.1f, 0.02f, 0.02f));
+            actor.helmet = Renderer(neck, "helmet", shader, new Vector3(0, 0.2f, 0), Vector3.one * 0.45f).gameObject;
+            actor.headTransform = neck;
+            actor.eyeTransform = neck.Find("eyeballLeft");
+            var portrait = new GameObject("kerbalCam");
+            portrait.transform.SetParent(kerbal.transform, false);
+            portrait.transform.localPosition = new Vector3(0, 0.9f, 0.6f);
+            portrait.transform.localRotation = Quaternion.Euler(0, 180, 0);
+            actor.kerbalCam = portrait.AddComponent<Camera>();
+            actor.kerbalCam.enabled = false;
+            actor.animator = kerbal.AddComponent<Animator>();
+            return kerbal;
         }
 
         /// <summary>A model prefab kept across scenes and registered with the game database under its url.</summary>

@@ -43,7 +43,7 @@ namespace ShineFix.Example {
                     }
                     Console.WriteLine("== Flight");
                     host.LoadScene(GameScenes.FLIGHT);
-                    var vessel = host.LaunchVessel("Example", "examplePod");
+                    var vessel = host.LaunchVessel("Example", new[] { new ProtoCrewMember("Jebediah Kerman") }, "examplePod");
                     host.Run(2f);
                     Console.WriteLine("Vessel " + vessel.vesselName + ": " + string.Join(", ", vessel.parts.Select(p => p.partInfo.name)));
                     var pod = vessel.parts[0];
@@ -54,12 +54,18 @@ namespace ShineFix.Example {
                                 + (material.HasProperty("_WindowOpacity") ? " _WindowOpacity=" + material.GetFloat("_WindowOpacity") : ""));
                     var overlay = pod.FindModelComponents<Renderer>().FirstOrDefault(r => r.name.StartsWith("ShineFixGlass"));
                     if (overlay != null) {
+                        PrintCabin("Camera 10 m away", pod, overlay);
                         host.MainCamera.transform.position = new Vector3(0, 0, -60);
                         host.Run(1f);
-                        Console.WriteLine("Camera 60 m away: window _WindowOpacity=" + overlay.sharedMaterial.GetFloat("_WindowOpacity"));
+                        PrintCabin("Camera 60 m away", pod, overlay);
                         host.MainCamera.transform.position = new Vector3(0, 0, -10);
                         host.Run(1f);
-                        Console.WriteLine("Camera 10 m away: window _WindowOpacity=" + overlay.sharedMaterial.GetFloat("_WindowOpacity"));
+                        PrintCabin("Camera back at 10 m", pod, overlay);
+                        CameraManager.Instance.SetCameraIVA();
+                        host.Run(0.5f);
+                        PrintCabin("Camera in IVA", pod, overlay);
+                        CameraManager.Instance.SetCameraFlight();
+                        host.Run(1f);
                     }
                 }
                 return 0;
@@ -68,12 +74,22 @@ namespace ShineFix.Example {
             }
         }
 
+        private static void PrintCabin(string when, Part pod, Renderer overlay) {
+            var root = Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == "ShineFixInteriorRoot " + pod.partInfo.name);
+            var shown = root != null && root.activeInHierarchy;
+            var panes = pod.FindModelComponents<Renderer>().First(r => r.name == "window").sharedMaterial.GetTexture("_GlassMask") == Texture2D.whiteTexture;
+            Console.WriteLine(when + ": window _WindowOpacity=" + overlay.sharedMaterial.GetFloat("_WindowOpacity") + ", cabin " + (shown ? "shown" : "hidden")
+                + ", panes " + (panes ? "open" : "closed")
+                + (shown ? ", proxies: " + string.Join(", ", root.GetComponentsInChildren<Renderer>().Select(r => r.name + " (" + r.sharedMaterial.shader.name + ")")) : ""));
+        }
+
         /// <summary>The example's own part, written into the KSP folder as a mod would ship it.</summary>
         private static void WriteParts(string root) {
             var folder = Path.Combine(root, "GameData/ExampleParts");
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "examplePod.cfg"),
-                "PART\n{\n\tname = examplePod\n\ttitle = Example Pod\n\tCrewCapacity = 1\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/pod\n\t}\n}\n");
+                "PART\n{\n\tname = examplePod\n\ttitle = Example Pod\n\tCrewCapacity = 1\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/pod\n\t}\n\tINTERNAL\n\t{\n\t\tname = exampleCabin\n\t}\n}\n"
+                + "INTERNAL\n{\n\tname = exampleCabin\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/cabin\n\t}\n\tMODULE\n\t{\n\t\tname = InternalSeat\n\t\tseatTransformName = Seat\n\t}\n}\n");
             File.WriteAllText(Path.Combine(folder, "profiles.cfg"),
                 "SHINEFIX_PROFILE\n{\n\tname = ExampleHull\n\tpart = examplePod\n\trenderer = hull\n\tkind = part\n\tlegacyShader = KSP/Specular\n\tshininess = 0.8\n\tspecColor = #d0d8ff\n}\n"
                 + "SHINEFIX_PROFILE\n{\n\tname = ExampleGlass\n\tpart = examplePod\n\trenderer = window\n\tkind = glass\n\twholeGlass = true\n}\n");
@@ -84,6 +100,12 @@ namespace ShineFix.Example {
             var pod = Art.Model("ExampleParts/pod");
             Art.Renderer(pod.transform, "hull", host.Shaders["KSP/Diffuse"], Vector3.zero, new Vector3(1.25f, 1f, 1.25f));
             Art.Renderer(pod.transform, "window", host.Shaders["KSP/Alpha/Translucent Specular"], new Vector3(0, 0.2f, -0.63f), new Vector3(0.4f, 0.3f, 0.02f));
+            var cabin = Art.Model("ExampleParts/cabin");
+            Art.Renderer(cabin.transform, "bulkhead", host.Shaders["KSP/Specular"], new Vector3(0, 0, 0.5f), new Vector3(1f, 1f, 0.05f));
+            Art.Renderer(cabin.transform, "console", host.Shaders["KSP/Emissive/Specular"], new Vector3(0, -0.2f, -0.3f), new Vector3(0.5f, 0.2f, 0.2f));
+            var seat = new GameObject("Seat");
+            seat.transform.SetParent(cabin.transform, false);
+            seat.transform.localPosition = new Vector3(0, -0.4f, 0);
         }
 
         private static void Copy(string from, string to, System.Collections.Generic.List<string> without) {

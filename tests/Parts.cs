@@ -15,6 +15,19 @@ namespace ShineFix.Tests {
             if (profiles) folder.Write("GameData/TestParts/profiles.cfg", Profiles);
         }
 
+        internal const string Cabin = "INTERNAL\n{\n name = testCabin\n MODEL\n {\n  model = TestParts/cabin\n }\n MODULE\n {\n  name = InternalSeat\n  seatTransformName = Seat\n }\n}\n";
+
+        /// <summary>The cabin's art: walls, a console and a seat.</summary>
+        internal static GameObject CabinArt(Host host) {
+            var cabin = Art.Model("TestParts/cabin");
+            Art.Renderer(cabin.transform, "wall", host.Shaders["KSP/Specular"], new Vector3(0, 0, 0.5f), new Vector3(1f, 1f, 0.05f));
+            Art.Renderer(cabin.transform, "console", host.Shaders["KSP/Emissive/Specular"], new Vector3(0, -0.2f, -0.3f), new Vector3(0.5f, 0.2f, 0.2f));
+            var seat = new GameObject("Seat");
+            seat.transform.SetParent(cabin.transform, false);
+            seat.transform.localPosition = new Vector3(0, -0.4f, 0);
+            return cabin;
+        }
+
         /// <summary>The pod's art: a hull on a diffuse shader, a window on a translucent one, and a trim no profile names.</summary>
         internal static GameObject PodArt(Host host) {
             var pod = Art.Model("TestParts/pod");

@@ -79,7 +79,7 @@ public class InternalSeat {
         kerbalRef.transform.localPosition = kerbalOffset;
         kerbalRef.transform.localRotation = Quaternion.identity;
         kerbalRef.InPart = internalProp != null && internalProp.internalModel != null ? internalProp.internalModel.part : null;
-        kerbalRef.kerbalCam = portraitCamera;
+        if (portraitCamera != null) kerbalRef.kerbalCam = portraitCamera;
     }
     public void DespawnCrew() {
         if (kerbalRef != null) UnityEngine.Object.Destroy(kerbalRef.gameObject);

@@ -58,6 +58,14 @@ public class Part : MonoBehaviour {
     public T FindModuleImplementing<T>() where T : class { return Modules.OfType<T>().FirstOrDefault(); }
     public PartModule AddModule(PartModule module) { Modules.Add(module); module.part = this; module.vessel = vessel; return module; }
 
+    /// <summary>The part is destroyed: it leaves its vessel, which reports the change on its next update.</summary>
+    public void Die() {
+        GameEvents.onPartDie.Fire(this);
+        if (vessel != null) { vessel.parts.Remove(this); vessel.modifiedFrame = Time.frameCount; }
+        if (parent != null) parent.children.Remove(this);
+        UnityEngine.Object.Destroy(gameObject);
+    }
+
     /// <summary>Builds the part's interior from its INTERNAL prefab and seats its crew.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnIVA() {
@@ -287,6 +295,9 @@ public class Vessel : MonoBehaviour {
     public bool loaded = true, packed, isEVA, LandedOrSplashed, Landed, Splashed;
     public string vesselName = "";
     public KerbalEVA evaController;
+    internal int modifiedFrame = -1;
+    /// <summary>A change to the vessel's parts is reported on the frame after it, once destroyed parts are gone.</summary>
+    private void Update() { if (modifiedFrame >= 0 && Time.frameCount > modifiedFrame) { modifiedFrame = -1; GameEvents.onVesselWasModified.Fire(this); } }
     public List<ProtoCrewMember> GetVesselCrew() { return parts.SelectMany(p => p.protoModuleCrew).ToList(); }
     /// <summary>Spawns the interiors of every crewed part.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
