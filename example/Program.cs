@@ -55,6 +55,11 @@ namespace ShineFix.Example {
                     var overlay = pod.FindModelComponents<Renderer>().FirstOrDefault(r => r.name.StartsWith("ShineFixGlass"));
                     if (overlay != null) {
                         PrintCabin("Camera 10 m away", pod, overlay);
+                        var kerbal = pod.protoModuleCrew[0].KerbalRef;
+                        Console.WriteLine("Native kerbal " + kerbal.name + ": " + (kerbal.gameObject.activeSelf ? "awake" : "asleep, drawn by its window character"));
+                        kerbal.SetVisibleInPortrait(true);
+                        Console.WriteLine("Its portrait shown: " + (kerbal.gameObject.activeSelf ? "awake" : "asleep"));
+                        kerbal.SetVisibleInPortrait(false);
                         host.MainCamera.transform.position = new Vector3(0, 0, -60);
                         host.Run(1f);
                         PrintCabin("Camera 60 m away", pod, overlay);

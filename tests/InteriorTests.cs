@@ -7,7 +7,8 @@ namespace ShineFix.Tests {
     public class InteriorTests {
         /// <summary>A flight with crewed (or empty) test pods in front of the camera, run until their cabins settle.</summary>
         internal static Vessel Fly(Game game, string[] crew, params string[] parts) {
-            Parts.WritePod(game.Folder, internalName: "testCabin");
+            var partCount = System.Math.Max(1, parts.Length);
+            Parts.WritePod(game.Folder, internalName: "testCabin", crewCapacity: System.Math.Max(1, (crew.Length + partCount - 1) / partCount));
             game.Folder.Write("GameData/TestParts/cabin.cfg", Parts.Cabin);
             var host = game.Start();
             Parts.PodArt(host);

@@ -9,13 +9,13 @@ namespace ShineFix.Tests {
             "SHINEFIX_PROFILE\n{\n name = TestGlass\n part = testPod\n renderer = window\n kind = glass\n wholeGlass = true\n}\n";
 
         /// <summary>Writes the pod's PART config (and the test profiles unless told otherwise) into the folder.</summary>
-        internal static void WritePod(KspFolder folder, string extraModules = "", string internalName = null, bool profiles = true) {
-            folder.Write("GameData/TestParts/testPod.cfg", "PART\n{\n name = testPod\n CrewCapacity = 1\n MODEL\n {\n  model = TestParts/pod\n }\n"
+        internal static void WritePod(KspFolder folder, string extraModules = "", string internalName = null, bool profiles = true, int crewCapacity = 1) {
+            folder.Write("GameData/TestParts/testPod.cfg", "PART\n{\n name = testPod\n CrewCapacity = " + crewCapacity + "\n MODEL\n {\n  model = TestParts/pod\n }\n"
                 + (internalName == null ? "" : " INTERNAL\n {\n  name = " + internalName + "\n }\n") + extraModules + "}\n");
             if (profiles) folder.Write("GameData/TestParts/profiles.cfg", Profiles);
         }
 
-        internal const string Cabin = "INTERNAL\n{\n name = testCabin\n MODEL\n {\n  model = TestParts/cabin\n }\n MODULE\n {\n  name = InternalSeat\n  seatTransformName = Seat\n }\n}\n";
+        internal const string Cabin = "INTERNAL\n{\n name = testCabin\n MODEL\n {\n  model = TestParts/cabin\n }\n MODULE\n {\n  name = InternalSeat\n  seatTransformName = Seat\n }\n MODULE\n {\n  name = InternalSeat\n  seatTransformName = Seat2\n }\n}\n";
 
         /// <summary>The cabin's art: walls, a console and a seat.</summary>
         internal static GameObject CabinArt(Host host) {
@@ -24,7 +24,10 @@ namespace ShineFix.Tests {
             Art.Renderer(cabin.transform, "console", host.Shaders["KSP/Emissive/Specular"], new Vector3(0, -0.2f, -0.3f), new Vector3(0.5f, 0.2f, 0.2f));
             var seat = new GameObject("Seat");
             seat.transform.SetParent(cabin.transform, false);
-            seat.transform.localPosition = new Vector3(0, -0.4f, 0);
+            seat.transform.localPosition = new Vector3(-0.2f, -0.4f, 0);
+            var second = new GameObject("Seat2");
+            second.transform.SetParent(cabin.transform, false);
+            second.transform.localPosition = new Vector3(0.2f, -0.4f, 0);
             return cabin;
         }
 

@@ -162,6 +162,7 @@ namespace UnityEngine {
         public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
         public Color GetColor(int id) { return values.TryGetValue(id, out var v) && v is Color c ? c : default; }
         public Vector4 GetVector(int id) { return values.TryGetValue(id, out var v) && v is Vector4 c ? c : default; }
+        public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
         public Texture GetTexture(int id) { return values.TryGetValue(id, out var v) ? v as Texture : null; }
     }
 
