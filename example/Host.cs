@@ -132,9 +132,16 @@ namespace ShineFix.Example {
                 foreach (var node in config.GetNodes("MODULE"))
                     if (node.GetValue("name") == "InternalSeat")
                         model.seats.Add(new InternalSeat { seatTransformName = node.GetValue("seatTransformName") ?? "", allowCrewHelmet = node.GetValue("allowCrewHelmet") != "false" });
+                model.Initialize();
                 PartLoader.internalParts.Add(model);
             }
             if (ProtoCrewMember.kerbalPrefab == null) ProtoCrewMember.kerbalPrefab = Art.Kerbal(Shaders["KSP/Specular"]);
+            if (PartLoader.getPartInfoByName("kerbalEVA") == null) {
+                var eva = Art.EvaKerbal("kerbalEVA", Shaders["KSP/Specular"], Shaders["KSP/Alpha/Translucent Specular"]);
+                var info = new AvailablePart { name = "kerbalEVA", title = "Kerbal", partUrl = "kerbalEVA", partConfig = new ConfigNode("PART"), partPrefab = eva.GetComponent<Part>() };
+                info.partPrefab.partInfo = info;
+                PartLoader.LoadedPartsList.Add(info);
+            }
         }
 
         private Type FindType(string name) {
@@ -260,6 +267,15 @@ namespace ShineFix.Example {
             return ship;
         }
 
+        /// <summary>Assigns crew to a part's seats in the editor's crew dialog, as the player would; null leaves a seat empty.</summary>
+        public void AssignCrew(Part part, params ProtoCrewMember[] crew) {
+            if (ShipConstruction.ShipManifest == null) ShipConstruction.ShipManifest = new VesselCrewManifest();
+            var manifest = ShipConstruction.ShipManifest;
+            var entry = manifest.GetPartCrewManifest(part.craftID);
+            if (entry == null) manifest.parts.Add(entry = new PartCrewManifest { PartID = part.craftID });
+            entry.crew = crew.ToList();
+        }
+
         /// <summary>Puts a kerbal on EVA as the active vessel: a vessel of one EVA part.</summary>
         public KerbalEVA LaunchEva(string partName, ProtoCrewMember crew) {
             var vessel = LaunchVessel(crew.name, partName);
@@ -362,6 +378,50 @@ namespace ShineFix.Example {
             actor.kerbalCam.enabled = false;
             actor.animator = kerbal.AddComponent<Animator>();
             return kerbal;
+        }
+
+        /// <summary>
+        /// The EVA kerbal part: the same small skinned body with a visor and a jetpack, a KerbalEVA
+        /// module and an Animation whose clips move the pelvis and neck for each of KSP's animation
+        /// roles (seat_idle lowers the pelvis as if seated).
+        /// </summary>
+        public static GameObject EvaKerbal(string name, Shader shader, Shader glass) {
+            var go = Kerbal(shader);
+            go.name = name;
+            UnityEngine.Object.DestroyImmediate(go.GetComponent<global::Kerbal>());
+            UnityEngine.Object.DestroyImmediate(go.GetComponent<Animator>());
+            UnityEngine.Object.DestroyImmediate(go.transform.Find("kerbalCam").gameObject);
+            var part = go.AddComponent<Part>();
+            var eva = go.AddComponent<KerbalEVA>();
+            part.AddModule(eva);
+            var neck = go.transform.Find("bn_pelvis/bn_neck");
+            eva.helmetTransform = neck.Find("helmet");
+            var visor = Renderer(eva.helmetTransform, "visor", glass, new Vector3(0, 0, 0.2f), new Vector3(0.3f, 0.2f, 0.02f));
+            visor.sharedMaterial.name = "visor";
+            eva.JetpackTransform = Renderer(go.transform.Find("bn_pelvis"), "jetpack", shader, new Vector3(0, 0.3f, -0.25f), new Vector3(0.4f, 0.5f, 0.2f)).transform;
+            var animation = go.AddComponent<Animation>();
+            var roles = new KerbalAnimationManager();
+            KerbalAnimationState Role(string clipName, float pelvis, float neckYaw) {
+                var clip = new AnimationClip { name = clipName, length = 1f, wrapMode = WrapMode.Loop };
+                clip.SetCurve("bn_pelvis", typeof(Transform), "localPosition.y", new AnimationCurve(new Keyframe(0, pelvis), new Keyframe(1, pelvis)));
+                clip.SetCurve("bn_pelvis/bn_neck", typeof(Transform), "localEulerAngles.y", new AnimationCurve(new Keyframe(0, 0), new Keyframe(0.5f, neckYaw), new Keyframe(1, 0)));
+                animation.AddClip(clip, clipName);
+                return new KerbalAnimationState { animationName = clipName };
+            }
+            roles.idle = Role("idle", 0.4f, 5f);
+            roles.walkFwd = Role("walk", 0.42f, 10f);
+            roles.walkBack = Role("walk_back", 0.42f, -10f);
+            roles.run = Role("run", 0.45f, 15f);
+            roles.strafeLeft = Role("strafe_left", 0.41f, -20f);
+            roles.strafeRight = Role("strafe_right", 0.41f, 20f);
+            roles.suspendedIdle = Role("suspended", 0.4f, 2f);
+            roles.ladderIdle = Role("ladder_idle", 0.4f, 0f);
+            roles.ladderClimb = Role("ladder_up", 0.43f, 3f);
+            roles.ladderDescend = Role("ladder_down", 0.37f, -3f);
+            roles.seatIdle = Role("seat_idle", 0.2f, 0f);
+            roles.seatIdle.start = 0.5f;
+            eva.Animations = roles;
+            return go;
         }
 
         /// <summary>A model prefab kept across scenes and registered with the game database under its url.</summary>

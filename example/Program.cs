@@ -41,6 +41,19 @@ namespace ShineFix.Example {
                         var saved = Path.Combine(root, "GameData/000_ShineFixDynamic/PluginData/UserSettings.cfg");
                         if (File.Exists(saved)) Console.WriteLine("Saved UserSettings.cfg: " + string.Join("; ", File.ReadAllLines(saved)));
                     }
+                    Console.WriteLine("== Editor");
+                    host.LoadScene(GameScenes.EDITOR);
+                    var ship = host.EditorShip("examplePod", "exampleSeats");
+                    host.AssignCrew(ship.parts[0], new ProtoCrewMember("Valentina Kerman"));
+                    host.AssignCrew(ship.parts[1], new ProtoCrewMember("Bob Kerman"), new ProtoCrewMember("Bill Kerman"));
+                    host.Run(2f);
+                    foreach (var pivot in new[] { "PivotLeft", "PivotRight" }) {
+                        var t = ship.parts[1].FindModelTransform(pivot);
+                        Console.WriteLine("Seat " + pivot + ": " + (t.childCount == 0 ? "empty" : t.GetChild(0).name + " (" + string.Join(", ", t.GetChild(0).GetComponentsInChildren<MeshFilter>().Select(f => f.name)) + ")"));
+                    }
+                    var editorCabin = Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == "ShineFixInteriorRoot examplePod");
+                    Console.WriteLine("Pod cabin in the editor: " + (editorCabin == null ? "none" : string.Join(", ", editorCabin.GetComponentsInChildren<Transform>().Skip(1).Select(t => t.name))));
+                    Console.WriteLine("Pod hull: " + ship.parts[0].FindModelComponents<Renderer>().First(r => r.name == "hull").sharedMaterial.shader.name);
                     Console.WriteLine("== Flight");
                     host.LoadScene(GameScenes.FLIGHT);
                     var vessel = host.LaunchVessel("Example", new[] { new ProtoCrewMember("Jebediah Kerman") }, "examplePod");
@@ -95,6 +108,9 @@ namespace ShineFix.Example {
             File.WriteAllText(Path.Combine(folder, "examplePod.cfg"),
                 "PART\n{\n\tname = examplePod\n\ttitle = Example Pod\n\tCrewCapacity = 1\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/pod\n\t}\n\tINTERNAL\n\t{\n\t\tname = exampleCabin\n\t}\n}\n"
                 + "INTERNAL\n{\n\tname = exampleCabin\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/cabin\n\t}\n\tMODULE\n\t{\n\t\tname = InternalSeat\n\t\tseatTransformName = Seat\n\t}\n}\n");
+            File.WriteAllText(Path.Combine(folder, "exampleSeats.cfg"),
+                "PART\n{\n\tname = exampleSeats\n\ttitle = Example Seats\n\tCrewCapacity = 2\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/seats\n\t}\n"
+                + "\tMODULE\n\t{\n\t\tname = KerbalSeat\n\t\tseatPivotName = PivotLeft\n\t}\n\tMODULE\n\t{\n\t\tname = KerbalSeat\n\t\tseatPivotName = PivotRight\n\t}\n}\n");
             File.WriteAllText(Path.Combine(folder, "profiles.cfg"),
                 "SHINEFIX_PROFILE\n{\n\tname = ExampleHull\n\tpart = examplePod\n\trenderer = hull\n\tkind = part\n\tlegacyShader = KSP/Specular\n\tshininess = 0.8\n\tspecColor = #d0d8ff\n}\n"
                 + "SHINEFIX_PROFILE\n{\n\tname = ExampleGlass\n\tpart = examplePod\n\trenderer = window\n\tkind = glass\n\twholeGlass = true\n}\n");
@@ -105,6 +121,13 @@ namespace ShineFix.Example {
             var pod = Art.Model("ExampleParts/pod");
             Art.Renderer(pod.transform, "hull", host.Shaders["KSP/Diffuse"], Vector3.zero, new Vector3(1.25f, 1f, 1.25f));
             Art.Renderer(pod.transform, "window", host.Shaders["KSP/Alpha/Translucent Specular"], new Vector3(0, 0.2f, -0.63f), new Vector3(0.4f, 0.3f, 0.02f));
+            var seats = Art.Model("ExampleParts/seats");
+            Art.Renderer(seats.transform, "frame", host.Shaders["KSP/Specular"], Vector3.zero, new Vector3(1f, 0.1f, 1f));
+            foreach (var (pivot, x) in new[] { ("PivotLeft", -0.3f), ("PivotRight", 0.3f) }) {
+                var t = new GameObject(pivot).transform;
+                t.SetParent(seats.transform, false);
+                t.localPosition = new Vector3(x, 0.1f, 0);
+            }
             var cabin = Art.Model("ExampleParts/cabin");
             Art.Renderer(cabin.transform, "bulkhead", host.Shaders["KSP/Specular"], new Vector3(0, 0, 0.5f), new Vector3(1f, 1f, 0.05f));
             Art.Renderer(cabin.transform, "console", host.Shaders["KSP/Emissive/Specular"], new Vector3(0, -0.2f, -0.3f), new Vector3(0.5f, 0.2f, 0.2f));

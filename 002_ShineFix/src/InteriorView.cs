@@ -487,7 +487,7 @@ namespace ShineFix { [DefaultExecutionOrder(100)] sealed class InteriorView : Mo
    exteriorSeats[seat]=preview; SyncEditorInventory(preview);
    // A failed build removes the preview and logs; the seat is retried on a later refresh because
    // it is then no longer cached.
-   try { BuildExteriorSeat(seat,pivot,preview); } catch (Exception e) { DisposeEditorSeat(preview); owner.Warn("Editor external seat "+assigned.name+": "+e); }
+   try { BuildExteriorSeat(seat,pivot,preview); } catch (Exception e) { DisposeEditorSeat(preview); exteriorSeats.Remove(seat); owner.Warn("Editor external seat "+assigned.name+": "+e); }
   }
   SyncEditorInventory(preview);
  }

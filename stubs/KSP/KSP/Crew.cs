@@ -60,6 +60,7 @@ public class InternalProp : MonoBehaviour {
     public InternalModel internalModel;
 }
 
+[Serializable]
 public class InternalSeat {
     public string seatTransformName = "";
     public Transform seatTransform;
@@ -96,8 +97,9 @@ public class InternalModel : MonoBehaviour {
     public List<InternalSeat> seats = new List<InternalSeat>();
     public List<InternalProp> props = new List<InternalProp>();
     public Transform FindModelTransform(string name) { return transform.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name); }
-    /// <summary>Finds the seats' transforms by name in this copy of the model.</summary>
-    private void Awake() {
+    private void Awake() { Initialize(); }
+    /// <summary>Finds the seats' transforms by name in the model, as KSP does when it loads an INTERNAL and when it spawns one.</summary>
+    public void Initialize() {
         foreach (var seat in seats) {
             if (!string.IsNullOrEmpty(seat.seatTransformName)) seat.seatTransform = FindModelTransform(seat.seatTransformName);
             if (seat.internalProp == null) { seat.internalProp = seat.seatTransform?.GetComponentInParent<InternalProp>() ?? gameObject.GetComponent<InternalProp>() ?? gameObject.AddComponent<InternalProp>(); }
@@ -271,9 +273,10 @@ public class CrewTransfer : PartItemTransfer {
 
 public class PartCrewManifest {
     public uint PartID;
+    /// <summary>The crew by seat; an empty seat holds null.</summary>
     public List<ProtoCrewMember> crew = new List<ProtoCrewMember>();
     public void GetPartCrew(ref ProtoCrewMember[] result) {
-        if (result == null || result.Length < crew.Count) result = new ProtoCrewMember[crew.Count];
+        if (result == null || result.Length != crew.Count) result = new ProtoCrewMember[crew.Count];
         for (int i = 0; i < crew.Count; ++i) result[i] = crew[i];
     }
 }

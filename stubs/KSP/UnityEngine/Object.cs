@@ -93,7 +93,7 @@ namespace UnityEngine {
         /// Copies what an instantiated copy keeps: every field of the engine's own types, and the
         /// serialized fields (public or [SerializeField]) of a script; readonly fields keep what the
         /// copy's constructor made. References into the copied hierarchy are pointed at their
-        /// copies; arrays, lists and dictionaries are copied.
+        /// copies; arrays, lists, dictionaries and [Serializable] classes are copied.
         /// </summary>
         internal static void CopyFields(object source, object target, Func<Object, Object> remap) {
             var type = source.GetType();
@@ -124,6 +124,12 @@ namespace UnityEngine {
                 case IList list when value.GetType().GetConstructor(Type.EmptyTypes) != null: {
                     var copy = (IList)Activator.CreateInstance(value.GetType());
                     foreach (var item in list) copy.Add(CopyValue(item, remap));
+                    return copy;
+                }
+                case object serializable when serializable.GetType().IsClass && serializable.GetType().IsSerializable && !(serializable is Delegate) && !(serializable is IEnumerable): {
+                    var copy = Activator.CreateInstance(serializable.GetType(), true);
+                    foreach (var f in serializable.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                        if (!f.IsInitOnly && !f.IsNotSerialized) f.SetValue(copy, CopyValue(f.GetValue(serializable), remap));
                     return copy;
                 }
                 case IDictionary map when value.GetType().GetConstructor(Type.EmptyTypes) != null: {
