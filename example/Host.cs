@@ -246,6 +246,8 @@ namespace ShineFix.Example {
                 while (seating.Count > 0 && part.protoModuleCrew.Count < part.CrewCapacity) part.AddCrewmember(seating.Dequeue());
             foreach (var part in vessel.parts)
                 foreach (var module in part.Modules) module.OnStart(PartModule.StartState.Flying);
+            foreach (var part in vessel.parts)
+                foreach (var module in part.Modules) module.OnStartFinished(PartModule.StartState.Flying);
             FlightGlobals.VesselsLoaded.Add(vessel);
             FlightGlobals.ActiveVessel = vessel;
             vessel.SpawnCrew();
@@ -282,6 +284,7 @@ namespace ShineFix.Example {
             vessel.isEVA = true;
             vessel.LandedOrSplashed = vessel.Landed = true;
             vessel.evaController = vessel.rootPart.GetComponent<KerbalEVA>();
+            vessel.evaController.AvatarTexture = new RenderTexture(128, 128, 24) { name = crew.name + " avatar" };
             vessel.rootPart.protoModuleCrew.Add(crew);
             return vessel.evaController;
         }

@@ -56,7 +56,7 @@ namespace ShineFix.Example {
                     Console.WriteLine("Pod hull: " + ship.parts[0].FindModelComponents<Renderer>().First(r => r.name == "hull").sharedMaterial.shader.name);
                     Console.WriteLine("== Flight");
                     host.LoadScene(GameScenes.FLIGHT);
-                    var vessel = host.LaunchVessel("Example", new[] { new ProtoCrewMember("Jebediah Kerman") }, "examplePod");
+                    var vessel = host.LaunchVessel("Example", new[] { "Jebediah Kerman", "Bill Kerman", "Valentina Kerman" }.Select(n => new ProtoCrewMember(n)).ToArray(), "examplePod", "examplePod");
                     host.Run(2f);
                     Console.WriteLine("Vessel " + vessel.vesselName + ": " + string.Join(", ", vessel.parts.Select(p => p.partInfo.name)));
                     var pod = vessel.parts[0];
@@ -85,6 +85,14 @@ namespace ShineFix.Example {
                         CameraManager.Instance.SetCameraFlight();
                         host.Run(1f);
                     }
+                    Console.WriteLine("== Crew transfer");
+                    var jeb = vessel.GetVesselCrew().First(c => c.name == "Jebediah Kerman");
+                    var before = vessel.GetVesselCrew().ToDictionary(c => c, c => c.KerbalRef);
+                    CrewTransfer.Create(vessel.parts[0], jeb).Transfer(vessel.parts[1]);
+                    host.Frames(3);
+                    foreach (var crew in vessel.GetVesselCrew())
+                        Console.WriteLine("  " + crew.name + " in part " + (vessel.parts.IndexOf(crew.KerbalRef.InPart) + 1) + ": " + (crew.KerbalRef == before[crew] ? "kerbal kept" : "kerbal spawned"));
+
                 }
                 return 0;
             } finally {
@@ -106,8 +114,8 @@ namespace ShineFix.Example {
             var folder = Path.Combine(root, "GameData/ExampleParts");
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "examplePod.cfg"),
-                "PART\n{\n\tname = examplePod\n\ttitle = Example Pod\n\tCrewCapacity = 1\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/pod\n\t}\n\tINTERNAL\n\t{\n\t\tname = exampleCabin\n\t}\n}\n"
-                + "INTERNAL\n{\n\tname = exampleCabin\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/cabin\n\t}\n\tMODULE\n\t{\n\t\tname = InternalSeat\n\t\tseatTransformName = Seat\n\t}\n}\n");
+                "PART\n{\n\tname = examplePod\n\ttitle = Example Pod\n\tCrewCapacity = 2\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/pod\n\t}\n\tINTERNAL\n\t{\n\t\tname = exampleCabin\n\t}\n}\n"
+                + "INTERNAL\n{\n\tname = exampleCabin\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/cabin\n\t}\n\tMODULE\n\t{\n\t\tname = InternalSeat\n\t\tseatTransformName = Seat\n\t}\n\tMODULE\n\t{\n\t\tname = InternalSeat\n\t\tseatTransformName = Seat2\n\t}\n}\n");
             File.WriteAllText(Path.Combine(folder, "exampleSeats.cfg"),
                 "PART\n{\n\tname = exampleSeats\n\ttitle = Example Seats\n\tCrewCapacity = 2\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/seats\n\t}\n"
                 + "\tMODULE\n\t{\n\t\tname = KerbalSeat\n\t\tseatPivotName = PivotLeft\n\t}\n\tMODULE\n\t{\n\t\tname = KerbalSeat\n\t\tseatPivotName = PivotRight\n\t}\n}\n");
@@ -131,9 +139,11 @@ namespace ShineFix.Example {
             var cabin = Art.Model("ExampleParts/cabin");
             Art.Renderer(cabin.transform, "bulkhead", host.Shaders["KSP/Specular"], new Vector3(0, 0, 0.5f), new Vector3(1f, 1f, 0.05f));
             Art.Renderer(cabin.transform, "console", host.Shaders["KSP/Emissive/Specular"], new Vector3(0, -0.2f, -0.3f), new Vector3(0.5f, 0.2f, 0.2f));
-            var seat = new GameObject("Seat");
-            seat.transform.SetParent(cabin.transform, false);
-            seat.transform.localPosition = new Vector3(0, -0.4f, 0);
+            foreach (var (name, x) in new[] { ("Seat", -0.2f), ("Seat2", 0.2f) }) {
+                var seat = new GameObject(name);
+                seat.transform.SetParent(cabin.transform, false);
+                seat.transform.localPosition = new Vector3(x, -0.4f, 0);
+            }
         }
 
         private static void Copy(string from, string to, System.Collections.Generic.List<string> without) {

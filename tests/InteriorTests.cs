@@ -105,6 +105,7 @@ namespace ShineFix.Tests {
                 game.Host.Frames(60);
                 Assert.DoesNotContain(Proxies(pod), n => n.Contains("headMesh01"));
                 pod.AddCrewmember(crew);
+                pod.vessel.SpawnCrew();
                 game.Host.Frames(60);
                 Assert.Contains(Proxies(pod), n => n.Contains("headMesh01"));
 

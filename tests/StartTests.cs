@@ -17,6 +17,16 @@ namespace ShineFix.Tests {
                 var runtime = Object.FindObjectOfType<Runtime>();
                 foreach (var component in new[] { typeof(ToolbarMenu), typeof(InteriorView), typeof(InteriorEvents), typeof(CrewTransferRefresh), typeof(CrewSpawnPreparation), typeof(MenuVisors), typeof(SuitGlassOpacity), typeof(ShadowStability), typeof(PortraitCompatibility), typeof(WindowCrewActors) })
                     Assert.NotNull(runtime.GetComponent(component));
+                var patched = HarmonyLib.Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
+                foreach (var method in new[] { "Kerbal.<Start>b__46_0", "Kerbal.Start", "Kerbal.Awake", "Kerbal.OnDestroy", "Kerbal.SetVisibleInPortrait", "ProtoCrewMember._Spawn",
+                        "CrewTransfer.MoveCrewTo", "CrewTransfer.waitAndCompleteTransfer", "KerbalPortraitGallery.onCrewTransferred", "KerbalSeat.OnStartFinished",
+                        "CameraManager.SetCameraIVA", "CameraManager.SetCameraInternal", "EditorLogic.highlightSelected", "ModulePartVariants.ApplyVariant",
+                        "ModuleColorChanger.UpdateColor", "Part.SpawnIVA", "Part.DespawnIVA", "Part.AddCrewmember", "Part.RemoveCrewmember",
+                        "InternalModel.SpawnCrew", "InternalModel.DespawnCrew", "InternalModel.OnDestroy", "KerbalEVA.HandleMovementInput",
+                        "KerbalEVA.UpdateHeading", "KerbalEVA.AnchorUpdate", "ModuleSeeThroughObject.SetOpacity", "FairingPanel.SetOpacity", "ModuleProceduralFairing.onVariantApplied" })
+                    Assert.Contains(method, patched);
+                Assert.False(game.Logged("shape changed"));
+                Assert.False(game.Logged("Instantiate changed"));
 
                 host.LoadScene(GameScenes.FLIGHT);
                 host.Frames(5);

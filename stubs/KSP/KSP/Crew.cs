@@ -106,17 +106,20 @@ public class InternalModel : MonoBehaviour {
             seat.internalProp.internalModel = this;
         }
     }
+    /// <summary>Assigns the crew member to the seat; the kerbal is spawned by SpawnCrew.</summary>
     public void SitKerbalAt(ProtoCrewMember crew, int index) {
         if (index < 0 || index >= seats.Count) return;
         var seat = seats[index];
         seat.crew = crew; seat.taken = true; crew.seat = seat; crew.seatIdx = index;
-        seat.SpawnCrew();
     }
-    /// <summary>Seats and spawns the part's crew.</summary>
+    /// <summary>Seats the part's crew and spawns the kerbals of seats that have none.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnCrew() {
         if (part == null) return;
-        foreach (var crew in part.protoModuleCrew) SitKerbalAt(crew, crew.seatIdx);
+        foreach (var crew in part.protoModuleCrew) {
+            if (crew.seat == null || !seats.Contains(crew.seat)) SitKerbalAt(crew, crew.seatIdx);
+            if (crew.seat != null && seats.Contains(crew.seat)) crew.seat.SpawnCrew();
+        }
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DespawnCrew() {
@@ -192,6 +195,9 @@ public class Kerbal : MonoBehaviour {
             updateCoroutine = StartCoroutine(UpdateAvatar());
         }));
     }
+    internal RenderTexture AvatarTexture { get { return avatarTexture; } }
+    /// <summary>A kerbal woken after its portrait was set up takes up its avatar updates again.</summary>
+    private void OnEnable() { if (state == PortraitReady && updateCoroutine == null) updateCoroutine = StartCoroutine(UpdateAvatar()); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetVisibleInPortrait(bool visible) { visibleInPortrait = visible; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -246,28 +252,49 @@ public class KerbalEVA : PartModule {
     private void RemoveRBAnchor() { }
 }
 
+/// <summary>An external seat: once the vessel has started, it boards the first crew member of its part.</summary>
 public class KerbalSeat : PartModule {
     public string seatPivotName = "SeatPivot";
-    public Kerbal occupant;
+    public ProtoCrewMember occupant;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnStartFinished(PartModule.StartState state) { }
+    public override void OnStartFinished(PartModule.StartState state) {
+        occupant = part != null && part.protoModuleCrew.Count > 0 ? part.protoModuleCrew[0] : null;
+    }
 }
 
 public class PartItemTransfer : MonoBehaviour {
     protected Part srcPart;
 }
 
+/// <summary>
+/// Moves a crew member from its part to another part of the vessel: the crew lists change, every
+/// interior is despawned, the transfer is announced, and a frame later the crew is spawned again.
+/// </summary>
 public class CrewTransfer : PartItemTransfer {
     private Part tgtPart;
     private ProtoCrewMember crew;
+    public static CrewTransfer Create(Part source, ProtoCrewMember crew) {
+        var transfer = new GameObject("CrewTransfer").AddComponent<CrewTransfer>();
+        transfer.srcPart = source;
+        transfer.crew = crew;
+        return transfer;
+    }
+    /// <summary>The player picks the destination part.</summary>
+    public void Transfer(Part target) { MoveCrewTo(target); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void MoveCrewTo(Part target) {
         tgtPart = target;
+        srcPart.RemoveCrewmember(crew);
+        tgtPart.AddCrewmember(crew);
         srcPart.vessel.DespawnCrew();
+        GameEvents.onCrewTransferred.Fire(new GameEvents.HostedFromToAction<ProtoCrewMember, Part>(crew, srcPart, tgtPart));
+        StartCoroutine(CompleteNextFrame());
     }
+    private IEnumerator CompleteNextFrame() { yield return null; waitAndCompleteTransfer(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void waitAndCompleteTransfer() {
         tgtPart.vessel.SpawnCrew();
+        Destroy(gameObject);
     }
 }
 
@@ -306,12 +333,42 @@ namespace KSP.UI.Screens.Flight {
     public class RawImage {
         public Texture texture;
     }
+    /// <summary>
+    /// The crew portraits of the active vessel: one KerbalPortrait for each crew member whose
+    /// kerbal (or EVA kerbal) exists, showing that kerbal's avatar texture. A reset drops every
+    /// portrait; a refresh, asked for or due to a crew change, rebuilds them on the next update.
+    /// </summary>
     public class KerbalPortraitGallery : MonoBehaviour {
         public static KerbalPortraitGallery Instance;
         public List<KerbalPortrait> Portraits = new List<KerbalPortrait>();
-        public void StartReset(Vessel vessel) { }
-        public void StartRefresh(Vessel vessel) { }
+        public int resets, refreshes;
+        private bool pending = true;
+        private void Awake() { Instance = this; GameEvents.onCrewTransferred.Add(onCrewTransferred); GameEvents.onVesselChange.Add(StartReset); }
+        private void OnDestroy() { GameEvents.onCrewTransferred.Remove(onCrewTransferred); GameEvents.onVesselChange.Remove(StartReset); if (Instance == this) Instance = null; }
+        public void StartReset(Vessel vessel) { resets++; foreach (var p in Portraits) if (p != null) Destroy(p.gameObject); Portraits.Clear(); pending = true; }
+        public void StartRefresh(Vessel vessel) { refreshes++; pending = true; }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void onCrewTransferred(GameEvents.HostedFromToAction<ProtoCrewMember, Part> data) { StartRefresh(data.to?.vessel); }
+        private void onCrewTransferred(GameEvents.HostedFromToAction<ProtoCrewMember, Part> data) { StartReset(data.to?.vessel); }
+        private void Update() {
+            var vessel = FlightGlobals.ActiveVessel;
+            Portraits.RemoveAll(p => p == null || p.crewMember == null && p.crewEVAMember == null);
+            if (vessel == null) return;
+            foreach (var crew in vessel.GetVesselCrew()) {
+                var kerbal = crew.KerbalRef;
+                var eva = vessel.isEVA ? vessel.evaController : null;
+                if (kerbal == null && eva == null) continue;
+                var portrait = Portraits.Find(p => p.crewMember == kerbal && p.crewEVAMember == eva);
+                if (portrait == null && pending) {
+                    portrait = new GameObject("KerbalPortrait " + crew.name).AddComponent<KerbalPortrait>();
+                    portrait.transform.SetParent(transform, false);
+                    portrait.crewMember = kerbal;
+                    portrait.crewEVAMember = eva;
+                    portrait.portrait = new RawImage();
+                    Portraits.Add(portrait);
+                }
+                if (portrait != null) portrait.portrait.texture = eva != null ? eva.AvatarTexture : kerbal.AvatarTexture;
+            }
+            pending = false;
+        }
     }
 }

@@ -88,6 +88,7 @@ public class Part : MonoBehaviour {
         UnityEngine.Object.Destroy(internalModel.gameObject);
         internalModel = null;
     }
+    /// <summary>Adds the crew member to the first free seat; its kerbal is spawned when the crew is next spawned.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddCrewmember(ProtoCrewMember crew) {
         if (protoModuleCrew.Contains(crew)) return;
@@ -139,6 +140,8 @@ public class PartModule : MonoBehaviour {
         }
     }
     public virtual void OnStart(StartState state) { }
+    /// <summary>Called once every module of the vessel has started.</summary>
+    public virtual void OnStartFinished(StartState state) { }
     public enum StartState { None = 0, Editor = 1, PreLaunch = 2, Landed = 4, Docked = 8, Flying = 16, Splashed = 32, SubOrbital = 64, Orbital = 128 }
 }
 
@@ -299,9 +302,12 @@ public class Vessel : MonoBehaviour {
     /// <summary>A change to the vessel's parts is reported on the frame after it, once destroyed parts are gone.</summary>
     private void Update() { if (modifiedFrame >= 0 && Time.frameCount > modifiedFrame) { modifiedFrame = -1; GameEvents.onVesselWasModified.Fire(this); } }
     public List<ProtoCrewMember> GetVesselCrew() { return parts.SelectMany(p => p.protoModuleCrew).ToList(); }
-    /// <summary>Spawns the interiors of every crewed part.</summary>
+    /// <summary>Spawns the interiors of every crewed part and the kerbals of their seats.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SpawnCrew() { foreach (var p in parts.ToArray()) if (p != null && p.protoModuleCrew.Count > 0) p.SpawnIVA(); }
+    public void SpawnCrew() {
+        foreach (var p in parts.ToArray())
+            if (p != null && p.protoModuleCrew.Count > 0) { if (p.internalModel == null) p.SpawnIVA(); else p.internalModel.SpawnCrew(); }
+    }
     /// <summary>Despawns every part's interior.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DespawnCrew() { foreach (var p in parts.ToArray()) if (p != null) p.DespawnIVA(); }

@@ -67,13 +67,10 @@ namespace UnityEngine {
             if (t != null) { t.position = position; t.rotation = rotation; }
             return copy;
         }
-        public static Object Instantiate(Object original, Transform parent, bool worldPositionStays) {
-            var copy = Instantiate(original);
-            var t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-            t?.SetParent(parent, worldPositionStays);
-            return copy;
-        }
-        public static Object Instantiate(Object original) {
+        public static Object Instantiate(Object original, Transform parent, bool worldPositionStays) { return Instantiate(original, parent, worldPositionStays, true); }
+        public static Object Instantiate(Object original) { return Instantiate(original, null, true, false); }
+        /// <summary>The copy is placed under its parent before it wakes, so under an inactive parent it stays asleep.</summary>
+        private static Object Instantiate(Object original, Transform parent, bool worldPositionStays, bool parented) {
             if (Dead(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             var go = original as GameObject ?? (original as Component)?.gameObject;
             if (go == null) {
@@ -82,7 +79,7 @@ namespace UnityEngine {
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
-            var clone = go.CloneHierarchy();
+            var clone = go.CloneHierarchy(parented ? parent : null, worldPositionStays);
             if (original is GameObject) return clone;
             var index = go.components.IndexOf((Component)original);
             return clone.components[index];
@@ -201,13 +198,14 @@ namespace UnityEngine {
             destroyed = true;
             all.Remove(this);
         }
-        internal GameObject CloneHierarchy() {
+        internal GameObject CloneHierarchy(Transform parent, bool worldPositionStays) {
             var map = new Dictionary<Object, Object>();
             var copies = new List<(Component source, Component copy)>();
             var root = CloneShell(this, map, copies);
             Func<Object, Object> remap = o => map.TryGetValue(o, out var copy) ? copy : o;
             foreach (var (source, copy) in copies) Object.CopyFields(source, copy, remap);
             root.name = name + "(Clone)";
+            if (parent != null) root.transform.Attach(parent, worldPositionStays);
             // The copy starts life as Unity's does: awake once it is active, started on its first frame.
             foreach (var t in root.transform.GetComponentsInChildren<Transform>(true)) t.gameObject.Refresh();
             return root;
@@ -300,6 +298,8 @@ namespace UnityEngine {
             bool active = gameObject.activeInHierarchy;
             if (active && !awoken) { awoken = true; EngineLoop.Call(this, "Awake"); }
             if (destroyed) return;
+            // As in Unity, a deactivated object's coroutines end.
+            if (!active && this is MonoBehaviour m) m.StopAllCoroutines();
             bool on = active && enabledFlag;
             if (on == onEnabled) return;
             onEnabled = on;

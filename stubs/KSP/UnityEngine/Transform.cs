@@ -20,6 +20,11 @@ namespace UnityEngine {
         public void SetParent(Transform value) { SetParent(value, true); }
         public void SetParent(Transform value, bool worldPositionStays) {
             if (value == this) return;
+            Attach(value, worldPositionStays);
+            foreach (var t in GetComponentsInChildren<Transform>(true)) t.gameObject.Refresh();
+        }
+        /// <summary>Moves this transform under the parent without waking anything.</summary>
+        internal void Attach(Transform value, bool worldPositionStays) {
             Vector3 p = position, s = lossyScale; Quaternion r = rotation;
             parent_?.children.Remove(this);
             parent_ = value;
@@ -29,7 +34,6 @@ namespace UnityEngine {
                 var ps = value == null ? Vector3.one : value.lossyScale;
                 localScale = new Vector3(Div(s.x, ps.x), Div(s.y, ps.y), Div(s.z, ps.z));
             }
-            foreach (var t in GetComponentsInChildren<Transform>(true)) t.gameObject.Refresh();
         }
         private static float Div(float a, float b) { return b == 0f ? 0f : a / b; }
         public bool IsChildOf(Transform other) { for (var t = this; t != null; t = t.parent_) if (t == other) return true; return false; }
