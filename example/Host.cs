@@ -29,7 +29,8 @@ namespace ShineFix.Example {
             ("KSP/Bumped Specular", new[] { "_MainTex", "_BumpMap", "_Color", "_SpecColor", "_Shininess", "_Opacity", "_RimFalloff", "_RimColor", "_TemperatureColor", "_BurnColor" }),
             ("KSP/Emissive/Specular", new[] { "_MainTex", "_Emissive", "_EmissiveColor", "_Color", "_SpecColor", "_Shininess", "_Opacity", "_RimFalloff", "_RimColor", "_TemperatureColor", "_BurnColor" }),
             ("KSP/Emissive/Bumped Specular", new[] { "_MainTex", "_BumpMap", "_Emissive", "_EmissiveColor", "_Color", "_SpecColor", "_Shininess", "_Opacity", "_RimFalloff", "_RimColor", "_TemperatureColor", "_BurnColor" }),
-            ("KSP/Alpha/Translucent Specular", new[] { "_MainTex", "_Color", "_SpecColor", "_Shininess", "_Opacity", "_Fresnel", "_RimFalloff", "_RimColor" }),
+            ("KSP/Alpha/Translucent Specular", new[] { "_MainTex", "_Color", "_SpecColor", "_ReflectColor", "_Shininess", "_Opacity", "_Fresnel", "_RimFalloff", "_RimColor" }),
+            ("KSP/Bumped Specular (Mapped)", new[] { "_MainTex", "_BumpMap", "_SpecMap", "_Color", "_SpecColor", "_Shininess", "_Opacity", "_RimFalloff", "_RimColor", "_TemperatureColor", "_BurnColor" }),
             ("KSP/Diffuse", new[] { "_MainTex", "_Color", "_Opacity", "_RimFalloff", "_RimColor", "_TemperatureColor", "_BurnColor" }),
             ("KSP/Unlit", new[] { "_MainTex", "_Color" }),
             ("Standard (Specular setup)", new[] { "_MainTex", "_Color", "_SpecColor", "_SpecGlossMap", "_Glossiness", "_GlossMapScale", "_BumpMap", "_EmissionColor", "_EmissionMap", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" }),
@@ -85,9 +86,10 @@ namespace ShineFix.Example {
         /// <summary>Makes an AvailablePart and its inactive prefab for every PART config, as KSP's loader does before the main menu.</summary>
         private void LoadParts() {
             partsLoaded = true;
-            foreach (var config in GameDatabase.Instance.GetConfigNodes("PART")) {
+            foreach (var url in GameDatabase.Instance.GetConfigs("PART")) {
+                var config = url.config;
                 var name = (config.GetValue("name") ?? "").Replace('_', '.');
-                var info = new AvailablePart { name = name, title = config.GetValue("title") ?? name, partUrl = config.GetValue("url") ?? name, partConfig = config, internalConfig = config.GetNode("INTERNAL") };
+                var info = new AvailablePart { name = name, title = config.GetValue("title") ?? name, partUrl = url.url, partConfig = config, internalConfig = config.GetNode("INTERNAL") };
                 var prefab = new GameObject(name);
                 prefab.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(prefab);
@@ -135,7 +137,7 @@ namespace ShineFix.Example {
                 model.Initialize();
                 PartLoader.internalParts.Add(model);
             }
-            if (ProtoCrewMember.kerbalPrefab == null) ProtoCrewMember.kerbalPrefab = Art.Kerbal(Shaders["KSP/Specular"]);
+            if (ProtoCrewMember.kerbalPrefab == null) ProtoCrewMember.kerbalPrefab = Art.Kerbal(Shaders["KSP/Specular"], Shaders["KSP/Alpha/Translucent Specular"]);
             if (PartLoader.getPartInfoByName("kerbalEVA") == null) {
                 var eva = Art.EvaKerbal("kerbalEVA", Shaders["KSP/Specular"], Shaders["KSP/Alpha/Translucent Specular"]);
                 var info = new AvailablePart { name = "kerbalEVA", title = "Kerbal", partUrl = "kerbalEVA", partConfig = new ConfigNode("PART"), partPrefab = eva.GetComponent<Part>() };
@@ -171,7 +173,19 @@ namespace ShineFix.Example {
             camera.tag = "MainCamera";
             MainCamera = camera.AddComponent<Camera>();
             camera.transform.position = new Vector3(0, 0, -10);
-            if (scene == GameScenes.FLIGHT) {
+            if (scene == GameScenes.MAINMENU) {
+                // The menu's kerbals: two EVA kerbal figures standing in front of the camera.
+                var eva = PartLoader.getPartInfoByName("kerbalEVA")?.partPrefab;
+                for (int i = 0; eva != null && i < 2; ++i) {
+                    var figure = UnityEngine.Object.Instantiate(eva.gameObject);
+                    figure.name = "MenuKerbal" + (i + 1);
+                    UnityEngine.Object.DestroyImmediate(figure.GetComponent<KerbalEVA>());
+                    UnityEngine.Object.DestroyImmediate(figure.GetComponent<Part>());
+                    figure.transform.position = new Vector3(-0.6f + 1.2f * i, -0.9f, -6f);
+                    figure.transform.rotation = Quaternion.Euler(0, 180, 0);
+                    figure.SetActive(true);
+                }
+            } else if (scene == GameScenes.FLIGHT) {
                 camera.AddComponent<FlightCamera>();
                 new GameObject("CameraManager").AddComponent<CameraManager>();
                 new GameObject("InternalSpace").AddComponent<InternalSpace>();
@@ -263,6 +277,7 @@ namespace ShineFix.Example {
                 var part = MakePart(name);
                 part.transform.position = new Vector3(0, -2f * ship.parts.Count, 0);
                 ship.parts.Add(part);
+                foreach (var module in part.Modules) module.OnStart(PartModule.StartState.Editor);
                 GameEvents.onEditorPartPlaced.Fire(part);
             }
             GameEvents.onEditorShipModified.Fire(ship);
@@ -343,7 +358,7 @@ namespace ShineFix.Example {
         /// The IVA kerbal: a small skinned body on two bones (pelvis and neck), with head, eye,
         /// pupil and teeth parts under the neck, a helmet, a portrait camera and an animator.
         /// </summary>
-        public static GameObject Kerbal(Shader shader) {
+        public static GameObject Kerbal(Shader shader, Shader glass) {
             var kerbal = new GameObject("kerbalMale");
             kerbal.SetActive(false);
             UnityEngine.Object.DontDestroyOnLoad(kerbal);
@@ -371,6 +386,18 @@ namespace ShineFix.Example {
             Renderer(neck, "pupilLeft", shader, new Vector3(-0.08f, 0.25f, 0.2f), Vector3.one * 0.02f);
             Renderer(neck, "upTeeth01", shader, new Vector3(0, 0.12f, 0.16f), new Vector3(0.1f, 0.02f, 0.02f));
             actor.helmet = Renderer(neck, "helmet", shader, new Vector3(0, 0.2f, 0), Vector3.one * 0.45f).gameObject;
+            var visor = new GameObject("visor");
+            visor.transform.SetParent(actor.helmet.transform, false);
+            var visorMesh = Box("visor", new Vector3(0.3f, 0.2f, 0.02f));
+            visorMesh.boneWeights = visorMesh.vertices.Select(v => new BoneWeight { weight0 = 1f }).ToArray();
+            visorMesh.bindposes = new[] { neck.worldToLocalMatrix * kerbal.transform.localToWorldMatrix * Matrix4x4.Translate(new Vector3(0, 1f, 0.2f)) };
+            var visorSkin = visor.AddComponent<SkinnedMeshRenderer>();
+            visorSkin.sharedMesh = visorMesh;
+            visorSkin.bones = new[] { neck };
+            visorSkin.rootBone = neck;
+            visorSkin.sharedMaterial = new Material(glass) { name = "visor" };
+            visorSkin.sharedMaterial.color = new Color(0.2f, 0.2f, 0.25f, 0.5f);
+            visorSkin.sharedMaterial.SetColor("_ReflectColor", new Color(0.8f, 0.8f, 0.8f, 1f));
             actor.headTransform = neck;
             actor.eyeTransform = neck.Find("eyeballLeft");
             var portrait = new GameObject("kerbalCam");
@@ -389,7 +416,7 @@ namespace ShineFix.Example {
         /// roles (seat_idle lowers the pelvis as if seated).
         /// </summary>
         public static GameObject EvaKerbal(string name, Shader shader, Shader glass) {
-            var go = Kerbal(shader);
+            var go = Kerbal(shader, glass);
             go.name = name;
             UnityEngine.Object.DestroyImmediate(go.GetComponent<global::Kerbal>());
             UnityEngine.Object.DestroyImmediate(go.GetComponent<Animator>());
@@ -399,8 +426,6 @@ namespace ShineFix.Example {
             part.AddModule(eva);
             var neck = go.transform.Find("bn_pelvis/bn_neck");
             eva.helmetTransform = neck.Find("helmet");
-            var visor = Renderer(eva.helmetTransform, "visor", glass, new Vector3(0, 0, 0.2f), new Vector3(0.3f, 0.2f, 0.02f));
-            visor.sharedMaterial.name = "visor";
             eva.JetpackTransform = Renderer(go.transform.Find("bn_pelvis"), "jetpack", shader, new Vector3(0, 0.3f, -0.25f), new Vector3(0.4f, 0.5f, 0.2f)).transform;
             var animation = go.AddComponent<Animation>();
             var roles = new KerbalAnimationManager();

@@ -28,6 +28,10 @@ namespace ShineFix.Example {
                     Console.WriteLine("ShineFix enabled: " + Runtime.IsEnabled);
                     if (runtime != null) Console.WriteLine("Components: " + string.Join(", ", runtime.GetComponents<MonoBehaviour>().Select(c => c.GetType().Name)));
                     Console.WriteLine("Patched: " + string.Join(", ", HarmonyLib.Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n)));
+                    host.Run(1.2f);
+                    foreach (var visor in UnityEngine.Object.FindObjectsOfType<SkinnedMeshRenderer>().Where(r => r.name == "visor"))
+                        Console.WriteLine("Menu visor of " + visor.transform.root.name + ": " + visor.sharedMaterial.name + " on " + visor.sharedMaterial.shader.name + ", alpha " + visor.sharedMaterial.color.a);
+                    Console.WriteLine("Menu reflection: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<ReflectionProbe>().Select(p => p.name + " " + p.texture?.width + " px")));
                     Console.WriteLine("== Toolbar menu");
                     var button = KSP.UI.Screens.ApplicationLauncher.Instance.buttons.FirstOrDefault();
                     if (button != null) {
@@ -43,7 +47,7 @@ namespace ShineFix.Example {
                     }
                     Console.WriteLine("== Editor");
                     host.LoadScene(GameScenes.EDITOR);
-                    var ship = host.EditorShip("examplePod", "exampleSeats");
+                    var ship = host.EditorShip("examplePod", "exampleSeats", "exampleFairing");
                     host.AssignCrew(ship.parts[0], new ProtoCrewMember("Valentina Kerman"));
                     host.AssignCrew(ship.parts[1], new ProtoCrewMember("Bob Kerman"), new ProtoCrewMember("Bill Kerman"));
                     host.Run(2f);
@@ -54,10 +58,22 @@ namespace ShineFix.Example {
                     var editorCabin = Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == "ShineFixInteriorRoot examplePod");
                     Console.WriteLine("Pod cabin in the editor: " + (editorCabin == null ? "none" : string.Join(", ", editorCabin.GetComponentsInChildren<Transform>().Skip(1).Select(t => t.name))));
                     Console.WriteLine("Pod hull: " + ship.parts[0].FindModelComponents<Renderer>().First(r => r.name == "hull").sharedMaterial.shader.name);
+                    var fairingModule = ship.parts[2].FindModuleImplementing<ModuleProceduralFairing>();
+                    fairingModule.SetOpacity(0.4f);
+                    Console.WriteLine("Fairing see-through: " + string.Join(", ", fairingModule.Panels.Select(p => p.go.name + " on " + p.go.GetComponent<Renderer>().sharedMaterial.shader.name)));
+                    fairingModule.SetOpacity(1f);
+                    Console.WriteLine("Fairing solid again: " + string.Join(", ", fairingModule.Panels.Select(p => p.go.name + " on " + p.go.GetComponent<Renderer>().sharedMaterial.shader.name)));
                     Console.WriteLine("== Flight");
                     host.LoadScene(GameScenes.FLIGHT);
-                    var vessel = host.LaunchVessel("Example", new[] { "Jebediah Kerman", "Bill Kerman", "Valentina Kerman" }.Select(n => new ProtoCrewMember(n)).ToArray(), "examplePod", "examplePod");
+                    var vessel = host.LaunchVessel("Example", new[] { "Jebediah Kerman", "Bill Kerman", "Valentina Kerman" }.Select(n => new ProtoCrewMember(n)).ToArray(), "examplePod", "examplePod", "exampleRcs");
                     host.Run(2f);
+                    Console.WriteLine("Shadow projection in flight: " + QualitySettings.shadowProjection);
+                    var thrusters = vessel.parts[2].FindModuleImplementing<ModuleRCS>();
+                    thrusters.thrustForces[0] = 1f;
+                    thrusters.thrustForces[1] = 0.3f;
+                    host.Run(1f);
+                    foreach (var nozzle in vessel.parts[2].FindModelComponents<Renderer>())
+                        Console.WriteLine("RCS " + nozzle.name + " _EmissiveColor=" + nozzle.sharedMaterial.GetColor("_EmissiveColor"));
                     Console.WriteLine("Vessel " + vessel.vesselName + ": " + string.Join(", ", vessel.parts.Select(p => p.partInfo.name)));
                     var pod = vessel.parts[0];
                     foreach (var renderer in pod.FindModelComponents<Renderer>())
@@ -119,6 +135,11 @@ namespace ShineFix.Example {
             File.WriteAllText(Path.Combine(folder, "exampleSeats.cfg"),
                 "PART\n{\n\tname = exampleSeats\n\ttitle = Example Seats\n\tCrewCapacity = 2\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/seats\n\t}\n"
                 + "\tMODULE\n\t{\n\t\tname = KerbalSeat\n\t\tseatPivotName = PivotLeft\n\t}\n\tMODULE\n\t{\n\t\tname = KerbalSeat\n\t\tseatPivotName = PivotRight\n\t}\n}\n");
+            File.WriteAllText(Path.Combine(folder, "exampleRcs.cfg"),
+                "PART\n{\n\tname = exampleRcs\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/rcs\n\t}\n\tMODULE\n\t{\n\t\tname = ModuleRCS\n\t}\n"
+                + "\tMODULE\n\t{\n\t\tname = FXModuleAnimateRCS\n\t\tanimationName = BrickEMM\n\t}\n\tMODULE\n\t{\n\t\tname = SharedRcsNozzleEmission\n\t}\n}\n");
+            File.WriteAllText(Path.Combine(folder, "exampleFairing.cfg"),
+                "PART\n{\n\tname = exampleFairing\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/fairing\n\t}\n\tMODULE\n\t{\n\t\tname = ModuleProceduralFairing\n\t}\n}\n");
             File.WriteAllText(Path.Combine(folder, "profiles.cfg"),
                 "SHINEFIX_PROFILE\n{\n\tname = ExampleHull\n\tpart = examplePod\n\trenderer = hull\n\tkind = part\n\tlegacyShader = KSP/Specular\n\tshininess = 0.8\n\tspecColor = #d0d8ff\n}\n"
                 + "SHINEFIX_PROFILE\n{\n\tname = ExampleGlass\n\tpart = examplePod\n\trenderer = window\n\tkind = glass\n\twholeGlass = true\n}\n");
@@ -136,6 +157,17 @@ namespace ShineFix.Example {
                 t.SetParent(seats.transform, false);
                 t.localPosition = new Vector3(x, 0.1f, 0);
             }
+            var rcs = Art.Model("ExampleParts/rcs");
+            rcs.AddComponent<Animation>().AddClip(new AnimationClip { name = "BrickEMM" }, "BrickEMM");
+            for (int i = 0; i < 2; ++i) {
+                var thruster = new GameObject("RCSthruster").transform;
+                thruster.SetParent(rcs.transform, false);
+                thruster.localPosition = new Vector3(i == 0 ? -0.3f : 0.3f, 0, 0);
+                Art.Renderer(thruster, "Nozzle" + (i + 1), host.Shaders["KSP/Emissive/Specular"], Vector3.zero, Vector3.one * 0.1f);
+            }
+            var fairing = Art.Model("ExampleParts/fairing");
+            Art.Renderer(fairing.transform, "panel1", host.Shaders["KSP/Bumped Specular (Mapped)"], Vector3.left, Vector3.one);
+            Art.Renderer(fairing.transform, "panel2", host.Shaders["KSP/Bumped Specular (Mapped)"], Vector3.right, Vector3.one);
             var cabin = Art.Model("ExampleParts/cabin");
             Art.Renderer(cabin.transform, "bulkhead", host.Shaders["KSP/Specular"], new Vector3(0, 0, 0.5f), new Vector3(1f, 1f, 0.05f));
             Art.Renderer(cabin.transform, "console", host.Shaders["KSP/Emissive/Specular"], new Vector3(0, -0.2f, -0.3f), new Vector3(0.5f, 0.2f, 0.2f));

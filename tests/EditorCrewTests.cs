@@ -70,15 +70,15 @@ namespace ShineFix.Tests {
         public void AFailedSeatBuildIsTriedAgainOnALaterRefresh() {
             using (var game = new Game("zzz_Deferred")) {
                 var host = Editor(game);
-                var body = PartLoader.getPartInfoByName("kerbalEVA").partPrefab.GetComponentInChildren<SkinnedMeshRenderer>(true);
-                body.enabled = false;
+                var skins = PartLoader.getPartInfoByName("kerbalEVA").partPrefab.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+                foreach (var skin in skins) skin.enabled = false;
                 var part = host.EditorShip("testSeats").parts[0];
                 host.AssignCrew(part, new ProtoCrewMember("Jebediah Kerman"));
                 host.Frames(2);
                 Assert.True(game.Logged("Editor external seat Jebediah Kerman"));
                 Assert.Null(Figure(part, "Pivot1"));
 
-                body.enabled = true;
+                foreach (var skin in skins) skin.enabled = true;
                 host.Frames(2);
                 Assert.Equal("ShineFix external seat Jebediah Kerman", Figure(part, "Pivot1").name);
             }

@@ -253,6 +253,14 @@ public partial class GameDatabase {
     // read from; null until first asked for.
     string configRoot;
     List<ConfigNode> configNodes;
+    readonly Dictionary<ConfigNode, string> configUrls = new Dictionary<ConfigNode, string>();
+
+    /// <summary>Every top-level node of that name with its url: the file's path under GameData without ".cfg", then the node's name value.</summary>
+    public UrlDir.UrlConfig[] GetConfigs(string typeName) {
+        List<UrlDir.UrlConfig> result = new List<UrlDir.UrlConfig>();
+        foreach (ConfigNode n in GetConfigNodes(typeName)) result.Add(new UrlDir.UrlConfig { config = n, type = n.name, name = n.GetValue("name") ?? n.name, url = configUrls[n] });
+        return result.ToArray();
+    }
 
     // Every top-level node of that name in every .cfg file, in load order. Files are read on the
     // first call and again when KSPUtil.ApplicationRootPath changes or Reload is called.
@@ -281,9 +289,12 @@ public partial class GameDatabase {
         }
         files.Sort((a, b) => string.CompareOrdinal(a.Key, b.Key));
         List<ConfigNode> loaded = new List<ConfigNode>();
+        configUrls.Clear();
         foreach (KeyValuePair<string, string> file in files) {
             ConfigNode content = ConfigNode.Load(file.Value);
-            if (content != null) loaded.AddRange(content.nodes);
+            if (content == null) continue;
+            loaded.AddRange(content.nodes);
+            foreach (ConfigNode n in content.nodes) configUrls[n] = file.Key.Substring(0, file.Key.Length - 4) + "/" + (n.GetValue("name") ?? n.name);
         }
         configNodes = loaded;
         configRoot = KSPUtil.ApplicationRootPath;
@@ -296,4 +307,11 @@ public partial class GameDatabase {
     public readonly Dictionary<string, UnityEngine.GameObject> models = new Dictionary<string, UnityEngine.GameObject>();
     public UnityEngine.Texture2D GetTexture(string url, bool asNormalMap) { return url != null && textures.TryGetValue(url, out var t) && t ? t : null; }
     public UnityEngine.GameObject GetModelPrefab(string url) { return url != null && models.TryGetValue(url, out var m) && m ? m : null; }
+}
+
+public static class UrlDir {
+    public class UrlConfig {
+        public string name, type, url;
+        public ConfigNode config;
+    }
 }

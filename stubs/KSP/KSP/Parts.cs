@@ -271,12 +271,22 @@ public class ModuleSeeThroughObject : PartModule {
     }
 }
 
+/// <summary>A procedural fairing: its panels are the model's objects named panel*, faded together by the editor.</summary>
 public class ModuleProceduralFairing : PartModule {
     public List<ProceduralFairings.FairingPanel> Panels = new List<ProceduralFairings.FairingPanel>();
+    private void Awake() { GameEvents.onVariantApplied.Add(onVariantApplied); }
+    private void OnDestroy() { GameEvents.onVariantApplied.Remove(onVariantApplied); }
+    public override void OnStart(StartState state) {
+        Panels = part.transform.GetComponentsInChildren<MeshRenderer>(true).Where(r => r.name.StartsWith("panel", StringComparison.OrdinalIgnoreCase))
+            .Select(r => new ProceduralFairings.FairingPanel(r.gameObject)).ToList();
+    }
+    /// <summary>The editor makes the fairing see-through (or solid again at 1).</summary>
+    public void SetOpacity(float opacity) { foreach (var panel in Panels) panel.SetOpacity(opacity); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void onVariantApplied(Part part, PartVariant variant) {
-        if (part != this.part) return;
-        foreach (var panel in Panels) if (panel.go != null) foreach (var r in panel.go.GetComponentsInChildren<MeshRenderer>(true)) r.sharedMaterials = variant.Materials.Count > 0 ? new[] { variant.Materials[0] } : r.sharedMaterials;
+        if (part != this.part || variant == null) return;
+        foreach (var panel in Panels)
+            if (panel.go != null && variant.Materials.Count > 0) panel.go.GetComponent<MeshRenderer>().sharedMaterial = variant.Materials[0];
     }
 }
 
