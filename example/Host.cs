@@ -36,9 +36,12 @@ namespace ShineFix.Example {
             ("Standard (Specular setup)", new[] { "_MainTex", "_Color", "_SpecColor", "_SpecGlossMap", "_Glossiness", "_GlossMapScale", "_BumpMap", "_EmissionColor", "_EmissionMap", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" }),
         };
 
+        /// <summary>The stand-in mods' assemblies, loaded as KSP loads a mod's plug-ins when its folder is in GameData.</summary>
+        private static readonly (string folder, string assembly)[] Mods = { ("ThroughTheEyes", "ThroughTheEyes"), ("FreeIva", "FreeIva") };
+
         public Host(string root, params Assembly[] plugins) {
             Root = root;
-            this.plugins = plugins;
+            this.plugins = plugins.Concat(Mods.Where(m => System.IO.Directory.Exists(System.IO.Path.Combine(root, "GameData", m.folder))).Select(m => Assembly.Load(m.assembly))).ToArray();
             EngineLoop.Reset();
             ResetGame();
             Application.logMessageReceived += OnLog;
@@ -234,7 +237,8 @@ namespace ShineFix.Example {
 
         /// <summary>Puts a vessel of the named parts, stacked along y, into flight as the active vessel; crew sit in the first crewed parts.</summary>
         public Vessel LaunchVessel(string vesselName, params string[] partNames) { return LaunchVessel(vesselName, new ProtoCrewMember[0], partNames); }
-        public Vessel LaunchVessel(string vesselName, ProtoCrewMember[] crew, params string[] partNames) {
+        public Vessel LaunchVessel(string vesselName, ProtoCrewMember[] crew, params string[] partNames) { return Launch(vesselName, crew, partNames, null); }
+        private Vessel Launch(string vesselName, ProtoCrewMember[] crew, string[] partNames, Action<Vessel> prepare) {
             var root = new GameObject(vesselName);
             var vessel = root.AddComponent<Vessel>();
             vessel.vesselName = vesselName;
@@ -244,6 +248,7 @@ namespace ShineFix.Example {
                 part.transform.SetParent(root.transform, false);
                 part.transform.localPosition = new Vector3(0, -2f * i, 0);
                 part.vessel = vessel;
+                part.Rigidbody = part.gameObject.AddComponent<Rigidbody>();
                 foreach (var module in part.Modules) module.vessel = vessel;
                 if (previous != null) {
                     part.parent = previous;
@@ -262,6 +267,7 @@ namespace ShineFix.Example {
                 foreach (var module in part.Modules) module.OnStart(PartModule.StartState.Flying);
             foreach (var part in vessel.parts)
                 foreach (var module in part.Modules) module.OnStartFinished(PartModule.StartState.Flying);
+            prepare?.Invoke(vessel);
             FlightGlobals.VesselsLoaded.Add(vessel);
             FlightGlobals.ActiveVessel = vessel;
             vessel.SpawnCrew();
@@ -295,13 +301,13 @@ namespace ShineFix.Example {
 
         /// <summary>Puts a kerbal on EVA as the active vessel: a vessel of one EVA part.</summary>
         public KerbalEVA LaunchEva(string partName, ProtoCrewMember crew) {
-            var vessel = LaunchVessel(crew.name, partName);
-            vessel.isEVA = true;
-            vessel.LandedOrSplashed = vessel.Landed = true;
-            vessel.evaController = vessel.rootPart.GetComponent<KerbalEVA>();
-            vessel.evaController.AvatarTexture = new RenderTexture(128, 128, 24) { name = crew.name + " avatar" };
-            vessel.rootPart.protoModuleCrew.Add(crew);
-            return vessel.evaController;
+            return Launch(crew.name, new ProtoCrewMember[0], new[] { partName }, vessel => {
+                vessel.isEVA = true;
+                vessel.LandedOrSplashed = vessel.Landed = true;
+                vessel.evaController = vessel.rootPart.GetComponent<KerbalEVA>();
+                vessel.evaController.AvatarTexture = new RenderTexture(128, 128, 24) { name = crew.name + " avatar" };
+                vessel.rootPart.protoModuleCrew.Add(crew);
+            }).evaController;
         }
 
         /// <summary>Runs frames of 1/60 s.</summary>

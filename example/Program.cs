@@ -101,7 +101,27 @@ namespace ShineFix.Example {
                         CameraManager.Instance.SetCameraFlight();
                         host.Run(1f);
                     }
+                    Console.WriteLine("== EVA");
+                    var eva = host.LaunchEva("kerbalEVA", new ProtoCrewMember("Bob Kerman"));
+                    host.Frames(5);
+                    var firstPerson = FirstPerson.FirstPersonEVA.instance;
+                    if (firstPerson != null) {
+                        firstPerson.fpCameraManager.SetFirstPersonCameraSettings(eva);
+                        host.Frames(1);
+                    }
+                    Console.WriteLine("First person: " + (firstPerson != null) + ", mouse look " + CameraMouseLook.MouseLocked);
+                    var heading = eva.transform.rotation.eulerAngles.y;
+                    Input.Press(KeyCode.A);
+                    host.Run(0.5f);
+                    Input.Release(KeyCode.A);
+                    Console.WriteLine("Left key held 0.5 s: heading " + heading.ToString("F1") + " -> " + eva.transform.rotation.eulerAngles.y.ToString("F1") + ", moved " + eva.transform.position.ToString("F2"));
+                    Input.SetAxis("Mouse X", 4f);
+                    host.Frames(1);
+                    Input.SetAxis("Mouse X", 0f);
+                    host.Frames(1);
+                    Console.WriteLine("Mouse moved right: heading " + eva.transform.rotation.eulerAngles.y.ToString("F1"));
                     Console.WriteLine("== Crew transfer");
+                    FlightGlobals.ActiveVessel = vessel;
                     var jeb = vessel.GetVesselCrew().First(c => c.name == "Jebediah Kerman");
                     var before = vessel.GetVesselCrew().ToDictionary(c => c, c => c.KerbalRef);
                     CrewTransfer.Create(vessel.parts[0], jeb).Transfer(vessel.parts[1]);

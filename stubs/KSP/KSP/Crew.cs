@@ -228,28 +228,76 @@ public class KerbalAnimationManager {
     public KerbalAnimationState idle, walkFwd, walkBack, run, strafeLeft, strafeRight, suspendedIdle, ladderIdle, ladderClimb, ladderDescend, seatIdle;
 }
 
+/// <summary>
+/// The EVA kerbal: its state machine is set up when it starts, and each fixed update it reads the
+/// EVA keys (HandleMovementInput), turns toward its target heading (UpdateHeading) and holds or
+/// frees its anchor (AnchorUpdate). With EVA_ROTATE_ON_MOVE, the left and right keys turn the
+/// kerbal; without it they move it sideways.
+/// </summary>
 public class KerbalEVA : PartModule {
     public KerbalFSM fsm;
     public KFSMState st_idle_gr, st_idle_b_gr, st_walk_acd, st_walk_fps, st_run_acd, st_run_fps, st_bound_gr_acd, st_bound_gr_fps, st_heading_acquire, st_swim_idle, st_swim_fwd, st_bound_fl, st_idle_fl;
     public KFSMEvent On_bound_fall, On_bound_land;
     public KerbalAnimationManager Animations;
-    public bool JetpackDeployed, OnALadder, isRagdoll, CharacterFrameMode, CharacterFrameModeToggle;
+    public bool JetpackDeployed, OnALadder, isRagdoll, CharacterFrameMode, CharacterFrameModeToggle, anchored;
     public Vector3 fUp = Vector3.up;
+    public float walkSpeed = 0.8f, runSpeed = 2.2f, ladderClimbSpeed = 0.6f, turnRate = 90f;
     public Transform helmetTransform, neckRingTransform, JetpackTransform, BackpackTransform, BackpackStTransform, StorageTransform, StorageSlimTransform, ChuteJetpackTransform, ChuteStTransform, ChuteContainerTransform;
-    public float walkSpeed = 0.8f, runSpeed = 2.2f, ladderClimbSpeed = 0.6f;
     public RenderTexture AvatarTexture;
     private KerbalPortrait portrait;
     private Camera kerbalPortraitCamera;
-    private Vector3 tgtFwd, tgtUp, packTgtRPos, cmdRot;
+    private Vector3 tgtFwd, tgtUp, packTgtRPos, cmdRot, moveDirection;
     private float deltaHdg;
     private bool manualAxisControl;
+    private void Start() {
+        fsm = new KerbalFSM();
+        st_idle_gr = new KFSMState("Idle (Grounded)"); st_idle_b_gr = new KFSMState("Idle (Grounded, bound)");
+        st_walk_acd = new KFSMState("Walk (Arcade)"); st_walk_fps = new KFSMState("Walk (FPS)"); st_run_acd = new KFSMState("Run (Arcade)"); st_run_fps = new KFSMState("Run (FPS)");
+        st_bound_gr_acd = new KFSMState("Bound (Arcade)"); st_bound_gr_fps = new KFSMState("Bound (FPS)"); st_heading_acquire = new KFSMState("Heading acquire");
+        st_swim_idle = new KFSMState("Swim (Idle)"); st_swim_fwd = new KFSMState("Swim (fwd)"); st_bound_fl = new KFSMState("Bound (Floating)"); st_idle_fl = new KFSMState("Idle (Floating)");
+        On_bound_fall = new KFSMEvent("Bound fall") { GoToStateOnEvent = st_bound_fl };
+        On_bound_land = new KFSMEvent("Bound land") { GoToStateOnEvent = st_idle_gr };
+        tgtFwd = transform.forward; tgtUp = transform.up;
+        if (kerbalPortraitCamera == null) kerbalPortraitCamera = GetComponentInChildren<Camera>(true);
+        fsm.StartFSM(st_idle_gr);
+    }
+    private void FixedUpdate() {
+        if (fsm == null || !fsm.Started || vessel == null || vessel != FlightGlobals.ActiveVessel) return;
+        HandleMovementInput();
+        UpdateHeading();
+        AnchorUpdate();
+        transform.position += moveDirection * Time.fixedDeltaTime;
+    }
+    private static float Key(KeyBinding key) { return key.GetKey() ? 1f : 0f; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void HandleMovementInput() { }
+    private void HandleMovementInput() {
+        bool locked = FlightDriver.Pause || InputLockManager.IsLocked(ControlTypes.EVA_INPUT);
+        float forward = locked ? 0f : Key(GameSettings.EVA_forward) - Key(GameSettings.EVA_back);
+        float side = locked ? 0f : Key(GameSettings.EVA_right) - Key(GameSettings.EVA_left);
+        tgtUp = fUp;
+        if (GameSettings.EVA_ROTATE_ON_MOVE && side != 0f) {
+            tgtFwd = Quaternion.AngleAxis(side * turnRate * Time.fixedDeltaTime, fUp) * transform.forward;
+            side = 0f;
+        }
+        var move = transform.forward * forward + transform.right * side;
+        moveDirection = move.sqrMagnitude > 0f ? move.normalized * walkSpeed : Vector3.zero;
+        if (fsm.CurrentState == st_idle_gr || fsm.CurrentState == st_walk_fps || fsm.CurrentState == st_walk_acd)
+            fsm.CurrentState = moveDirection == Vector3.zero ? st_idle_gr : CharacterFrameMode ? st_walk_fps : st_walk_acd;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateHeading() { }
+    private void UpdateHeading() {
+        deltaHdg = Vector3.SignedAngle(Vector3.ProjectOnPlane(transform.forward, fUp), Vector3.ProjectOnPlane(tgtFwd, fUp), fUp);
+        float step = Mathf.Clamp(deltaHdg, -turnRate * Time.fixedDeltaTime, turnRate * Time.fixedDeltaTime);
+        if (Mathf.Abs(step) > 0.0001f) transform.rotation = Quaternion.AngleAxis(step, fUp) * transform.rotation;
+        if (part != null && part.Rigidbody != null) part.Rigidbody.angularVelocity = fUp * (step * Mathf.Deg2Rad / Time.fixedDeltaTime);
+    }
+    /// <summary>An idle kerbal is anchored in place; moving frees it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void AnchorUpdate() { }
-    private void RemoveRBAnchor() { }
+    private void AnchorUpdate() {
+        if (fsm.CurrentState == st_idle_gr || fsm.CurrentState == st_idle_b_gr) anchored = true;
+        else RemoveRBAnchor();
+    }
+    private void RemoveRBAnchor() { anchored = false; }
 }
 
 /// <summary>An external seat: once the vessel has started, it boards the first crew member of its part.</summary>

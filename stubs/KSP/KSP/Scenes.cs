@@ -31,6 +31,13 @@ public class InternalCamera : MonoBehaviour {
     public float maxRot = 80f, maxPitch = 80f, minPitch = -80f;
     private float currentRot, currentPitch;
     private void Awake() { Instance = this; }
+    public float sensitivity = 5f;
+    /// <summary>Turns the view by a mouse movement, within the yaw and pitch limits.</summary>
+    public void MouseLook(float dx, float dy) {
+        currentRot = Mathf.Clamp(currentRot + dx * sensitivity, -maxRot, maxRot);
+        currentPitch = Mathf.Clamp(currentPitch + dy * sensitivity, minPitch, maxPitch);
+        UpdateState();
+    }
     /// <summary>Turns the camera to its current yaw and pitch.</summary>
     public void UpdateState() { transform.localRotation = Quaternion.AngleAxis(currentRot, Vector3.up) * Quaternion.AngleAxis(-currentPitch, Vector3.right); }
 }

@@ -166,6 +166,10 @@ namespace UnityEngine {
         public static bool GetKey(KeyCode key) { return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return pressFrame == Time.frameCount && pressedAt.Contains(key); }
         public static bool GetMouseButton(int button) { return held.Contains(KeyCode.Mouse0 + button); }
+        private static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
+        /// <summary>Sets an input axis ("Mouse X", "Mouse Y") as the player's mouse would, until changed.</summary>
+        public static void SetAxis(string name, float value) { axes[name] = value; }
+        public static float GetAxis(string name) { return axes.TryGetValue(name, out var v) ? v : 0f; }
     }
 
     public class GUIStyleState { public Color textColor = Color.white; public Texture2D background; }
