@@ -37,7 +37,7 @@ namespace ShineFix.Example {
         };
 
         /// <summary>The stand-in mods' assemblies, loaded as KSP loads a mod's plug-ins when its folder is in GameData.</summary>
-        private static readonly (string folder, string assembly)[] Mods = { ("ThroughTheEyes", "ThroughTheEyes"), ("FreeIva", "FreeIva") };
+        private static readonly (string folder, string assembly)[] Mods = { ("ThroughTheEyes", "ThroughTheEyes"), ("FreeIva", "FreeIva"), ("KIS", "KIS"), ("Firespitter", "Firespitter"), ("000_TexturesUnlimited", "TexturesUnlimited") };
 
         public Host(string root, params Assembly[] plugins) {
             Root = root;

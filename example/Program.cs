@@ -120,6 +120,11 @@ namespace ShineFix.Example {
                     Input.SetAxis("Mouse X", 0f);
                     host.Frames(1);
                     Console.WriteLine("Mouse moved right: heading " + eva.transform.rotation.eulerAngles.y.ToString("F1"));
+                    var cap = new KIS.KIS_Item(PartLoader.getPartInfoByName("khCap"), eva);
+                    cap.Equip(KIS.KIS_Item.ActorType.Player);
+                    var capMaterial = cap.equippedGameObj.GetComponentInChildren<Renderer>().sharedMaterial;
+                    Console.WriteLine("KIS prop worn: " + capMaterial.name + " on " + capMaterial.shader.name);
+                    cap.Unequip(KIS.KIS_Item.ActorType.Player);
                     Console.WriteLine("== Crew transfer");
                     FlightGlobals.ActiveVessel = vessel;
                     var jeb = vessel.GetVesselCrew().First(c => c.name == "Jebediah Kerman");
@@ -147,6 +152,10 @@ namespace ShineFix.Example {
 
         /// <summary>The example's own part, written into the KSP folder as a mod would ship it.</summary>
         private static void WriteParts(string root) {
+            var props = Path.Combine(root, "GameData/KerbalHacks/KISProps");
+            Directory.CreateDirectory(props);
+            File.WriteAllText(Path.Combine(props, "khCap.cfg"), "PART\n{\n\tname = khCap\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/cap\n\t}\n}\n"
+                + "SHINEFIX_PROFILE\n{\n\tname = ExampleProp\n\tpart = khCap\n\tkind = part\n\tlegacyShader = KSP/Specular\n}\n");
             var folder = Path.Combine(root, "GameData/ExampleParts");
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "examplePod.cfg"),
@@ -188,6 +197,7 @@ namespace ShineFix.Example {
             var fairing = Art.Model("ExampleParts/fairing");
             Art.Renderer(fairing.transform, "panel1", host.Shaders["KSP/Bumped Specular (Mapped)"], Vector3.left, Vector3.one);
             Art.Renderer(fairing.transform, "panel2", host.Shaders["KSP/Bumped Specular (Mapped)"], Vector3.right, Vector3.one);
+            Art.Renderer(Art.Model("ExampleParts/cap").transform, "cap", host.Shaders["KSP/Diffuse"], Vector3.zero, Vector3.one * 0.3f);
             var cabin = Art.Model("ExampleParts/cabin");
             Art.Renderer(cabin.transform, "bulkhead", host.Shaders["KSP/Specular"], new Vector3(0, 0, 0.5f), new Vector3(1f, 1f, 0.05f));
             Art.Renderer(cabin.transform, "console", host.Shaders["KSP/Emissive/Specular"], new Vector3(0, -0.2f, -0.3f), new Vector3(0.5f, 0.2f, 0.2f));

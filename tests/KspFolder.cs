@@ -32,13 +32,14 @@ namespace ShineFix.Tests {
             GameDatabase.Instance.Reload();
         }
 
-        /// <summary>Settings.Needs caches each mod's presence, and the first-person API its lookup, for the life of the process, as KSP never changes GameData while it runs.</summary>
+        /// <summary>Settings.Needs caches each mod's presence, and the first-person API and the fairing fade their lookups, for the life of the process, as KSP never changes GameData while it runs.</summary>
         internal static void ForgetInstalledMods() {
             var settings = typeof(Runtime).Assembly.GetType("ShineFix.Settings");
             var flags = BindingFlags.Static | BindingFlags.NonPublic;
             ((System.Collections.IDictionary)settings.GetField("installedMods", flags).GetValue(null)).Clear();
             settings.GetField("integrationFiles", flags).SetValue(null, null);
             typeof(Runtime).Assembly.GetType("ShineFix.ThroughTheEyesControlApi").GetField("attempted", flags).SetValue(null, false);
+            typeof(FairingEditorFade).GetField("lookedUpMetallicFade", flags).SetValue(null, false);
         }
 
         public void Dispose() {
