@@ -134,9 +134,17 @@ namespace ShineFix.Example {
                     copy.name = "model";
                     copy.SetActive(true);
                 }
-                foreach (var node in config.GetNodes("MODULE"))
-                    if (node.GetValue("name") == "InternalSeat")
+                foreach (var node in config.GetNodes("MODULE")) {
+                    if (node.GetValue("name") == "InternalSeat") {
                         model.seats.Add(new InternalSeat { seatTransformName = node.GetValue("seatTransformName") ?? "", allowCrewHelmet = node.GetValue("allowCrewHelmet") != "false" });
+                        continue;
+                    }
+                    var type = FindType(node.GetValue("name"));
+                    if (type == null || !typeof(InternalModule).IsAssignableFrom(type)) { Log.Add("Warning: unknown internal module " + node.GetValue("name") + " in " + model.internalName); continue; }
+                    var module = (InternalModule)prefab.AddComponent(type);
+                    module.internalModel = model;
+                    module.OnLoad(node);
+                }
                 model.Initialize();
                 PartLoader.internalParts.Add(model);
             }

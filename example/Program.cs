@@ -127,12 +127,34 @@ namespace ShineFix.Example {
                     cap.Unequip(KIS.KIS_Item.ActorType.Player);
                     Console.WriteLine("== Crew transfer");
                     FlightGlobals.ActiveVessel = vessel;
+                    CameraManager.Instance.SetCameraFlight();
                     var jeb = vessel.GetVesselCrew().First(c => c.name == "Jebediah Kerman");
                     var before = vessel.GetVesselCrew().ToDictionary(c => c, c => c.KerbalRef);
                     CrewTransfer.Create(vessel.parts[0], jeb).Transfer(vessel.parts[1]);
                     host.Frames(3);
                     foreach (var crew in vessel.GetVesselCrew())
                         Console.WriteLine("  " + crew.name + " in part " + (vessel.parts.IndexOf(crew.KerbalRef.InPart) + 1) + ": " + (crew.KerbalRef == before[crew] ? "kerbal kept" : "kerbal spawned"));
+                    var addon = FreeIva.KerbalIvaAddon.Instance;
+                    if (addon != null) {
+                        Console.WriteLine("== FreeIva");
+                        CameraManager.Instance.SetCameraIVA();
+                        host.Frames(1);
+                        foreach (var hatch in vessel.parts.Take(2).SelectMany(p => FreeIva.InternalModuleFreeIva.GetForModel(p.internalModel).Hatches)) hatch.RefreshConnection();
+                        addon.ActiveKerbal = vessel.parts[0].protoModuleCrew[0];
+                        addon.Unbuckle();
+                        host.Frames(2);
+                        Console.WriteLine(addon.ActiveKerbal.name + " unbuckled: session " + Runtime.FreeIvaSessionActive + ", block " + string.Join(", ", vessel.parts.Where(p => Runtime.InFreeIvaBlock(p.internalModel)).Select(p => "part " + (vessel.parts.IndexOf(p) + 1))));
+                        var bridge = UnityEngine.Object.FindObjectOfType<ShineFixFreeIva.Bridge>();
+                        Input.Press(KeyCode.W);
+                        host.Frames(3);
+                        Console.WriteLine("Walking: avatar " + bridge.AvatarRoot?.name + " plays " + bridge.AvatarAnimation);
+                        Input.Release(KeyCode.W);
+                        host.Frames(3);
+                        Console.WriteLine("Still: avatar plays " + bridge.AvatarAnimation);
+                        addon.BuckleInternal();
+                        host.Frames(1);
+                        Console.WriteLine("Buckled: session " + Runtime.FreeIvaSessionActive);
+                    }
 
                 }
                 return 0;
@@ -160,7 +182,7 @@ namespace ShineFix.Example {
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "examplePod.cfg"),
                 "PART\n{\n\tname = examplePod\n\ttitle = Example Pod\n\tCrewCapacity = 2\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/pod\n\t}\n\tINTERNAL\n\t{\n\t\tname = exampleCabin\n\t}\n}\n"
-                + "INTERNAL\n{\n\tname = exampleCabin\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/cabin\n\t}\n\tMODULE\n\t{\n\t\tname = InternalSeat\n\t\tseatTransformName = Seat\n\t}\n\tMODULE\n\t{\n\t\tname = InternalSeat\n\t\tseatTransformName = Seat2\n\t}\n}\n");
+                + "INTERNAL\n{\n\tname = exampleCabin\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/cabin\n\t}\n\tMODULE\n\t{\n\t\tname = InternalSeat\n\t\tseatTransformName = Seat\n\t}\n\tMODULE\n\t{\n\t\tname = InternalSeat\n\t\tseatTransformName = Seat2\n\t}\n\tMODULE\n\t{\n\t\tname = InternalModuleFreeIva\n\t\tHATCH\n\t\t{\n\t\t\tattachNodeId = top\n\t\t}\n\t\tHATCH\n\t\t{\n\t\t\tattachNodeId = bottom\n\t\t}\n\t}\n}\n");
             File.WriteAllText(Path.Combine(folder, "exampleSeats.cfg"),
                 "PART\n{\n\tname = exampleSeats\n\ttitle = Example Seats\n\tCrewCapacity = 2\n\tMODEL\n\t{\n\t\tmodel = ExampleParts/seats\n\t}\n"
                 + "\tMODULE\n\t{\n\t\tname = KerbalSeat\n\t\tseatPivotName = PivotLeft\n\t}\n\tMODULE\n\t{\n\t\tname = KerbalSeat\n\t\tseatPivotName = PivotRight\n\t}\n}\n");

@@ -1,42 +1,78 @@
 // Stand-in for the FreeIva mod (assembly FreeIva): the members the ShineFix bridge calls, written
-// from the bridge's calls (not copied from FreeIva). A kerbal buckles and unbuckles, moves between
-// internal models, and hatches open, close and connect to the facing hatch of an attached part.
+// from the bridge's calls (not copied from FreeIva). In IVA, the kerbal unbuckles into a body that
+// walks with the EVA keys through its part's interior; hatches open and close and connect to the
+// facing hatch of the attached part; the kerbal moves between internal models and buckles again.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace FreeIva {
-    /// <summary>The unbuckled kerbal's body.</summary>
+    /// <summary>The unbuckled kerbal's body: it walks (or runs with shift) relative to where its camera anchor looks.</summary>
     public class KerbalIvaController : MonoBehaviour {
         public ProtoCrewMember ActiveKerbal;
         public bool WearingHelmet, IsOnLadder, relativeMovement = true;
+        public float walkSpeed = 0.8f, runSpeed = 2.2f;
         public Transform CameraAnchor;
         public Rigidbody KerbalRigidbody;
         public bool UseRelativeMovement() { return relativeMovement; }
+        private void FixedUpdate() {
+            float forward = (Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f);
+            float side = (Input.GetKey(KeyCode.D) ? 1f : 0f) - (Input.GetKey(KeyCode.A) ? 1f : 0f);
+            float speed = Input.GetKey(KeyCode.LeftShift) ? runSpeed : walkSpeed;
+            var look = CameraAnchor == null ? transform : CameraAnchor;
+            var flat = Vector3.ProjectOnPlane(look.forward, transform.up).normalized;
+            var right = Vector3.Cross(transform.up, flat);
+            KerbalRigidbody.velocity = IsOnLadder ? transform.up * forward * speed : (flat * forward + right * side) * speed;
+            transform.position += KerbalRigidbody.velocity * Time.fixedDeltaTime;
+        }
     }
 
+    [KSPAddon(KSPAddon.Startup.Flight, false)]
     public class KerbalIvaAddon : MonoBehaviour {
         public static KerbalIvaAddon Instance;
         public bool buckled = true;
         public KerbalIvaController KerbalIva;
+        /// <summary>The kerbal whose IVA view is shown; the player picks it as KSP's IVA camera does.</summary>
         public ProtoCrewMember ActiveKerbal;
-        private void Awake() { Instance = this; }
-        private void OnDestroy() { if (Instance == this) Instance = null; }
-        /// <summary>Leaves the seat: the crew member's body appears in its current interior.</summary>
+        private CameraManager.CameraMode lastMode;
+        private void Awake() {
+            Instance = this;
+            var body = new GameObject("KerbalIva");
+            body.SetActive(false);
+            KerbalIva = body.AddComponent<KerbalIvaController>();
+            KerbalIva.KerbalRigidbody = body.AddComponent<Rigidbody>();
+            KerbalIva.CameraAnchor = new GameObject("CameraAnchor").transform;
+            KerbalIva.CameraAnchor.SetParent(body.transform, false);
+            KerbalIva.CameraAnchor.localPosition = new Vector3(0, 0.6f, 0);
+            GameEvents.onVesselChange.Add(OnVesselChange);
+        }
+        private void OnDestroy() {
+            GameEvents.onVesselChange.Remove(OnVesselChange);
+            if (KerbalIva != null) Destroy(KerbalIva.gameObject);
+            if (Instance == this) Instance = null;
+        }
+        private void Update() {
+            var mode = CameraManager.Instance == null ? CameraManager.CameraMode.Flight : CameraManager.Instance.currentCameraMode;
+            if (mode != lastMode) { lastMode = mode; OnCameraChange(mode); }
+        }
+        /// <summary>Leaves the seat: the body stands where the kerbal sat, in its part's interior.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Unbuckle() {
-            if (!buckled || ActiveKerbal == null || KerbalIva == null) return;
+            var kerbal = ActiveKerbal == null ? null : ActiveKerbal.KerbalRef;
+            if (!buckled || kerbal == null || kerbal.InPart == null) return;
             buckled = false;
             KerbalIva.ActiveKerbal = ActiveKerbal;
+            KerbalIva.transform.SetPositionAndRotation(kerbal.transform.position, kerbal.transform.rotation);
             KerbalIva.gameObject.SetActive(true);
+            FreeIva.SetCurrentPart(kerbal.InPart);
         }
         /// <summary>Sits back down: the body is put away.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void BuckleInternal() {
             if (buckled) return;
             buckled = true;
-            if (KerbalIva != null) KerbalIva.gameObject.SetActive(false);
+            KerbalIva.gameObject.SetActive(false);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnCameraChange(CameraManager.CameraMode mode) { if (mode != CameraManager.CameraMode.IVA) BuckleInternal(); }
@@ -47,7 +83,7 @@ namespace FreeIva {
     public class FreeIva : MonoBehaviour {
         public static InternalModuleFreeIva CurrentInternalModuleFreeIva;
         public static Part CurrentPart;
-        /// <summary>Moves the unbuckled kerbal into the part's interior.</summary>
+        /// <summary>The body has walked into the part's interior.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SetCurrentPart(Part part) {
             CurrentPart = part;
@@ -55,14 +91,24 @@ namespace FreeIva {
         }
     }
 
-    public class InternalModuleFreeIva : MonoBehaviour {
+    /// <summary>FreeIva's module on an internal model: its hatches come from the HATCH nodes of its config.</summary>
+    public class InternalModuleFreeIva : InternalModule {
         private static readonly List<InternalModuleFreeIva> all = new List<InternalModuleFreeIva>();
-        public InternalModel internalModel, SecondaryInternalModel;
+        public InternalModel SecondaryInternalModel;
         public List<FreeIvaHatch> Hatches = new List<FreeIvaHatch>();
+        public override void OnLoad(ConfigNode node) {
+            foreach (var hatchNode in node.GetNodes("HATCH")) {
+                var hatch = new GameObject("hatch " + hatchNode.GetValue("attachNodeId")).AddComponent<FreeIvaHatch>();
+                hatch.transform.SetParent(transform, false);
+                hatch.attachNodeId = hatchNode.GetValue("attachNodeId") ?? "";
+                hatch.internalModel = internalModel;
+                Hatches.Add(hatch);
+            }
+        }
         private void Awake() { all.Add(this); if (internalModel == null) internalModel = GetComponent<InternalModel>(); }
         private void OnDestroy() { all.Remove(this); }
         public static InternalModuleFreeIva GetForModel(InternalModel model) { return model == null ? null : all.FirstOrDefault(m => m != null && m.internalModel == model); }
-        /// <summary>Finds the model's hatches and refreshes their connections.</summary>
+        /// <summary>Finds the model's hatches again and refreshes their connections.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RefreshInternals() {
             Hatches = internalModel == null ? new List<FreeIvaHatch>() : internalModel.GetComponentsInChildren<FreeIvaHatch>(true).ToList();
@@ -70,17 +116,15 @@ namespace FreeIva {
         }
     }
 
-    public class FreeIvaHatch : MonoBehaviour {
-        public InternalModel internalModel;
+    public class FreeIvaHatch : InternalModule {
         /// <summary>The attach node of the part that this hatch faces; the hatch connects through it.</summary>
         public string attachNodeId = "";
         public bool IsOpen;
         private FreeIvaHatch _connectedHatch;
         public FreeIvaHatch ConnectedHatch { get { return _connectedHatch; } }
-        private void Awake() { if (internalModel == null) internalModel = GetComponentInParent<InternalModel>(); }
         /// <summary>
-        /// Connects to the hatch of the attached part that faces back through the same attach
-        /// node, or to nothing when that part is gone or has no such hatch.
+        /// Connects to the hatch of the part attached at this hatch's node that faces back through
+        /// that part's node, or to nothing when no part is attached there or it has no such hatch.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RefreshConnection() {

@@ -55,6 +55,13 @@ public class InternalSpace : MonoBehaviour {
     private void Awake() { Instance = this; }
 }
 
+/// <summary>A module of an internal model, loaded from the INTERNAL config's MODULE node.</summary>
+public class InternalModule : MonoBehaviour {
+    public InternalProp internalProp;
+    public InternalModel internalModel;
+    public virtual void OnLoad(ConfigNode node) { }
+}
+
 public class InternalProp : MonoBehaviour {
     public string propName = "";
     public InternalModel internalModel;
