@@ -60,11 +60,7 @@ namespace ShineFix.Tests {
         [Fact]
         public void AFailedLocalRefreshRebuildsOnlyTheDestinationInteriorAFrameLater() {
             using (var game = new Game("zzz_Deferred")) {
-                Parts.WritePod(game.Folder, internalName: "testCabin", crewCapacity: 3);
-                game.Folder.Write("GameData/TestParts/cabin.cfg", Parts.Cabin);
-                var host = game.Start();
-                Parts.PodArt(host);
-                Parts.CabinArt(host);
+                var host = Parts.StartWithCabin(game, 3);
                 host.LoadScene(GameScenes.MAINMENU);
                 host.LoadScene(GameScenes.FLIGHT);
                 var vessel = host.LaunchVessel("Test", new[] { "Val", "Bob", "Bill", "Jeb" }.Select(n => new ProtoCrewMember(n)).ToArray(), "testPod", "testPod");
@@ -108,11 +104,7 @@ namespace ShineFix.Tests {
         [Fact]
         public void OneFailureTurnsStagingOff() {
             using (var game = new Game("zzz_Deferred")) {
-                Parts.WritePod(game.Folder, internalName: "testCabin");
-                game.Folder.Write("GameData/TestParts/cabin.cfg", Parts.Cabin);
-                var host = game.Start();
-                Parts.PodArt(host);
-                Parts.CabinArt(host);
+                var host = Parts.StartWithCabin(game);
                 host.LoadScene(GameScenes.MAINMENU);
                 host.LoadScene(GameScenes.FLIGHT);
                 var vessel = host.LaunchVessel("Test", new[] { new ProtoCrewMember("Jebediah Kerman") }, "testPod");

@@ -63,11 +63,7 @@ namespace ShineFix.Tests {
         [Fact]
         public void AFailedBakeKeepsTheNativeKerbalDrawn() {
             using (var game = new Game("zzz_Deferred")) {
-                Parts.WritePod(game.Folder, internalName: "testCabin");
-                game.Folder.Write("GameData/TestParts/cabin.cfg", Parts.Cabin);
-                var host = game.Start();
-                Parts.PodArt(host);
-                Parts.CabinArt(host);
+                var host = Parts.StartWithCabin(game);
                 host.LoadScene(GameScenes.MAINMENU);
                 ProtoCrewMember.kerbalPrefab.GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMesh.UploadMeshData(true);
                 host.LoadScene(GameScenes.FLIGHT);

@@ -8,12 +8,8 @@ namespace ShineFix.Tests {
             + " MODULE\n {\n  name = KerbalSeat\n  seatPivotName = Pivot1\n }\n MODULE\n {\n  name = KerbalSeat\n  seatPivotName = Pivot2\n }\n}\n";
 
         static ShineFix.Example.Host Editor(Game game) {
-            Parts.WritePod(game.Folder, internalName: "testCabin");
-            game.Folder.Write("GameData/TestParts/cabin.cfg", Parts.Cabin);
             game.Folder.Write("GameData/TestParts/seats.cfg", SeatsPart);
-            var host = game.Start();
-            Parts.PodArt(host);
-            Parts.CabinArt(host);
+            var host = Parts.StartWithCabin(game);
             var seats = ShineFix.Example.Art.Model("TestParts/seats");
             ShineFix.Example.Art.Renderer(seats.transform, "frame", host.Shaders["KSP/Specular"], Vector3.zero, new Vector3(1f, 0.1f, 1f));
             foreach (var (pivot, x) in new[] { ("Pivot1", -0.3f), ("Pivot2", 0.3f) }) {

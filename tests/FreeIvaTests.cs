@@ -12,12 +12,8 @@ namespace ShineFix.Tests {
 
         /// <summary>A three-part crewed vessel in flight, each part with a FreeIva interior, viewed from Jebediah's seat in IVA.</summary>
         static Vessel Station(Game game, string settings = null) {
-            Parts.WritePod(game.Folder, internalName: "freeCabin");
-            game.Folder.Write("GameData/TestParts/cabin.cfg", Cabin);
             if (settings != null) game.Folder.Write("GameData/TestParts/bridge.cfg", "SHINEFIX_SETTINGS\n{\n" + settings + "\n}\n");
-            var host = game.Start();
-            Parts.PodArt(host);
-            Parts.CabinArt(host);
+            var host = Parts.StartWithCabin(game, internalName: "freeCabin", cabin: Cabin);
             host.LoadScene(GameScenes.MAINMENU);
             host.LoadScene(GameScenes.FLIGHT);
             var vessel = host.LaunchVessel("Station", new[] { "Jebediah Kerman", "Bill Kerman", "Valentina Kerman" }.Select(n => new ProtoCrewMember(n)).ToArray(), "testPod", "testPod", "testPod");

@@ -8,11 +8,7 @@ namespace ShineFix.Tests {
         /// <summary>A flight with crewed (or empty) test pods in front of the camera, run until their cabins settle.</summary>
         internal static Vessel Fly(Game game, string[] crew, params string[] parts) {
             var partCount = System.Math.Max(1, parts.Length);
-            Parts.WritePod(game.Folder, internalName: "testCabin", crewCapacity: System.Math.Max(1, (crew.Length + partCount - 1) / partCount));
-            game.Folder.Write("GameData/TestParts/cabin.cfg", Parts.Cabin);
-            var host = game.Start();
-            Parts.PodArt(host);
-            Parts.CabinArt(host);
+            var host = Parts.StartWithCabin(game, System.Math.Max(1, (crew.Length + partCount - 1) / partCount));
             host.LoadScene(GameScenes.MAINMENU);
             host.LoadScene(GameScenes.FLIGHT);
             var vessel = host.LaunchVessel("Test", crew.Select(n => new ProtoCrewMember(n)).ToArray(), parts.Length == 0 ? new[] { "testPod" } : parts);
@@ -128,11 +124,7 @@ namespace ShineFix.Tests {
         [Fact]
         public void EditorShipWindowPartsGetStaticCabins() {
             using (var game = new Game("zzz_Deferred")) {
-                Parts.WritePod(game.Folder, internalName: "testCabin");
-                game.Folder.Write("GameData/TestParts/cabin.cfg", Parts.Cabin);
-                var host = game.Start();
-                Parts.PodArt(host);
-                Parts.CabinArt(host);
+                var host = Parts.StartWithCabin(game);
                 host.LoadScene(GameScenes.MAINMENU);
                 host.LoadScene(GameScenes.EDITOR);
                 var ship = host.EditorShip("testPod", "testPod");
@@ -152,11 +144,7 @@ namespace ShineFix.Tests {
                     "SHINEFIX_INTERIOR_SOURCE\n{\n part = testPod\n internal = otherCabin\n}\n" +
                     "SHINEFIX_INTERIOR_PANE_CLEARANCE\n{\n part = testPod\n clearance = 0.05\n}\n" +
                     "SHINEFIX_INTERIOR_PROFILE\n{\n part = testPod\n position = 0, 0.25, 0\n}\n");
-                Parts.WritePod(game.Folder, internalName: "testCabin");
-                game.Folder.Write("GameData/TestParts/cabin.cfg", Parts.Cabin);
-                var host = game.Start();
-                Parts.PodArt(host);
-                Parts.CabinArt(host);
+                var host = Parts.StartWithCabin(game);
                 var other = ShineFix.Example.Art.Model("TestParts/other");
                 ShineFix.Example.Art.Renderer(other.transform, "bulkhead", host.Shaders["KSP/Specular"], Vector3.zero, Vector3.one * 0.8f);
                 host.LoadScene(GameScenes.MAINMENU);

@@ -17,7 +17,17 @@ namespace ShineFix.Tests {
 
         internal const string Cabin = "INTERNAL\n{\n name = testCabin\n MODEL\n {\n  model = TestParts/cabin\n }\n MODULE\n {\n  name = InternalSeat\n  seatTransformName = Seat\n }\n MODULE\n {\n  name = InternalSeat\n  seatTransformName = Seat2\n }\n}\n";
 
-        /// <summary>The cabin's art: walls, a console and a seat.</summary>
+        /// <summary>Writes the pod with its cabin (or the given INTERNAL), starts the host and makes their art; no scene is loaded yet.</summary>
+        internal static Host StartWithCabin(Game game, int crewCapacity = 1, string internalName = "testCabin", string cabin = Cabin) {
+            WritePod(game.Folder, internalName: internalName, crewCapacity: crewCapacity);
+            game.Folder.Write("GameData/TestParts/cabin.cfg", cabin);
+            var host = game.Start();
+            PodArt(host);
+            CabinArt(host);
+            return host;
+        }
+
+        /// <summary>The cabin's art: walls, a console and two seats.</summary>
         internal static GameObject CabinArt(Host host) {
             var cabin = Art.Model("TestParts/cabin");
             Art.Renderer(cabin.transform, "wall", host.Shaders["KSP/Specular"], new Vector3(0, 0, 0.5f), new Vector3(1f, 1f, 0.05f));
