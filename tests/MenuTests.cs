@@ -12,15 +12,10 @@ namespace ShineFix.Tests {
         [Fact]
         public void MenuChangesTheRunningPluginAndSavesChoicesThatANewStartReadsBack() {
             using (var game = new Game("zzz_Deferred")) {
-                Parts.WritePod(game.Folder);
                 var settingsPath = game.Folder.PathOf("GameData/000_ShineFixDynamic/Settings.cfg");
                 File.WriteAllText(settingsPath, "// kept\nSHINEFIX_SETTINGS\n{\n\tenabled = true\n\tinteriorDistance = 30\n}\n");
-                var host = game.Start();
-                Parts.PodArt(host);
-                host.LoadScene(GameScenes.MAINMENU);
-                host.LoadScene(GameScenes.FLIGHT);
-                var pod = host.LaunchVessel("Test", "testPod").parts[0];
-                host.Frames(30);
+                var pod = HullAndWindowTests.FlyPod(game);
+                var host = game.Host;
                 Assert.NotNull(HullAndWindowTests.Overlay(pod));
 
                 Button().Click();

@@ -69,10 +69,6 @@ public class ConfigNode {
         return true;
     }
 
-    public bool HasNode(string name) {
-        return GetNode(name) != null;
-    }
-
     // The first child node of that name, or null.
     public ConfigNode GetNode(string name) {
         foreach (ConfigNode n in nodes)

@@ -51,7 +51,6 @@ public class InternalSpace : MonoBehaviour {
     /// <summary>Internal space is a separate copy of the world; here both share the origin of this object.</summary>
     public static Vector3 InternalToWorld(Vector3 p) { return Instance == null ? p : Instance.transform.TransformPoint(p); }
     public static Quaternion InternalToWorld(Quaternion r) { return Instance == null ? r : Instance.transform.rotation * r; }
-    public static Vector3 WorldToInternal(Vector3 p) { return Instance == null ? p : Instance.transform.InverseTransformPoint(p); }
     private void Awake() { Instance = this; }
 }
 
@@ -63,7 +62,6 @@ public class InternalModule : MonoBehaviour {
 }
 
 public class InternalProp : MonoBehaviour {
-    public string propName = "";
     public InternalModel internalModel;
 }
 
@@ -224,7 +222,6 @@ public class KerbalFSM {
     public bool Started;
     public KFSMState CurrentState;
     public void StartFSM(KFSMState start) { CurrentState = start; Started = true; }
-    public void RunEvent(KFSMEvent evt) { if (evt?.GoToStateOnEvent != null) CurrentState = evt.GoToStateOnEvent; }
 }
 
 public class KerbalAnimationState {

@@ -166,7 +166,6 @@ public class ModuleColorChanger : PartModule, IScalarModule {
     public bool IsMoving() { return isOn ? currentRateState < 1f : currentRateState > 0f; }
     public EventData<float, float> OnMoving { get { return moving; } }
     public EventData<float> OnStop { get { return stop; } }
-    public void ToggleEvent() { isOn = !isOn; moving.Fire(currentRateState, isOn ? 1f : 0f); }
     private void Update() {
         if (!IsMoving()) return;
         currentRateState = Mathf.MoveTowards(currentRateState, isOn ? 1f : 0f, animRate * Time.deltaTime);
@@ -186,7 +185,6 @@ public class ModuleColorChanger : PartModule, IScalarModule {
 public class ModuleAnimateGeneric : PartModule, IScalarModule {
     public string animationName = "", moduleID = "animateGeneric";
     public float animTime;
-    public bool animSwitch = true;
     private readonly EventData<float, float> moving = new EventData<float, float>("OnMoving");
     private readonly EventData<float> stop = new EventData<float>("OnStop");
     public string ScalarModuleID { get { return moduleID; } }
@@ -331,13 +329,11 @@ public static class FlightGlobals {
 
 public class ShipConstruct {
     public List<Part> parts = new List<Part>();
-    public string shipName = "";
 }
 
 public class Rigidbody : Component {
     public Vector3 velocity, angularVelocity;
     public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
     public void WakeUp() { }
-    public float mass = 1f;
     public bool isKinematic;
 }

@@ -11,7 +11,7 @@ namespace UnityEngine {
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Time {
-        public static float deltaTime = 1f / 60f, fixedDeltaTime = 0.02f, time, realtimeSinceStartup, unscaledTime, unscaledDeltaTime = 1f / 60f, timeScale = 1f;
+        public static float deltaTime = 1f / 60f, fixedDeltaTime = 0.02f, time, realtimeSinceStartup, unscaledTime, unscaledDeltaTime = 1f / 60f;
         public static int frameCount;
     }
 

@@ -37,11 +37,11 @@ namespace UnityEngine {
     public enum WrapMode { Default = 0, Once = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
     public enum AnimationBlendMode { Blend, Additive }
     public enum AnimationCullingType { AlwaysAnimate, BasedOnRenderers }
-    public sealed class AnimationEvent { public float time; public string functionName = ""; }
+    public sealed class AnimationEvent { }
 
     /// <summary>A clip holds curves on transforms found by their path below the animated object.</summary>
     public sealed class AnimationClip : Object {
-        public float length = 1f, frameRate = 30f;
+        public float length = 1f;
         public bool legacy = true;
         public WrapMode wrapMode;
         public AnimationEvent[] events = new AnimationEvent[0];
@@ -70,7 +70,7 @@ namespace UnityEngine {
     public sealed class AnimationState {
         public AnimationClip clip;
         public string name;
-        public float time, speed = 1f, weight, normalizedSpeed = 1f;
+        public float time, speed = 1f, weight;
         public int layer;
         public AnimationBlendMode blendMode;
         public bool enabled;
@@ -87,14 +87,12 @@ namespace UnityEngine {
         public AnimationCullingType cullingType = AnimationCullingType.BasedOnRenderers;
         public AnimationState this[string name] { get { return states.FirstOrDefault(s => s.name == name); } }
         public IEnumerator GetEnumerator() { return states.ToList().GetEnumerator(); }
-        public int GetClipCount() { return states.Count; }
         public void AddClip(AnimationClip clip, string name) { RemoveClip(name); states.Add(new AnimationState { clip = clip, name = name }); }
         public void RemoveClip(string name) { states.RemoveAll(s => s.name == name); }
         public AnimationClip GetClip(string name) { return this[name]?.clip; }
         public bool isPlaying { get { return states.Any(s => s.enabled); } }
         public bool IsPlaying(string name) { var s = this[name]; return s != null && s.enabled; }
         public bool Play(string name) { foreach (var s in states) s.enabled = false; var st = this[name]; if (st == null) return false; st.enabled = true; st.weight = 1f; return true; }
-        public void CrossFade(string name, float fadeLength = 0.3f) { Play(name); }
         public void Stop() { foreach (var s in states) s.enabled = false; }
         public void Sample() { foreach (var s in states) if (s.enabled || s.weight > 0f) s.clip?.SampleAnimation(gameObject, s.time); }
         /// <summary>Advances and samples the playing clips each frame, as Unity's animation system does.</summary>
@@ -116,7 +114,7 @@ namespace UnityEngine {
 
     public sealed class TextMesh : Component { public string text = ""; }
     public class Collider : Component { public bool enabled = true; }
-    public sealed class MeshCollider : Collider { public Mesh sharedMesh; public bool convex; }
+    public sealed class MeshCollider : Collider { public Mesh sharedMesh; }
 
     /// <summary>
     /// Reads the stand-in's own placeholder bundle format (not Unity's): a text file whose lines
@@ -151,7 +149,6 @@ namespace UnityEngine {
     public static class JsonUtility {
         private static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true };
         public static T FromJson<T>(string json) { return JsonSerializer.Deserialize<T>(json, options); }
-        public static string ToJson(object value) { return JsonSerializer.Serialize(value, value.GetType(), options); }
     }
 
     public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, CapsLock = 301, RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, Mouse0 = 323, Mouse1, Mouse2 }

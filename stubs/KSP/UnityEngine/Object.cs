@@ -330,7 +330,6 @@ namespace UnityEngine {
     public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public class MonoBehaviour : Behaviour {
-        public bool useGUILayout = true;
         public Coroutine StartCoroutine(IEnumerator routine) {
             var c = new Coroutine(this, routine);
             EngineLoop.coroutines.Add(c);
@@ -341,7 +340,5 @@ namespace UnityEngine {
         public void StopCoroutine(IEnumerator routine) { foreach (var c in EngineLoop.coroutines) if (c.routine == routine) c.done = true; }
         public void StopAllCoroutines() { foreach (var c in EngineLoop.coroutines) if (c.owner == this) c.done = true; }
         public void Invoke(string method, float delay) { EngineLoop.invokes.Add((this, method, Time.time + delay)); }
-        public void CancelInvoke() { EngineLoop.invokes.RemoveAll(i => i.target == this); }
-        public static void print(object message) { Debug.Log(message); }
     }
 }

@@ -98,7 +98,6 @@ namespace UnityEngine {
         public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
         public void SetFloat(int id, float value) { values[id] = value; }
         public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
-        public int GetInt(string name) { return (int)GetFloat(name); }
         public void SetInt(int id, int value) { values[id] = (float)value; }
         public void SetInt(string name, int value) { SetInt(Shader.PropertyToID(name), value); }
         public Color GetColor(int id) { return values.TryGetValue(id, out var v) && v is Vector4 vec ? (Color)vec : Get<Color>(id); }
@@ -128,10 +127,8 @@ namespace UnityEngine {
         public Vector2 mainTextureScale { get { return GetTextureScale("_MainTex"); } set { SetTextureScale("_MainTex", value); } }
         public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } set { SetTextureOffset("_MainTex", value); } }
         public bool doubleSidedGI;
-        private HashSet<string> disabledPasses = new HashSet<string>();
         public string GetPassName(int pass) { return "PASS" + pass; }
-        public bool GetShaderPassEnabled(string pass) { return !disabledPasses.Contains(pass); }
-        public void SetShaderPassEnabled(string pass, bool on) { if (on) disabledPasses.Remove(pass); else disabledPasses.Add(pass); }
+        public bool GetShaderPassEnabled(string pass) { return true; }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public int passCount { get { return shaderRef != null ? shaderRef.passCount : 0; } }
@@ -167,7 +164,7 @@ namespace UnityEngine {
     }
 
     public class Texture : Object {
-        public int width, height, anisoLevel = 1, mipmapCount = 1;
+        public int width, height, mipmapCount = 1;
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode;
         public bool isReadable = true;
@@ -189,11 +186,8 @@ namespace UnityEngine {
             pixels = new Color[width * height];
             mipmapCount = mipCount < 0 ? 1 + (int)Math.Log(Math.Max(1, Math.Max(width, height)), 2) : Math.Max(1, mipCount);
         }
-        public Color[] GetPixels() { return pixels.ToArray(); }
         public Color32[] GetPixels32() { return pixels.Select(p => (Color32)p).ToArray(); }
         public Color GetPixel(int x, int y) { return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)]; }
-        public Color GetPixelBilinear(float u, float v) { return GetPixel((int)(u * width), (int)(v * height)); }
-        public void SetPixel(int x, int y, Color c) { pixels[y * width + x] = c; }
         public void SetPixels(Color[] colors) { pixels = colors.ToArray(); }
         public void SetPixels32(Color32[] colors) { pixels = colors.Select(c => (Color)c).ToArray(); }
         /// <summary>Mip levels other than 0 are kept only as the level-0 pixels are; the stand-in samples level 0.</summary>
@@ -201,18 +195,16 @@ namespace UnityEngine {
         /// <summary>The stand-in decodes no PNG or JPEG data.</summary>
         public bool LoadImage(byte[] data) { return false; }
         public void LoadRawTextureData(byte[] data) { raw = data.ToArray(); }
-        public byte[] GetRawTextureData() { return raw != null ? raw.ToArray() : new byte[0]; }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
-        public void Compress(bool highQuality) { }
     }
 
     public sealed class RenderTexture : Texture {
         public static RenderTexture active;
         public RenderTextureFormat format;
-        public int depth, antiAliasing = 1, volumeDepth;
-        public bool useMipMap, autoGenerateMips = true, enableRandomWrite, sRGB;
+        public int depth, antiAliasing = 1;
+        public bool useMipMap, autoGenerateMips = true;
         public TextureDimension dimension = TextureDimension.Tex2D;
         private bool created;
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
@@ -222,8 +214,6 @@ namespace UnityEngine {
         public bool IsCreated() { return created && this; }
         public void Release() { created = false; }
         public void GenerateMips() { }
-        public static RenderTexture GetTemporary(int width, int height, int depth = 0, RenderTextureFormat format = RenderTextureFormat.Default) { return new RenderTexture(width, height, depth, format); }
-        public static void ReleaseTemporary(RenderTexture texture) { texture?.Release(); }
     }
 
     public sealed class Cubemap : Texture {
@@ -300,7 +290,6 @@ namespace UnityEngine {
             foreach (var v in verts) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateNormals() { normals = Enumerable.Repeat(Vector3.up, verts.Length).ToArray(); }
         public void RecalculateTangents() { tangents = Enumerable.Repeat(new Vector4(1, 0, 0, 1), verts.Length).ToArray(); }
         public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
@@ -332,13 +321,9 @@ namespace UnityEngine {
         private bool enabledFlag = true;
         internal MaterialPropertyBlock block;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-        public bool receiveShadows = true, forceRenderingOff, allowOcclusionWhenDynamic = true;
+        public bool receiveShadows = true, forceRenderingOff;
         public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
-        public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
-        public Transform probeAnchor;
-        public int sortingOrder;
         public bool enabled { get { return enabledFlag; } set { enabledFlag = value; } }
-        public bool isVisible { get { return enabledFlag && gameObject.activeInHierarchy; } }
         public Material[] sharedMaterials { get { return materialsRef.ToArray(); } set { materialsRef = (value ?? new Material[0]).ToArray(); } }
         public Material sharedMaterial { get { return materialsRef.Length > 0 ? materialsRef[0] : null; } set { if (materialsRef.Length == 0) materialsRef = new Material[1]; materialsRef[0] = value; } }
         /// <summary>As in Unity, reading material(s) gives the renderer its own instances.</summary>
@@ -376,9 +361,7 @@ namespace UnityEngine {
         public Matrix4x4 worldToLocalMatrix { get { return transform.worldToLocalMatrix; } }
     }
 
-    public sealed class MeshRenderer : Renderer {
-        public Mesh additionalVertexStreams;
-    }
+    public sealed class MeshRenderer : Renderer { }
 
     public sealed class MeshFilter : Component {
         public Mesh sharedMesh;
@@ -390,7 +373,7 @@ namespace UnityEngine {
         public Transform[] bones = new Transform[0];
         public Transform rootBone;
         public SkinQuality quality;
-        public bool updateWhenOffscreen, skinnedMotionVectors;
+        public bool updateWhenOffscreen;
         private Bounds? boundsOverride;
         internal override Bounds LocalMeshBounds { get { return boundsOverride ?? (sharedMesh != null ? sharedMesh.bounds : new Bounds()); } }
         public new Bounds localBounds { get { return LocalMeshBounds; } set { boundsOverride = value; } }
@@ -452,23 +435,19 @@ namespace UnityEngine {
         public Texture texture { get { return mode == ReflectionProbeMode.Custom ? customBakedTexture : bakedTexture; } }
         public Vector3 size = new Vector3(10, 10, 10), center;
         public float intensity = 1f, nearClipPlane = 0.3f, farClipPlane = 1000f;
-        public int resolution = 128, cullingMask = -1, importance = 1;
+        public int resolution = 128, cullingMask = -1;
         public bool hdr = true, boxProjection;
         public Color backgroundColor;
         public Bounds bounds { get { return new Bounds(transform.position + center, size); } }
-        public int RenderProbe() { return 1; }
     }
 
     public static class RenderSettings {
         public static Texture customReflection;
         public static DefaultReflectionMode defaultReflectionMode;
-        public static float reflectionIntensity = 1f;
-        public static Material skybox;
     }
 
     public static class QualitySettings {
         public static ShadowProjection shadowProjection = ShadowProjection.CloseFit;
-        public static int pixelLightCount = 4;
     }
 
     public static class Graphics {
@@ -505,7 +484,6 @@ namespace UnityEngine {
         public Rect pixelRect { get { return new Rect(0, 0, pixelWidth, pixelHeight); } set { } }
         public static Camera main { get { return allCameras.FirstOrDefault(c => c.tag == "MainCamera"); } }
         public static Camera[] allCameras { get { return Object.FindObjectsOfType<Camera>(); } }
-        public static int allCamerasCount { get { return allCameras.Length; } }
         public Matrix4x4 projectionMatrix {
             get { return projectionOverride ?? (orthographic ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane) : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane)); }
             set { projectionOverride = value; }
@@ -517,7 +495,6 @@ namespace UnityEngine {
             get { return viewOverride ?? Matrix4x4.Scale(new Vector3(1, 1, -1)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse; }
             set { viewOverride = value; }
         }
-        public Matrix4x4 cameraToWorldMatrix { get { return worldToCameraMatrix.inverse; } }
         public void ResetWorldToCameraMatrix() { viewOverride = null; }
         public void ResetCullingMatrix() { }
         /// <summary>Copies the other camera's settings and its position and rotation.</summary>
@@ -534,11 +511,9 @@ namespace UnityEngine {
             var view = worldToCameraMatrix.MultiplyPoint3x4(p);
             return new Vector3(clip.x / clip.w * 0.5f + 0.5f, clip.y / clip.w * 0.5f + 0.5f, -view.z);
         }
-        public Vector3 WorldToScreenPoint(Vector3 p) { var v = WorldToViewportPoint(p); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) { buffers.Add((evt, buffer)); }
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { buffers.RemoveAll(b => b.evt == evt && b.buffer == buffer); }
         public CommandBuffer[] GetCommandBuffers(CameraEvent evt) { return buffers.Where(b => b.evt == evt).Select(b => b.buffer).ToArray(); }
-        public int commandBufferCount { get { return buffers.Count; } }
         /// <summary>Fires this camera's events as a render would; nothing is drawn.</summary>
         public void Render() {
             onPreCull?.Invoke(this);
@@ -558,7 +533,6 @@ namespace UnityEngine.Rendering {
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture }
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 2, CustomProvided = 4 }
     public enum ReflectionProbeMode { Baked, Realtime, Custom }
     public enum ReflectionProbeRefreshMode { OnAwake, EveryFrame, ViaScripting }
     public enum ReflectionProbeTimeSlicingMode { AllFacesAtOnce, IndividualFaces, NoTimeSlicing }
@@ -569,7 +543,6 @@ namespace UnityEngine.Rendering {
     public enum GraphicsDeviceType { OpenGL2, Direct3D9, Direct3D11, OpenGLES2 = 8, OpenGLES3 = 11, Null = 4, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
     [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum CameraEvent { BeforeDepthTexture, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture, BeforeGBuffer, AfterGBuffer, BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass, BeforeForwardOpaque, AfterForwardOpaque, BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha, BeforeImageEffects, AfterImageEffects, AfterEverything }
     public enum BuiltinRenderTextureType { None = 0, CurrentActive = 1, CameraTarget = 2, Depth = 3 }
 
@@ -587,7 +560,6 @@ namespace UnityEngine.Rendering {
     public class CommandBuffer : IDisposable {
         public string name = "";
         public readonly List<(string command, object[] args)> commands = new List<(string, object[])>();
-        public int sizeInBytes { get { return commands.Count * 16; } }
         private void Add(string command, params object[] args) { commands.Add((command, args)); }
         public void Clear() { commands.Clear(); }
         public void Release() { commands.Clear(); }

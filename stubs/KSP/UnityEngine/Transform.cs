@@ -47,8 +47,6 @@ namespace UnityEngine {
             }
             return t;
         }
-        public int GetSiblingIndex() { return parent_ == null ? 0 : parent_.children.IndexOf(this); }
-        public void SetAsLastSibling() { if (parent_ != null) { parent_.children.Remove(this); parent_.children.Add(this); } }
 
         public Vector3 localPosition { get { return localPos; } set { localPos = value; } }
         public Quaternion localRotation { get { return localRot; } set { localRot = value; } }
@@ -77,11 +75,8 @@ namespace UnityEngine {
         public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
         public Vector3 TransformVector(Vector3 v) { return localToWorldMatrix.MultiplyVector(v); }
-        public Vector3 InverseTransformVector(Vector3 v) { return worldToLocalMatrix.MultiplyVector(v); }
         public Vector3 TransformDirection(Vector3 v) { return rotation * v; }
-        public Vector3 InverseTransformDirection(Vector3 v) { return Quaternion.Inverse(rotation) * v; }
         public void Translate(Vector3 v) { position += rotation * v; }
         public void Rotate(Vector3 euler) { localRotation = localRot * Quaternion.Euler(euler); }
-        public void LookAt(Vector3 target) { rotation = Quaternion.LookRotation(target - position); }
     }
 }
