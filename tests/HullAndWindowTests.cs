@@ -32,6 +32,7 @@ namespace ShineFix.Tests {
                 Assert.All(Overlay(pod).sharedMaterials, m => Assert.Equal("ShineFix/Glass", m.shader.name));
                 Assert.Equal("trim", Find(pod, "trim").sharedMaterial.name);
                 Assert.Equal("KSP/Specular", Find(pod, "trim").sharedMaterial.shader.name);
+                Assert.False(game.Logged("[ShineFix.FreeIva]"));
             }
         }
 
