@@ -37,6 +37,7 @@ namespace UnityEngine {
     }
 
     public static class EngineLoop {
+        /// <summary>The live behaviours in execution order: by DefaultExecutionOrder, then by creation.</summary>
         internal static readonly List<Behaviour> behaviours = new List<Behaviour>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal static readonly List<(MonoBehaviour target, string method, float at)> invokes = new List<(MonoBehaviour, string, float)>();
@@ -91,9 +92,13 @@ namespace UnityEngine {
             BeforeRender = null;
         }
 
-        private static List<Behaviour> Ordered() {
-            return behaviours.Select((b, i) => (b, i)).OrderBy(p => Order(p.b.GetType())).ThenBy(p => p.i).Select(p => p.b).ToList();
+        /// <summary>Adds a new behaviour after every behaviour that runs no later than it.</summary>
+        internal static void Add(Behaviour b) {
+            int order = Order(b.GetType()), index = behaviours.Count;
+            while (index > 0 && Order(behaviours[index - 1].GetType()) > order) index--;
+            behaviours.Insert(index, b);
         }
+        private static Behaviour[] Ordered() { return behaviours.ToArray(); }
         private static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
         private static int Order(Type type) {
             if (!orders.TryGetValue(type, out var order))

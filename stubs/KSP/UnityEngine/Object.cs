@@ -172,7 +172,7 @@ namespace UnityEngine {
             c.owner = this;
             c.name = name;
             components.Add(c);
-            if (c is Behaviour b) { EngineLoop.behaviours.Add(b); b.Refresh(); }
+            if (c is Behaviour b) { EngineLoop.Add(b); b.Refresh(); }
             return c;
         }
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
@@ -222,7 +222,7 @@ namespace UnityEngine {
                     copy.owner = go;
                     copy.name = go.name;
                     go.components.Add(copy);
-                    if (copy is Behaviour b) EngineLoop.behaviours.Add(b);
+                    if (copy is Behaviour b) EngineLoop.Add(b);
                 }
                 map[c] = copy;
                 copies.Add((c, copy));
