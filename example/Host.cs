@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -101,14 +100,7 @@ namespace ShineFix.Example {
                 int.TryParse(config.GetValue("CrewCapacity"), out part.CrewCapacity);
                 var model = new GameObject("model");
                 model.transform.SetParent(prefab.transform, false);
-                foreach (var node in config.GetNodes("MODEL")) {
-                    var source = GameDatabase.Instance.GetModelPrefab(node.GetValue("model"));
-                    if (source == null) continue;
-                    var copy = UnityEngine.Object.Instantiate(source, model.transform, false);
-                    copy.name = source.name;
-                    copy.SetActive(true);
-                    if (node.HasValue("position")) copy.transform.localPosition = ConfigNode.ParseVector3(node.GetValue("position"));
-                }
+                AddModels(config, model.transform, null);
                 foreach (var node in config.GetNodes("MODULE")) {
                     var type = FindType(node.GetValue("name"));
                     if (type == null || !typeof(PartModule).IsAssignableFrom(type)) { Log.Add("Warning: unknown module " + node.GetValue("name") + " on " + name); continue; }
@@ -127,13 +119,7 @@ namespace ShineFix.Example {
                 var model = prefab.AddComponent<InternalModel>();
                 model.internalName = prefab.name;
                 model.internalConfig = config;
-                foreach (var node in config.GetNodes("MODEL")) {
-                    var source = GameDatabase.Instance.GetModelPrefab(node.GetValue("model"));
-                    if (source == null) continue;
-                    var copy = UnityEngine.Object.Instantiate(source, prefab.transform, false);
-                    copy.name = "model";
-                    copy.SetActive(true);
-                }
+                AddModels(config, prefab.transform, "model");
                 foreach (var node in config.GetNodes("MODULE")) {
                     if (node.GetValue("name") == "InternalSeat") {
                         model.seats.Add(new InternalSeat { seatTransformName = node.GetValue("seatTransformName") ?? "", allowCrewHelmet = node.GetValue("allowCrewHelmet") != "false" });
@@ -154,6 +140,18 @@ namespace ShineFix.Example {
                 var info = new AvailablePart { name = "kerbalEVA", title = "Kerbal", partUrl = "kerbalEVA", partConfig = new ConfigNode("PART"), partPrefab = eva.GetComponent<Part>() };
                 info.partPrefab.partInfo = info;
                 PartLoader.LoadedPartsList.Add(info);
+            }
+        }
+
+        /// <summary>Puts a copy of each MODEL node's model under the parent, named as given or as its source, at the node's position.</summary>
+        private static void AddModels(ConfigNode config, Transform parent, string name) {
+            foreach (var node in config.GetNodes("MODEL")) {
+                var source = GameDatabase.Instance.GetModelPrefab(node.GetValue("model"));
+                if (source == null) continue;
+                var copy = UnityEngine.Object.Instantiate(source, parent, false);
+                copy.name = name ?? source.name;
+                copy.SetActive(true);
+                if (node.HasValue("position")) copy.transform.localPosition = ConfigNode.ParseVector3(node.GetValue("position"));
             }
         }
 

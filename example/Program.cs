@@ -11,7 +11,7 @@ namespace ShineFix.Example {
     /// </summary>
     public static class Program {
         public static int Main(string[] args) {
-            var without = args.SkipWhile(a => a != "--without").Skip(1).TakeWhile(a => !a.StartsWith("--")).ToList();
+            var without = args.SkipWhile(a => a != "--without").Skip(1).TakeWhile(a => !a.StartsWith("--")).ToArray();
             var repository = FindRepository();
             var root = Path.Combine(Path.GetTempPath(), "shinefix-example-" + Guid.NewGuid().ToString("N"));
             try {
@@ -230,7 +230,8 @@ namespace ShineFix.Example {
             }
         }
 
-        private static void Copy(string from, string to, System.Collections.Generic.List<string> without) {
+        /// <summary>Copies a folder's files, leaving out the top-level folders named in without.</summary>
+        public static void Copy(string from, string to, params string[] without) {
             if (!Directory.Exists(from)) return;
             foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) {
                 var relative = Path.GetRelativePath(from, file);
@@ -241,7 +242,7 @@ namespace ShineFix.Example {
             }
         }
 
-        private static string FindRepository() {
+        public static string FindRepository() {
             for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
                 if (File.Exists(Path.Combine(dir.FullName, "ShineFix.slnx"))) return dir.FullName;
             return Directory.GetCurrentDirectory();

@@ -10,14 +10,14 @@ namespace ShineFix.Tests {
     /// KSPUtil.ApplicationRootPath pointed at it and the plug-in's process-wide caches cleared.
     /// </summary>
     sealed class KspFolder : IDisposable {
-        internal static readonly string Repository = FindRepository();
+        internal static readonly string Repository = Example.Program.FindRepository();
         internal readonly string Root;
 
         internal KspFolder(params string[] standIns) {
             Root = Path.Combine(Path.GetTempPath(), "shinefix-test-" + Guid.NewGuid().ToString("N"));
-            Copy(Path.Combine(Repository, "GameData/000_ShineFixDynamic"), Path.Combine(Root, "GameData/000_ShineFixDynamic"));
+            Example.Program.Copy(Path.Combine(Repository, "GameData/000_ShineFixDynamic"), Path.Combine(Root, "GameData/000_ShineFixDynamic"));
             foreach (var name in standIns)
-                Copy(Path.Combine(Repository, "stubs/GameData", name), Path.Combine(Root, "GameData", name));
+                Example.Program.Copy(Path.Combine(Repository, "stubs/GameData", name), Path.Combine(Root, "GameData", name));
             KSPUtil.ApplicationRootPath = Root;
             ForgetInstalledMods();
             GameDatabase.Instance.Reload();
@@ -44,21 +44,6 @@ namespace ShineFix.Tests {
 
         public void Dispose() {
             try { Directory.Delete(Root, true); } catch (IOException) { }
-        }
-
-        private static void Copy(string from, string to) {
-            if (!Directory.Exists(from)) return;
-            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) {
-                var target = Path.Combine(to, Path.GetRelativePath(from, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target, true);
-            }
-        }
-
-        private static string FindRepository() {
-            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-                if (File.Exists(Path.Combine(dir.FullName, "ShineFix.slnx"))) return dir.FullName;
-            throw new InvalidOperationException("The repository root was not found above " + AppContext.BaseDirectory);
         }
     }
 }
