@@ -72,7 +72,7 @@ public class InternalSeat {
     public InternalProp internalProp;
     public ProtoCrewMember crew;
     public Kerbal kerbalRef;
-    public bool taken, allowCrewHelmet = true;
+    public bool allowCrewHelmet = true;
     public Vector3 kerbalOffset = Vector3.zero, kerbalScale = Vector3.one;
     public Camera portraitCamera;
     public Quaternion portraitCameraInitialRotation = Quaternion.identity;
@@ -115,7 +115,7 @@ public class InternalModel : MonoBehaviour {
     public void SitKerbalAt(ProtoCrewMember crew, int index) {
         if (index < 0 || index >= seats.Count) return;
         var seat = seats[index];
-        seat.crew = crew; seat.taken = true; crew.seat = seat; crew.seatIdx = index;
+        seat.crew = crew; crew.seat = seat; crew.seatIdx = index;
     }
     /// <summary>Seats the part's crew and spawns the kerbals of seats that have none.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -47,13 +47,15 @@ namespace UnityEngine {
         }
         public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType(typeof(T)).Cast<T>().ToArray(); }
         public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
-        public static Object[] FindObjectsOfType(Type type) {
+        public static Object[] FindObjectsOfType(Type type) { return FindObjects(type, false); }
+        /// <summary>Live objects of the type; without includeInactive, only those on active objects and enabled.</summary>
+        internal static Object[] FindObjects(Type type, bool includeInactive) {
             var found = new List<Object>();
             foreach (var go in GameObject.all.ToArray()) {
-                if (go.destroyed || !go.activeInHierarchy) continue;
+                if (go.destroyed || !includeInactive && !go.activeInHierarchy) continue;
                 if (type.IsInstanceOfType(go)) found.Add(go);
                 foreach (var c in go.components)
-                    if (!c.destroyed && type.IsInstanceOfType(c) && (!(c is Behaviour b) || b.enabled)) found.Add(c);
+                    if (!c.destroyed && type.IsInstanceOfType(c) && (includeInactive || !(c is Behaviour b) || b.enabled)) found.Add(c);
             }
             return found.ToArray();
         }

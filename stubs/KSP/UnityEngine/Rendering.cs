@@ -478,7 +478,6 @@ namespace UnityEngine {
         public RenderingPath actualRenderingPath { get { return renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.DeferredShading : renderingPath; } }
         private Matrix4x4? projectionOverride, viewOverride;
         internal readonly List<(CameraEvent evt, CommandBuffer buffer)> buffers = new List<(CameraEvent, CommandBuffer)>();
-        internal int renders;
         public int pixelWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
         public int pixelHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
         public Rect pixelRect { get { return new Rect(0, 0, pixelWidth, pixelHeight); } set { } }
@@ -518,7 +517,6 @@ namespace UnityEngine {
         public void Render() {
             onPreCull?.Invoke(this);
             onPreRender?.Invoke(this);
-            renders++;
             onPostRender?.Invoke(this);
         }
         public bool RenderToCubemap(RenderTexture cubemap, int faceMask = 63) { Render(); return true; }

@@ -53,14 +53,6 @@ namespace UnityEngine {
 namespace UnityEngine {
     public static class Resources {
         /// <summary>Every live object of the type, active or not, as Unity's Resources.FindObjectsOfTypeAll gives.</summary>
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object {
-            var found = new System.Collections.Generic.List<T>();
-            foreach (var go in GameObject.all.ToArray()) {
-                if (go.destroyed) continue;
-                if (go is T g) found.Add(g);
-                foreach (var c in go.components) if (!c.destroyed && c is T t) found.Add(t);
-            }
-            return found.ToArray();
-        }
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.FindObjects(typeof(T), true).Cast<T>().ToArray(); }
     }
 }
