@@ -25,15 +25,17 @@ namespace UnityEngine {
         }
         /// <summary>Moves this transform under the parent without waking anything.</summary>
         internal void Attach(Transform value, bool worldPositionStays) {
+            if (!worldPositionStays) { Reparent(value); return; }
             Vector3 p = position, s = lossyScale; Quaternion r = rotation;
+            Reparent(value);
+            position = p; rotation = r;
+            var ps = value == null ? Vector3.one : value.lossyScale;
+            localScale = new Vector3(Div(s.x, ps.x), Div(s.y, ps.y), Div(s.z, ps.z));
+        }
+        private void Reparent(Transform value) {
             parent_?.children.Remove(this);
             parent_ = value;
             value?.children.Add(this);
-            if (worldPositionStays) {
-                position = p; rotation = r;
-                var ps = value == null ? Vector3.one : value.lossyScale;
-                localScale = new Vector3(Div(s.x, ps.x), Div(s.y, ps.y), Div(s.z, ps.z));
-            }
         }
         private static float Div(float a, float b) { return b == 0f ? 0f : a / b; }
         public bool IsChildOf(Transform other) { for (var t = this; t != null; t = t.parent_) if (t == other) return true; return false; }
