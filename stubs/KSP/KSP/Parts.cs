@@ -29,7 +29,6 @@ public class AttachNode {
 public class PartModuleList : List<PartModule> {
     public PartModule this[string className] { get { return Find(m => m.moduleName == className); } }
     public bool Contains(string className) { return this[className] != null; }
-    public T GetModule<T>() where T : class { return this.OfType<T>().FirstOrDefault(); }
 }
 
 public class Part : MonoBehaviour {
@@ -47,7 +46,6 @@ public class Part : MonoBehaviour {
     public List<AttachNode> attachNodes = new List<AttachNode>();
     public AttachNode FindAttachNode(string id) { return attachNodes.FirstOrDefault(n => n.id == id); }
     public Rigidbody Rigidbody;
-    public Transform partTransform { get { return transform; } }
     public Transform FindModelTransform(string name) { return transform.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name); }
     public Transform[] FindModelTransforms(string name) { return transform.GetComponentsInChildren<Transform>(true).Where(t => t.name == name).ToArray(); }
     public T FindModelComponent<T>() where T : Component { return transform.GetComponentInChildren<T>(true); }
@@ -111,7 +109,6 @@ public class BaseField {
     public readonly string name;
     internal BaseField(System.Reflection.FieldInfo field) { this.field = field; name = field.Name; }
     public object GetValue(object host) { return field.GetValue(host); }
-    public void SetValue(object value, object host) { field.SetValue(host, value); }
 }
 
 /// <summary>The module's public fields by name, as KSP lists its [KSPField] fields.</summary>

@@ -25,7 +25,6 @@ namespace UnityEngine {
     public static class Application {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static bool isPlaying = true;
         internal static void Emit(object message, LogType type) {
             var e = message as Exception;
             logMessageReceived?.Invoke(e != null ? e.GetType().Name + ": " + e.Message : message?.ToString() ?? "Null", e?.StackTrace ?? "", type);

@@ -310,7 +310,6 @@ namespace UnityEngine {
 
         public static Matrix4x4 Translate(Vector3 v) { var m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
         public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1f };
-        public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
         // Translation * Rotation * Scale.
         public static Matrix4x4 TRS(Vector3 position, Quaternion q, Vector3 s)
         {

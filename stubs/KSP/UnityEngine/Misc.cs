@@ -90,10 +90,7 @@ namespace UnityEngine {
         public void AddClip(AnimationClip clip, string name) { RemoveClip(name); states.Add(new AnimationState { clip = clip, name = name }); }
         public void RemoveClip(string name) { states.RemoveAll(s => s.name == name); }
         public AnimationClip GetClip(string name) { return this[name]?.clip; }
-        public bool isPlaying { get { return states.Any(s => s.enabled); } }
         public bool IsPlaying(string name) { var s = this[name]; return s != null && s.enabled; }
-        public bool Play(string name) { foreach (var s in states) s.enabled = false; var st = this[name]; if (st == null) return false; st.enabled = true; st.weight = 1f; return true; }
-        public void Stop() { foreach (var s in states) s.enabled = false; }
         public void Sample() { foreach (var s in states) if (s.enabled || s.weight > 0f) s.clip?.SampleAnimation(gameObject, s.time); }
         /// <summary>Advances and samples the playing clips each frame, as Unity's animation system does.</summary>
         private void LateUpdate() {
@@ -141,7 +138,6 @@ namespace UnityEngine {
             return bundle;
         }
         public T[] LoadAllAssets<T>() where T : Object { return assets.OfType<T>().ToArray(); }
-        public T LoadAsset<T>(string name) where T : Object { return assets.OfType<T>().FirstOrDefault(a => a.name == name); }
         public void Unload(bool unloadAllLoadedObjects) { if (unloadAllLoadedObjects) foreach (var a in assets) DestroyImmediate(a); DestroyImmediate(this); }
     }
 

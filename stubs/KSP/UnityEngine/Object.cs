@@ -37,9 +37,7 @@ namespace UnityEngine {
             o.destroyPending = true;
             EngineLoop.pendingDestroy.Add(o);
         }
-        public static void Destroy(Object o, float delay) { Destroy(o); }
         public static void DestroyImmediate(Object o) { if (!Dead(o)) o.DestroyNow(); }
-        public static void DestroyImmediate(Object o, bool allowAssets) { DestroyImmediate(o); }
         internal virtual void DestroyNow() { destroyed = true; }
         public static void DontDestroyOnLoad(Object o) {
             var go = o as GameObject ?? (o as Component)?.gameObject;
@@ -187,9 +185,6 @@ namespace UnityEngine {
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return transform.GetComponentsInChildren<T>(includeInactive); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { transform.GetComponentsInChildren(includeInactive, result); }
         public T GetComponentInParent<T>() { return transform.GetComponentInParent<T>(); }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) { return transform.GetComponentsInParent<T>(includeInactive); }
-        public bool CompareTag(string value) { return tag == value; }
-        public static GameObject Find(string name) { return all.FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.name == name); }
 
         internal override void DestroyNow() {
             if (destroyed) return;
@@ -270,13 +265,6 @@ namespace UnityEngine {
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) {
-            var list = new List<T>();
-            for (var t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.GetComponents<T>());
-            return list.ToArray();
-        }
-        public bool CompareTag(string value) { return owner.tag == value; }
         internal override void DestroyNow() {
             if (destroyed) return;
             if (this is Transform) { owner.DestroyNow(); return; }

@@ -454,7 +454,6 @@ namespace UnityEngine {
         public static void CopyTexture(Texture src, Texture dst) { }
         public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip) { }
         public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
-        public static void Blit(Texture src, RenderTexture dst) { }
     }
 
     public static class GL {

@@ -54,7 +54,6 @@ namespace UnityEngine {
         public Quaternion localRotation { get { return localRot; } set { localRot = value; } }
         public Vector3 localScale { get { return localScl; } set { localScl = value; } }
         public Vector3 localEulerAngles { get { return localRot.eulerAngles; } set { localRot = Quaternion.Euler(value); } }
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
         public Vector3 position {
             get { return parent_ == null ? localPos : parent_.localToWorldMatrix.MultiplyPoint3x4(localPos); }
             set { localPos = parent_ == null ? value : parent_.worldToLocalMatrix.MultiplyPoint3x4(value); }
@@ -78,7 +77,5 @@ namespace UnityEngine {
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
         public Vector3 TransformVector(Vector3 v) { return localToWorldMatrix.MultiplyVector(v); }
         public Vector3 TransformDirection(Vector3 v) { return rotation * v; }
-        public void Translate(Vector3 v) { position += rotation * v; }
-        public void Rotate(Vector3 euler) { localRotation = localRot * Quaternion.Euler(euler); }
     }
 }
