@@ -1,4 +1,5 @@
-// Stand-in for KSP's GameEvents: each event keeps its subscribers and Fire calls them in order.
+// Stand-in for KSP's GameEvents: each event keeps its subscribers and Fire calls them in order;
+// a subscriber's exception is logged and the others still run.
 // Written from what the plug-in calls (not copied from KSP).
 using System;
 using System.Collections.Generic;
@@ -10,7 +11,7 @@ public class EventVoid {
     public EventVoid(string name) { this.name = name; }
     public void Add(OnEvent handler) { handlers.Add(handler); }
     public void Remove(OnEvent handler) { handlers.Remove(handler); }
-    public void Fire() { foreach (var h in handlers.ToArray()) h(); }
+    public void Fire() { foreach (var h in handlers.ToArray()) try { h(); } catch (Exception e) { UnityEngine.Debug.LogException(e); } }
     public int Count { get { return handlers.Count; } }
 }
 
@@ -21,7 +22,7 @@ public class EventData<T> {
     public EventData(string name) { this.name = name; }
     public void Add(OnEvent handler) { handlers.Add(handler); }
     public void Remove(OnEvent handler) { handlers.Remove(handler); }
-    public void Fire(T data) { foreach (var h in handlers.ToArray()) h(data); }
+    public void Fire(T data) { foreach (var h in handlers.ToArray()) try { h(data); } catch (Exception e) { UnityEngine.Debug.LogException(e); } }
     public int Count { get { return handlers.Count; } }
 }
 
@@ -32,7 +33,7 @@ public class EventData<T1, T2> {
     public EventData(string name) { this.name = name; }
     public void Add(OnEvent handler) { handlers.Add(handler); }
     public void Remove(OnEvent handler) { handlers.Remove(handler); }
-    public void Fire(T1 a, T2 b) { foreach (var h in handlers.ToArray()) h(a, b); }
+    public void Fire(T1 a, T2 b) { foreach (var h in handlers.ToArray()) try { h(a, b); } catch (Exception e) { UnityEngine.Debug.LogException(e); } }
     public int Count { get { return handlers.Count; } }
 }
 
