@@ -13,7 +13,7 @@ namespace ShineFix.Tests {
         public void MenuChangesTheRunningPluginAndSavesChoicesThatANewStartReadsBack() {
             using (var game = new Game("zzz_Deferred")) {
                 var settingsPath = game.Folder.PathOf("GameData/000_ShineFixDynamic/Settings.cfg");
-                File.WriteAllText(settingsPath, "// kept\nSHINEFIX_SETTINGS\n{\n\tenabled = true\n\tinteriorDistance = 30\n}\n");
+                File.WriteAllText(settingsPath, "// kept\r\nSHINEFIX_SETTINGS\r\n{\r\n\tenabled = true \r\n\r\n\tinteriorDistance = 30\r\n}\r\n");
                 var pod = HullAndWindowTests.FlyPod(game);
                 var host = game.Host;
                 Assert.NotNull(HullAndWindowTests.Overlay(pod));
@@ -47,7 +47,7 @@ namespace ShineFix.Tests {
                 var user = File.ReadAllText(UserSwitches.PathName);
                 Assert.Contains("transparency = False", user);
                 Assert.Contains("emissionPercent = 70", user);
-                Assert.Equal("// kept\nSHINEFIX_SETTINGS\n{\n\tenabled = false\n\tinteriorDistance = 30\n}\n", File.ReadAllText(settingsPath));
+                Assert.Equal("// kept\r\nSHINEFIX_SETTINGS\r\n{\r\n\tenabled = false \r\n\r\n\tinteriorDistance = 30\r\n}\r\n", File.ReadAllText(settingsPath));
 
                 var again = Settings.Load();
                 Assert.False(again.enabled);

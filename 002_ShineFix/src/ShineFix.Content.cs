@@ -208,7 +208,7 @@ namespace ShineFix
             // Only lines consisting solely of an enabled key with true or false are rewritten,
             // keeping their indentation and spacing. Every other line in the file is preserved as
             // is.
-            text = System.Text.RegularExpressions.Regex.Replace(text, @"(?m)^(\s*enabled\s*=\s*)(true|false)\s*$", m => m.Groups[1].Value + (requestedEnabled ? "true" : "false"));
+            text = System.Text.RegularExpressions.Regex.Replace(text, @"(?m)^(\s*enabled\s*=\s*)(true|false)(?=[^\S\n]*$)", m => m.Groups[1].Value + (requestedEnabled ? "true" : "false"));
             // The user settings are written into a temporary path given by SettingsFileCommit. A
             // failed ConfigNode save throws so that the whole save is reported as failed.
             SettingsFileCommit.Save(settingsPath, new System.Text.UTF8Encoding(false).GetBytes(text), PathName,
