@@ -16,9 +16,13 @@ namespace ShineFix.Tests {
             return vessel;
         }
 
-        internal static GameObject CabinRoot(Part part) { return Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == "ShineFixInteriorRoot " + part.partInfo.name && (g.transform.parent == part.transform || g.GetComponentInParent<Part>() == null) && Owner(g) == part); }
-        static Part Owner(GameObject root) { var parent = root.transform.parent; return parent != null ? parent.GetComponent<Part>() ?? Live(root) : Live(root); }
-        static Part Live(GameObject root) { return FlightGlobals.ActiveVessel?.parts.OrderBy(p => (p.transform.position - root.transform.position).sqrMagnitude).FirstOrDefault(); }
+        /// <summary>The part's own cabin root, from the running view's cabins by part.</summary>
+        internal static GameObject CabinRoot(Part part) {
+            var view = Object.FindObjectOfType<InteriorView>();
+            var cabins = view == null ? null : (System.Collections.IDictionary)HarmonyLib.AccessTools.Field(typeof(InteriorView), "cabins").GetValue(view);
+            var cabin = cabins == null || !cabins.Contains(part) ? null : cabins[part];
+            return cabin == null ? null : (GameObject)HarmonyLib.AccessTools.Field(cabin.GetType(), "root").GetValue(cabin);
+        }
         internal static bool Shown(Part part) { var root = CabinRoot(part); return root != null && root.activeInHierarchy; }
         internal static bool PanesOpen(Part part) { return HullAndWindowTests.Find(part, "window").sharedMaterial.GetTexture("_GlassMask") == Texture2D.whiteTexture; }
         /// <summary>The cabin's drawn proxies.</summary>
@@ -76,8 +80,20 @@ namespace ShineFix.Tests {
         public void CabinLimitsAndStaticEmptyCabins() {
             using (var game = new Game("zzz_Deferred")) {
                 game.Folder.Write("GameData/TestParts/limits.cfg", "SHINEFIX_SETTINGS\n{\n maxInteriorParts = 0\n maxStaticInteriorParts = 0\n}\n");
-                var vessel = Fly(game, new[] { "Jebediah Kerman", "Bill Kerman" }, "testPod", "testPod");
-                Assert.Equal(1, vessel.parts.Count(p => CabinRoot(p) != null));
+                var host = Parts.StartWithCabin(game);
+                host.LoadScene(GameScenes.MAINMENU);
+                host.LoadScene(GameScenes.FLIGHT);
+                var vessel = host.LaunchVessel("Test", new[] { new ProtoCrewMember("Jebediah Kerman"), new ProtoCrewMember("Bill Kerman") }, "testPod", "testPod");
+                Part first = vessel.parts[0], second = vessel.parts[1];
+                second.transform.position = new Vector3(10, 0, -10);
+                host.Frames(60);
+                Assert.NotNull(CabinRoot(first));
+                Assert.Null(CabinRoot(second));
+
+                host.MainCamera.transform.rotation = Quaternion.Euler(0, 90, 0);
+                host.Frames(60);
+                Assert.NotNull(CabinRoot(second));
+                Assert.Null(CabinRoot(first));
             }
             using (var game = new Game("zzz_Deferred")) {
                 var vessel = Fly(game, new[] { "Jebediah Kerman" }, "testPod", "testPod");
