@@ -37,6 +37,40 @@ namespace ShineFix.Tests {
         }
 
         [Fact]
+        public void StockLabBackingPushesVerticesNearAWindowTheFullWidening() {
+            using (var game = new Game("zzz_Deferred")) {
+                game.Folder.Write("GameData/TestParts/lab.cfg", "PART\n{\n name = Large_Crewed_Lab\n MODEL\n {\n  model = TestParts/lab\n }\n}\n"
+                    + "SHINEFIX_PROFILE\n{\n name = LabGlass\n part = Large.Crewed.Lab\n renderer = Lab\n kind = glass\n wholeGlass = true\n}\n");
+                System.IO.Directory.CreateDirectory(game.Folder.PathOf("GameData/000_ShineFixDynamic/000_Stock/Meshes"));
+                using (var writer = new System.IO.BinaryWriter(System.IO.File.Create(game.Folder.PathOf("GameData/000_ShineFixDynamic/000_Stock/Meshes/StockLabBacking.bytes")))) {
+                    foreach (var value in new[] { 0x53464C42, 7380, 1, 1, 0, 3 }) writer.Write(value);
+                    foreach (var value in new[] { 1f, 0, 0, 0, 1, 0, 0, 0, 1 }) writer.Write(value);
+                }
+                using (var writer = new System.IO.BinaryWriter(System.IO.File.Create(game.Folder.PathOf("GameData/000_ShineFixDynamic/000_Stock/Meshes/StockLabWindowShape.bytes")))) {
+                    foreach (var value in new[] { 0x53464C53, 7380, 6 }) writer.Write(value);
+                    for (var w = 0; w < 6; w++)
+                        foreach (var value in new[] { 0, w * 5, 0.5f, 0, 0, 1, 0.1f, 0.2f }) writer.Write(value);
+                }
+                var host = game.Start();
+                var model = ShineFix.Example.Art.Model("TestParts/lab");
+                var vertices = Enumerable.Repeat(new Vector3(0, -2, 0), 7380).ToArray();
+                vertices[0] = new Vector3(0.08f, 0, 0.5f);
+                ShineFix.Example.Art.Renderer(model.transform, "Lab", host.Shaders["KSP/Specular"], Vector3.zero, Vector3.one)
+                    .GetComponent<MeshFilter>().sharedMesh = new Mesh { vertices = vertices, triangles = new[] { 0, 1, 2 } };
+                host.LoadScene(GameScenes.MAINMENU);
+                host.LoadScene(GameScenes.FLIGHT);
+                var lab = host.LaunchVessel("Lab", "Large.Crewed.Lab").parts[0];
+                host.Frames(30);
+
+                var cut = Find(lab, "Lab").GetComponent<MeshFilter>().sharedMesh.vertices;
+                Assert.Equal(7383, cut.Length);
+                Assert.Equal(0.11f, cut[0].x, 4);
+                Assert.Equal(0.11f, cut[7380].x, 4);
+                Assert.Equal(new Vector3(0, -2, 0), cut[1]);
+            }
+        }
+
+        [Fact]
         public void OverlayFadesPastTheFadeEndAndReturnsNearAndFollowsTheSourceColour() {
             using (var game = new Game("zzz_Deferred")) {
                 var pod = FlyPod(game);

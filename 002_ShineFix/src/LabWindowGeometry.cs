@@ -273,7 +273,7 @@ namespace ShineFix {
           t = t * t * (3f - 2f * t);
           // The vertex is moved back into renderer space so it stays in the mesh's own
           // coordinates.
-          vertices[i] = toWorld.MultiplyPoint3x4(p + radial * (0.03f * t));
+          vertices[i] = toWorld.MultiplyPoint3x4(p + radial.normalized * (0.03f * t));
           break;
         }
       }
