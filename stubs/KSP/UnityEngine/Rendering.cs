@@ -370,7 +370,8 @@ namespace UnityEngine {
 
     public sealed class SkinnedMeshRenderer : Renderer {
         public Mesh sharedMesh;
-        public Transform[] bones = new Transform[0];
+        private Transform[] boneList = new Transform[0];
+        public Transform[] bones { get { return boneList.ToArray(); } set { boneList = (value ?? new Transform[0]).ToArray(); } }
         public Transform rootBone;
         public SkinQuality quality;
         public bool updateWhenOffscreen;
