@@ -91,6 +91,33 @@ namespace ShineFix.Tests {
         }
 
         [Fact]
+        public void CrewProxiesRebuiltAfterAMergeKeepTheirPartOwner() {
+            using (var game = new Game("zzz_Deferred")) {
+                game.Folder.Write("GameData/TestParts/crew.cfg", "SHINEFIX_SETTINGS\n{\n independentWindowCrew = false\n}\n");
+                var pod = InteriorTests.Fly(game, new[] { "Jebediah Kerman" }).parts[0];
+                var neck = pod.protoModuleCrew[0].KerbalRef.transform.Find("bn_pelvis/bn_neck");
+                System.Func<string, float> owner = name => {
+                    var block = new MaterialPropertyBlock();
+                    InteriorTests.CabinRoot(pod).GetComponentsInChildren<Renderer>(true).First(r => r.name == name).GetPropertyBlock(block);
+                    return block.GetFloat("_ShineFixInteriorOwner");
+                };
+                var id = owner("ShineFix fallback crew body01");
+                Assert.NotEqual(0f, id);
+
+                Object.Destroy(neck.Find("helmet").GetComponent<MeshRenderer>());
+                var face = new[] { "headMesh01", "eyeballLeft", "pupilLeft", "upTeeth01" }.Select(n => neck.Find(n).gameObject).ToArray();
+                foreach (var part in face) part.SetActive(false);
+                game.Host.Frames(5);
+                Assert.Equal(id, owner("ShineFix unified crew"));
+                foreach (var part in face) part.SetActive(true);
+                game.Host.Frames(5);
+
+                Assert.Equal(id, owner("ShineFix fallback crew body01"));
+                Assert.Equal(id, owner("ShineFix fallback crew visor"));
+            }
+        }
+
+        [Fact]
         public void VisiblePortraitSwapsInAPosedCopyAndALeavingKerbalTakesItsCopy() {
             using (var game = new Game("zzz_Deferred")) {
                 game.Folder.Write("GameData/TestParts/crew.cfg", "SHINEFIX_SETTINGS\n{\n mirrorVisiblePortraits = true\n}\n");

@@ -268,7 +268,7 @@ namespace ShineFix { [DefaultExecutionOrder(100)] sealed class InteriorView : Mo
  /// Turns a visual into a compact crew member that owns no GameObject; the rig's merged renderer
  /// draws it.
  /// </summary>
- static void RetireCrewProxy(Visual visual) { if (visual.proxy!=null) visual.proxy.enabled=false; if (visual.go!=null) { visual.go.SetActive(false); UnityEngine.Object.Destroy(visual.go); } visual.go=null; visual.proxy=null; visual.filter=null; visual.gpuSkin=null; visual.rigidSkin=false; visual.compactCrew=true; }
+ static void RetireCrewProxy(Visual visual) { if (visual.proxy!=null) visual.proxy.enabled=false; if (visual.go!=null) { visual.go.SetActive(false); UnityEngine.Object.Destroy(visual.go); } visual.go=null; visual.proxy=null; visual.filter=null; visual.gpuSkin=null; visual.rigidSkin=false; visual.compactCrew=true; visual.propertiesInitialized=false; }
  /// <summary>
  /// Recreates a per-part proxy for a compact crew visual, trying a rigid mesh first and falling
  /// back to a GPU skin on copied bones.
